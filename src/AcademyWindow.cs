@@ -315,7 +315,7 @@ namespace KeelToOrbit
             var owned = c["owned"]?.ToObject<bool?>() == true;
             var level = c["level"]?.ToObject<int?>() ?? 0;
             var stars = c["stars"]?.ToObject<int?>() ?? 0;
-            body.Add(Ui.Act("← " + Tr.T("game.academy.title"), () => { Go(null, false); return Task.CompletedTask; }, style: "link"));
+            body.Add(Ui.Act("← " + Tr.T("game.academy.title"), () => { Go(null, false); return Task.CompletedTask; }, cls: "link"));
             body.Add(Ui.Row("off-head", Ui.Portrait((string)c["id"], 120), Ui.Text(Name(c), "section")));
             body.Add(Ui.Row("chips",
                 Ui.Chip(Tr.T("game.role." + (string)c["role"])),
@@ -447,7 +447,7 @@ namespace KeelToOrbit
         /// seats but keeps the picker disabled.</summary>
         void RenderCrew()
         {
-            body.Add(Ui.Act("← " + Tr.T("game.academy.title"), () => { Go(null, false); return Task.CompletedTask; }, style: "link"));
+            body.Add(Ui.Act("← " + Tr.T("game.academy.title"), () => { Go(null, false); return Task.CompletedTask; }, cls: "link"));
             // Only ships in a dock (index 0 or more) and the flyer get a tab; hangar ships are
             // left out.
             var ships = Ships.Where(s => ((int?)s["dock"] ?? -1) >= 0 || IsFlyer(s)).ToList();

@@ -220,7 +220,7 @@ namespace KeelToOrbit
             var save = Ui.Act("game.profile.nick.save".T(),
                 () => Post("/api/profile/nick", new { nick = nick.value.Trim() },
                            r => "game.profile.nick.saved".T(("name", (string)r["name"] ?? nick.value.Trim()))),
-                nickWait > 0 ? JObject.FromObject(new { disabled = false }) : null);
+                nickWait > 0 ? JObject.FromObject(new { ok = false }) : null);
             body.Add(Ui.Row("form", nick, save));
             // Return saves.
             nick.RegisterCallback<KeyDownEvent>(e =>
@@ -418,7 +418,7 @@ namespace KeelToOrbit
                     askingFaction = false;
                     return Post("/api/faction", new { faction = (string)chosen["id"] },
                                 r => "game.profile.faction.changed".T(("name", (string)chosen["name"])));
-                }, available ? null : JObject.FromObject(new { disabled = false }))));
+                }, available ? null : JObject.FromObject(new { ok = false }))));
                 // When the change is not allowed, the server's reason is shown; without one, the
                 // general hint is shown.
                 body.Add(Ui.Text(available ? "game.profile.faction.hint".T() : (string)change["reason"]

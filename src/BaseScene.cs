@@ -80,7 +80,7 @@ namespace KeelToOrbit
             if (on)
             {
                 var v = Exterior.View;
-                orbit.Configure(v.Centre, v.Distance, v.Yaw, v.MinDistance, v.MaxDistance, v.Focus);
+                orbit.Configure(v.target, v.yaw, v.pitch, v.dist, 22f, 420f);
                 // From outside there is no room to be "in", so the yaw is free and the
                 // pitch wide — down toward the quay or up at the domes.
                 orbit.Controls(false, 0, ExteriorPitch.Pitch, ExteriorPitch.Orbit);

@@ -749,7 +749,7 @@ namespace KeelToOrbit
             // The rebuild key covers each bay's first unit type and health in whole percent, plus
             // the repair pool and time. For example "drednot:100,-,-,-,-,-,-,-|-". A health change
             // under half a percent does not rebuild the ships.
-            string key = string.Join(",", bays.Select(f => f == null ? "-" : $"{(string)f["units"][0]["defId"]}:{Mathf.RoundToInt(100 * Health(f))}")) + "|" + (rep == null ? "-" : $"{string.Join(",", rep.Value.pool)}:{rep.Value.t}");
+            string key = string.Join(",", bays.Select(f => f == null ? "-" : $"{(string)f["units"][0]["defId"]}:{Mathf.RoundToInt(100 * Health(f))}")) + "|" + (rep == null ? "-" : $"{string.Join(",", rep.Value.fleetIds)}:{rep.Value.finishAt}");
             if (key == fleetKey) return;
             fleetKey = key;
             for (int i = 0; i < docks.Count; i++)
@@ -767,9 +767,9 @@ namespace KeelToOrbit
                 // Ship length is 23 × (R/15) × type ratio. A drednot at R 12.5 is 23 × 0.833 × 1 ≈
                 // 19.2, and an unknown or null type uses 0.8.
                 float len = 23 * (docks[i].R / 15f) * (DockLengths.TryGetValue(id ?? "", out var r) ? r : 0.8f);
-                bool rp = rep != null && rep.Value.pool.Contains((string)f["id"]);
+                bool rp = rep != null && rep.Value.fleetIds.Contains((string)f["id"]);
                 // A ship outside the repair pool gets time 0 and required time 1.
-                BaseScene.DecorateBerth(ship, id, Health(f), len, rp ? rep.Value.t : 0, rp ? rep.Value.req(f) : 1);
+                BaseScene.DecorateBerth(ship, id, Health(f), len, rp ? rep.Value.finishAt : 0, rp ? rep.Value.seconds(f) : 1);
             }
         }
 

@@ -412,7 +412,7 @@ namespace KeelToOrbit
         /// <summary>
         /// Options handed to Ui.Act to draw a button disabled.
         /// </summary>
-        static JObject Off() => JObject.FromObject(new { enabled = false });
+        static JObject Off() => JObject.FromObject(new { ok = false });
         /// <summary>
         /// Wraps a synchronous navigation so it fits the same task-returning handler as posts.
         /// </summary>

@@ -69,6 +69,30 @@ namespace KeelToOrbit
             }).ToArray();
         }
 
+        /// One region per RegionKey over the rooms that have a colour key, in first-seen order.
+        public static IEnumerable<Region> Build(List<JObject> rooms, string[] colorKeys)
+        {
+            var groups = Enumerable.Range(0, rooms.Count).Where(i => colorKeys[i] != null)
+                .GroupBy(i => RegionKey(rooms[i]));
+            foreach (var g in groups)
+            {
+                var idx = g.ToList();
+                var pts = idx.Select(i => Pos(rooms[i])).ToList();
+                yield return new Region
+                {
+                    Key = g.Key,
+                    Name = (string) rooms[idx[0]]["region"]?["name"],
+                    Rgb = Rgb[colorKeys[idx[0]]],
+                    Fill = 0.16f,
+                    Edge = 0.32f,
+                    Rooms = idx,
+                    Hull = PaddedHull(pts, 1500f),
+                    Centre = pts.Aggregate(Vector2.zero, (a, p) => a + p) / pts.Count,
+                    Label = true,
+                };
+            }
+        }
+
         private static string RegionKey(JObject room)
         {
             // The stable identity: one enclave repeated is ONE region.

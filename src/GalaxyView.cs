@@ -754,7 +754,7 @@ namespace KeelToOrbit
             {
                 // A travelling fleet aborts its trip. Any other fleet is ordered home.
                 if ((string)fleet["state"] == "travelling") await Api.Post("/api/fleet/abort", new { fleetId = id });
-                else await Api.Post("/api/fleet/order", new { fleetId = id, order = "return" });
+                else await Api.Post("/api/fleet/order", new { fleetId = id, type = "return" });
                 await RefreshBase();
             }
             catch (ApiException e)

@@ -158,7 +158,7 @@ namespace KeelToOrbit {
 				// tries the read-only layout view.
 				if (reconnects > 0 && reconnects < 4) {
 					News.Hold(Tr.T("views3d.room.joinFailed") + " " + e.Message, "warn");
-					screen.schedule?.Execute(() => App.I.ShowRoom(galaxyRoomId)).StartingIn(3000 * reconnects);
+					screen.schedule?.Execute(() => App.I.ShowRoom(galaxyRoomId)).StartingIn(3000 * reconnects++);
 				} else if (!await ShowLayout()) News.Hold(Tr.T("views3d.room.joinFailed") + " " + e.Message, "warn");
 			}
 		}
@@ -891,7 +891,7 @@ namespace KeelToOrbit {
 					// Arrows start and end 26 units from each disc centre so they do not overlap
 					// the 40-wide discs; the line stops 4 short of the tip so the arrowhead covers
 					// it.
-					var from = a + dir * 26, to = d - dir * 26, mid = to - dir * 4;
+					Vector2 from = a + dir * 26, to = d - dir * 26, mid = to - dir * 4;
 					var col = defender == cls ? (Color)good : (Color)idle;
 					p.strokeColor = col; p.lineWidth = 2;
 					p.BeginPath(); p.MoveTo(from); p.LineTo(mid); p.Stroke();

@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Threading.Tasks;
-using KeelToOrbit.GameNet;
 using Newtonsoft.Json.Linq;
 using UnityEngine;
 

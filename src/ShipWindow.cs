@@ -272,7 +272,7 @@ namespace KeelToOrbit
             // than leaving the button greyed out with no explanation.
             var away = (string)fleet["state"] == "travelling" ? "views3d.room.crew.travelling" : "views3d.room.crew.notDocked";
             body.Add(Ui.Act(Tr.T("views3d.room.crew.open"), () => { AcademyWindow.OpenCrew((string)fleet["id"]); return Task.CompletedTask; },
-                             docked ? null : JObject.FromObject(new { ok = false, error = Tr.T(away) })));
+                             docked ? null : JObject.FromObject(new { ok = false, reason = Tr.T(away) })));
         }
 
         void Xp(JObject up)

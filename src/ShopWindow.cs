@@ -150,7 +150,7 @@ namespace KeelToOrbit
                 // With no store price the button is disabled with an "unavailable" reason, unless
                 // the server has already refused it, in which case the server's own reason is
                 // shown instead.
-                var buy = priced != null || (bool?)p["buy"]?["ok"] == false ? p["buy"] : JObject.FromObject(new { ok = false, why = Tr.T("unity.store.unavailable") });
+                var buy = priced != null || (bool?)p["buy"]?["ok"] == false ? p["buy"] : JObject.FromObject(new { ok = false, reason = Tr.T("unity.store.unavailable") });
                 card.Add(Ui.Act(Tr.T("shop.buy") + " · " + (priced ?? (string)p["price"]), () => Run(() => Store.Buy(id, (string)data["accountToken"])), buy, "primary"));
             }
             else card.Add(Ui.Act(Tr.T("shop.buy") + " · " + (string)p["price"], () => Checkout((string)p["id"]), p["buy"], "primary"));

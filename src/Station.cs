@@ -27,6 +27,24 @@ namespace KeelToOrbit {
             return Build("Ściana basenu", v, tris);
         }
 
+        /// <summary>
+        /// The deck at y = 0 out to DeckR with the basin cut out: each column joins the basin rim
+        /// to the deck rim at the same angle; the last repeats the first to close the seam.
+        /// </summary>
+        public static Mesh Deck(int n) {
+            var v = new List<Vector3>(); var tris = new List<int>();
+            for (int i = 0; i <= n; i++) {
+                float a = i * Mathf.PI * 2f / n;
+                var dir = new Vector2(Mathf.Cos(a), Mathf.Sin(a));
+                var p = Basin + dir * BasinR;
+                v.Add(new Vector3(p.x, 0, p.y)); v.Add(new Vector3(dir.x * DeckR, 0, dir.y * DeckR));
+                if (i == n) break;
+                int b = i * 2;
+                tris.AddRange(new[] { b, b + 1, b + 2, b + 2, b + 1, b + 3 });
+            }
+            return Build("Pokład", v, tris);
+        }
+
         public static Mesh Disc(string name, Vector2 center, float radius, int n = 72) {
             var v = new List<Vector3> { new(center.x, 0, center.y) };
             var tris = new List<int>();

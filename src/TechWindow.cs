@@ -52,8 +52,8 @@ public class TechWindow
 	async Task Do(string path, object payload)
 	{
 		var r = await Ui.Call(() => Api.Post(path, payload));
-		notice = r.ok;
-		error = r.err;
+		notice = r.text;
+		error = r.error;
 		await Load();
 	}
 
@@ -292,7 +292,7 @@ public class TechWindow
 		{
 			// Centring waits for a real viewport width; before that the offset would be computed
 			// against 0.
-			if (!centred && roots.Count > 0 && cards.TryGetValue((string)roots[0]["id"], out _))
+			if (!centred && roots.Count > 0 && cards.TryGetValue((string)roots[0]["id"], out var _))
 				if (scroller.contentViewport.layout.width > 0)
 				{
 					centred = true;

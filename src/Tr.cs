@@ -216,7 +216,7 @@ public static class Tr {
     }
 
     // I18N.t(key, params): {name} placeholders.
-    public static string T(string key, params (string, object)[] args) {
+    public static string T(this string key, params (string, object)[] args) {
         // Lookup order: server catalog, built-in strings for Api.Lang, built-in English, then the
         // key itself, so a missing text shows up as its key and never as null.
         if (!texts.TryGetValue(key, out var s) && !(builtin.TryGetValue(Api.Lang, out var b) && b.TryGetValue(key, out s))

@@ -247,7 +247,7 @@ namespace KeelToOrbit
                     "if \"%SERVER%\"==\"\" (start \"\" \"%EXE%\" -updateFailed) else (start \"\" \"%EXE%\" -updateFailed -server \"%SERVER%\")",
                     "exit /b 1", ""
                 }));
-                var server = Api.Server == "https://gra.example" ? "" : Api.Server;
+                var server = Api.Server == "https://play.example" ? "" : Api.Server;
                 var arg = $"/c \"\"{script}\" {System.Diagnostics.Process.GetCurrentProcess().Id} \"{staged}\" \"{InstallDir}\" \"{ExePath}\" {(restart ? "restart" : "stay")} \"{server}\"\"";
                 System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo("cmd.exe", arg) { CreateNoWindow = true, UseShellExecute = false, WorkingDirectory = WorkDir });
                 Debug.Log($"Aktualizacja: podmiana na {target} po zamknięciu gry{(restart ? " i ponowne uruchomienie" : "")}");

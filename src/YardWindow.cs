@@ -306,7 +306,7 @@ namespace KeelToOrbit
                 else if (f["repair"] is JObject o)
                 {
                     row.Add(Ui.Text(Ui.Cost(o["cost"]) + " · " + BaseView.Duration((double?)o["seconds"] ?? 0), "cost"));
-                    row.Add(Ui.Act(Tr.T("game.repair.do"), () => Do("/api/base/repair", new { id = (string)f["id"] }), o["canRepair"]));
+                    row.Add(Ui.Act(Tr.T("game.repair.do"), () => Do("/api/base/repair", new { fleetId = (string)f["id"] }), o["canRepair"]));
                 }
                 body.Add(row);
             }
