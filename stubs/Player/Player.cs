@@ -157,7 +157,7 @@ static class Player
         if (!string.IsNullOrEmpty(e.name)) sb.Append(" #").Append(e.name);
         foreach (var c in e.GetClasses()) sb.Append(" .").Append(c);
         if (Text(e) is { Length: > 0 } text) sb.Append(" \"").Append(text.Replace("\n", "\\n")).Append('"');
-        if (e is BaseField<string> { labelElement: { } l }) sb.Append(" label \"").Append(l.text).Append('"');
+        if (e is BaseField<string> && e.Q<Label>() is { } l) sb.Append(" label \"").Append(l.text).Append('"');
         object value = e switch
         {
             INotifyValueChanged<string> v => "\"" + v.value + "\"",
@@ -168,6 +168,8 @@ static class Player
         if (value != null) sb.Append(" = ").Append(value);
         if (e is DropdownField d) sb.Append(" of [").Append(string.Join(" | ", d.choices)).Append(']');
         if (!e.enabledSelf) sb.Append(" [disabled]");
+        // Where to tap it: the middle of focusable elements, in screen pixels from the top left.
+        if (e.focusable && e.worldBound is var r && !float.IsNaN(r.x)) sb.Append(FormattableString.Invariant($" @{r.center.x:0},{r.center.y:0}"));
         return sb.ToString();
     }
 

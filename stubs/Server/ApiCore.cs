@@ -135,7 +135,7 @@ public static class ApiCore
         {
             var f = w.Seed.Factions[p.Faction];
             int levels = p.Base.Levels.Values.Sum();
-            return new
+            var o = (JsonObject)ApiWindows.Node(new
             {
                 name = p.Name, avatar = p.Avatar, faction = p.Faction, factionName = f.Name, factionDesc = f.Desc, avatars = new[] { p.Avatar },
                 account = new { guest = p.Guest, google = p.Identities.Any(i => i.StartsWith("google:")), apple = p.Identities.Any(i => i.StartsWith("apple:")) },
@@ -148,7 +148,9 @@ public static class ApiCore
                     baseLevel = w.Lv(p, "admiralicja"), ships = p.Fleets.Sum(x => x.Units.Count), buildingLevels = levels,
                     techLevels = p.Tech.Values.Sum(), moduleLevels = p.Fleets.Sum(x => x.Modules.Values.Sum()), visited = p.Visited.Count
                 }
-            };
+            });
+            ApiWindows.ProfileParts(w, p, o);
+            return o;
         });
         Open(app, w, "GET", "/api/units", (b, c) => w.Seed.Units.ToDictionary(kv => kv.Key, kv => new
         {
@@ -352,7 +354,8 @@ public static class ApiCore
                 })
             }),
             tickets = new { have = fl.Tickets, holdMax = 10, freeMax = 3, nextFreeInMs = fl.NextTicketAt > 0 ? fl.NextTicketAt - w.Now : 0, freeEveryMs = 86_400_000 },
-            refinery = new { level = w.Lv(p, "rafineria") }
+            refinery = new { level = w.Lv(p, "rafineria") },
+            crew = ApiWindows.FlyerCrew(w, p)
         };
     }
 

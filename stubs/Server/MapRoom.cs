@@ -22,8 +22,8 @@ public class MapRoom
     class Client { public string PlayerId; public WebSocket Socket; public readonly Channel<string> Out = Channel.CreateUnbounded<string>(); }
     class Live { public Room Room; public readonly List<Client> Clients = new(); public HashSet<string> Seen; public string Last, Frame; public long Tick; }
     // A fleet's order in the room: where it sails and what it does there.
-    class Nav { public Fleet F; public string Room, Node, Target, Base, Boss, Hostile; public double Tx, Ty; public bool Home; }
-    class Member { public string PlayerId, FleetId; public bool Starred; }
+    class Nav { public Fleet F; public string Room, Kind, Id; public double Tx, Ty; } // kind: node hostile fleet base boss home, null = plain move
+    class Member { public string PlayerId, FleetId; public double Power; public bool Starred; }
     class Raid { public string Room, LeaderId; public long At; public readonly List<Member> Members = new(); }
     class Gun { public string Id, Who; public double Atk, Hp, Sh; public Fleet Fleet; public Unit Unit; public Hostile Hostile; public Boss Boss; }
 
@@ -142,8 +142,8 @@ public class MapRoom
                 if (stopped) continue;
                 w.Tick();
                 try { Order(me, l, S(msg, "type") ?? "", msg["message"] as JsonObject ?? new JsonObject()); }
-                catch (Refuse e) { Send(me, "notice", new { text = e.Message }); }
-                catch (Exception e) { Console.Error.WriteLine("map_room order: " + e); Send(me, "notice", new { text = "The order failed" }); }
+                catch (Refuse e) { Send([me], "notice", new { text = e.Message }); }
+                catch (Exception e) { Console.Error.WriteLine("map_room order: " + e); Send([me], "notice", new { text = "The order failed" }); }
                 Publish(l);
             }
         }
@@ -159,21 +159,16 @@ public class MapRoom
         catch (Exception e) when (e is WebSocketException or ObjectDisposedException or InvalidOperationException) { }
     }
 
-    static string Frame(string type, object message) => JsonSerializer.Serialize(new { type, message }, Wire);
-    static void Send(Client c, string type, object message) => c.Out.Writer.TryWrite(Frame(type, message));
-
-    void Broadcast(Live l, string type, object message)
+    // Sends a {type, message} frame to these clients.
+    static void Send(IEnumerable<Client> to, string type, object message)
     {
-        var s = Frame(type, message);
-        foreach (var c in l.Clients) c.Out.Writer.TryWrite(s);
+        var s = JsonSerializer.Serialize(new { type, message }, Wire);
+        foreach (var c in to) c.Out.Writer.TryWrite(s);
     }
 
-    void ToPlayer(string playerId, string type, object message)
-    {
-        foreach (var c in live.Values.SelectMany(l => l.Clients).Where(c => c.PlayerId == playerId)) Send(c, type, message);
-    }
+    IEnumerable<Client> Of(string playerId) => live.Values.SelectMany(l => l.Clients).Where(c => c.PlayerId == playerId).ToList();
 
-    void Tell(string playerId, string text) => ToPlayer(playerId, "notice", new { text });
+    void Tell(string playerId, string text) => Send(Of(playerId), "notice", new { text });
 
     // Sends the state to everyone when it changed (tick counts the changes), else to the newcomer only.
     void Publish(Live l, Client fresh = null)
@@ -251,6 +246,8 @@ public class MapRoom
         };
     }
 
+    static string Is(Nav n, string kind) => n?.Kind == kind ? n.Id : null;
+
     object FleetState(Fleet f)
     {
         var p = w.Players[f.OwnerId];
@@ -259,8 +256,8 @@ public class MapRoom
         return new
         {
             id = f.Id, ownerId = f.OwnerId, x = R(f.X), y = R(f.Y), tx = R(n?.Tx ?? f.X), ty = R(n?.Ty ?? f.Y), speed = R(Speed(f)),
-            jumpRange = w.JumpRange(f), state = f.State, miningNodeId = n?.Node, attackTargetId = n?.Target, attackBaseId = n?.Base,
-            attackBossId = n?.Boss, attackHostileId = n?.Hostile,
+            jumpRange = w.JumpRange(f), state = f.State, miningNodeId = Is(n, "node"), attackTargetId = Is(n, "fleet"), attackBaseId = Is(n, "base"),
+            attackBossId = Is(n, "boss"), attackHostileId = Is(n, "hostile"),
             units = f.Units.Select(u => new
             {
                 uid = u.Uid, defId = u.DefId, hp = R(u.Hp), maxHp = u.MaxHp, shield = R(u.Shield), maxShield = u.MaxShield,
@@ -282,12 +279,8 @@ public class MapRoom
             id = b.Id, x = b.X, y = b.Y, level = b.Level, hp = R(b.Hp), maxHp = b.MaxHp, shield = R(b.Shield), maxShield = b.MaxShield,
             raidAt = raid?.At ?? flyer?.Flyer.Attack.StartsAt ?? 0, raidAllianceId = (string)null, raidFailed = false,
             raidLeaderId = leader?.Id, raidLeaderName = leader?.Name,
-            raidMembers = (raid?.Members ?? new List<Member>()).Select(m =>
-            {
-                var p = w.Players[m.PlayerId];
-                var f = p.Fleets.FirstOrDefault(x => x.Id == m.FleetId);
-                return new { playerId = p.Id, name = p.Name, fleetId = m.FleetId, power = f == null ? 0 : w.Power(p, f), starred = m.Starred };
-            }),
+            raidMembers = (raid?.Members ?? new List<Member>())
+                .Select(m => new { playerId = m.PlayerId, name = w.Players[m.PlayerId].Name, fleetId = m.FleetId, power = m.Power, starred = m.Starred }),
             reward = b.Flyer ? 0 : Reward(b), rewardKind = b.Flyer ? null : "metal", flyer = b.Flyer, slot = b.Slot, power = b.Power,
             eraRaid = (string)null, raidPool = 0, raidPoolMax = 0, live = (string)null
         };
@@ -296,7 +289,7 @@ public class MapRoom
     // ---- Orders ----
     void Order(Client me, Live l, string type, JsonObject m)
     {
-        if (type == "ping") { Send(me, "pong", null); return; }
+        if (type == "ping") { Send([me], "pong", null); return; }
         var p = w.Players.GetValueOrDefault(me.PlayerId ?? "") ?? throw new Refuse(403, "Spectators cannot give orders");
         var r = l.Room;
         var now = w.Now;
@@ -339,30 +332,30 @@ public class MapRoom
             case "move":
                 var x = D(m, "x") ?? throw new Refuse(400, "Where to?");
                 var y = D(m, "y") ?? throw new Refuse(400, "Where to?");
-                Go(f, r, "moving", new Nav { Tx = Math.Clamp(x, 0, r.W), Ty = Math.Clamp(y, 0, r.H) });
+                Go(f, r, "moving", null, null, Math.Clamp(x, 0, r.W), Math.Clamp(y, 0, r.H));
                 break;
             case "mine":
                 var node = r.Nodes.FirstOrDefault(n => n.Id == id) ?? throw new Refuse(404, "Unknown resource node");
                 if (node.Amount < 1) throw new Refuse(409, "The node is exhausted");
                 if (Free(f) < 1) throw new Refuse(409, "The hold is full");
-                Go(f, r, "moving", new Nav { Node = node.Id, Tx = node.X, Ty = node.Y });
+                Go(f, r, "moving", "node", node.Id, node.X, node.Y);
                 break;
             case "attack":
                 var t = Here(r).FirstOrDefault(g => g.Id == id) ?? throw new Refuse(404, "Unknown target");
                 if (t.OwnerId == p.Id) throw new Refuse(409, "That is your own ship");
                 if (t.Docked) throw new Refuse(409, "That ship lies safe in its dock");
                 if (t.Wreck) throw new Refuse(409, "That ship is already a wreck");
-                Go(f, r, "attacking", new Nav { Target = t.Id, Tx = t.X, Ty = t.Y });
+                Go(f, r, "attacking", "fleet", t.Id, t.X, t.Y);
                 break;
             case "attackBase":
                 var owner = w.Players.Values.FirstOrDefault(q => q.Base.Id == id && q.Base.RoomId == r.Id) ?? throw new Refuse(404, "Unknown base");
                 if (owner == p) throw new Refuse(409, "That is your own base");
                 if (owner.Base.ShieldUntil > now) throw new Refuse(409, "The base is under a shield");
-                Go(f, r, "attacking", new Nav { Base = id, Tx = owner.Base.X, Ty = owner.Base.Y });
+                Go(f, r, "attacking", "base", id, owner.Base.X, owner.Base.Y);
                 break;
             case "attackHostile":
                 var h = r.Hostiles.FirstOrDefault(g => g.Id == id) ?? throw new Refuse(404, "Unknown target");
-                Go(f, r, "attacking", new Nav { Hostile = h.Id, Tx = h.X, Ty = h.Y });
+                Go(f, r, "attacking", "hostile", h.Id, h.X, h.Y);
                 break;
             case "attackBoss":
                 JoinRaid(p, f, r, id);
@@ -371,17 +364,18 @@ public class MapRoom
                 if (r.Hostiles.Any(g => g.Id == id)) goto case "attackHostile";
                 if (r.Bosses.Any(b => b.Id == id)) goto case "attackBoss";
                 var mate = Here(r).FirstOrDefault(g => g.Id == id) ?? throw new Refuse(404, "Unknown battle");
-                var fight = navs.GetValueOrDefault(mate.Id);
-                id = fight?.Hostile ?? fight?.Boss ?? fight?.Target ?? navs.Values.FirstOrDefault(n => n.Target == mate.Id)?.F.Id
-                    ?? throw new Refuse(409, "That ship is not fighting");
-                if (fight?.Hostile != null) goto case "attackHostile";
-                if (fight?.Boss != null) goto case "attackBoss";
+                var fight = navs.GetValueOrDefault(mate.Id) is { Kind: "hostile" or "boss" or "fleet" } n ? n
+                    : navs.Values.FirstOrDefault(n => n.Kind == "fleet" && n.Id == mate.Id) is { } foe ? new Nav { Kind = "fleet", Id = foe.F.Id }
+                    : throw new Refuse(409, "That ship is not fighting");
+                id = fight.Id;
+                if (fight.Kind == "hostile") goto case "attackHostile";
+                if (fight.Kind == "boss") goto case "attackBoss";
                 goto case "attack";
             case "return":
                 if (f.Location == p.Base.RoomId)
                 {
                     if (f.Docked) throw new Refuse(409, "The ship is already in its dock");
-                    Go(f, r, "returning", new Nav { Home = true, Tx = p.Base.X, Ty = p.Base.Y });
+                    Go(f, r, "returning", "home", null, p.Base.X, p.Base.Y);
                     f.Returning = true;
                 }
                 else
@@ -389,7 +383,7 @@ public class MapRoom
                     var route = w.Route(f.Location, p.Base.RoomId) ?? throw new Refuse(409, "No route home");
                     navs.Remove(f.Id);
                     w.Depart(p, f, route, true);
-                    Send(me, "notice", new { text = "Heading home" });
+                    Send([me], "notice", new { text = "Heading home" });
                 }
                 break;
             default:
@@ -397,11 +391,10 @@ public class MapRoom
         }
     }
 
-    void Go(Fleet f, Room r, string state, Nav n)
+    void Go(Fleet f, Room r, string state, string kind, string id, double x, double y)
     {
         (f.Docked, f.Returning, f.State) = (false, false, state);
-        (n.F, n.Room) = (f, r.Id);
-        navs[f.Id] = n;
+        navs[f.Id] = new Nav { F = f, Room = r.Id, Kind = kind, Id = id, Tx = x, Ty = y };
     }
 
     void Stop(Nav n)
@@ -421,9 +414,9 @@ public class MapRoom
             if (raid.Members.Count >= 10) throw new Refuse(409, "The raid group is full");
             raid.Members.Add(mine = new Member { PlayerId = p.Id });
         }
-        else if (mine.FleetId != f.Id && navs.GetValueOrDefault(mine.FleetId) is { } old && old.Boss == id) Stop(old);
-        mine.FleetId = f.Id;
-        Go(f, r, "raiding", new Nav { Boss = id, Tx = boss.X, Ty = boss.Y });
+        else if (mine.FleetId != f.Id && navs.GetValueOrDefault(mine.FleetId) is { Kind: "boss" } old && old.Id == id) Stop(old);
+        (mine.FleetId, mine.Power) = (f.Id, w.Power(p, f));
+        Go(f, r, "raiding", "boss", id, boss.X, boss.Y);
     }
 
     // ---- The tick ----
@@ -459,7 +452,7 @@ public class MapRoom
         var r = l.Room;
         var here = Here(r);
         foreach (var f in here.Where(f => !l.Seen.Contains(f.Id) && f.ArriveAt > now - 5000 && f.ArriveAt <= now))
-            foreach (var c in l.Clients.Where(c => c.PlayerId == f.OwnerId)) Send(c, "travel", new { fleetId = f.Id });
+            Send(l.Clients.Where(c => c.PlayerId == f.OwnerId), "travel", new { fleetId = f.Id });
         l.Seen = here.Select(f => f.Id).ToHashSet();
         foreach (var n in navs.Values.Where(n => n.Room == r.Id).ToList())
             if (navs.GetValueOrDefault(n.F.Id) == n) Steer(l, n, dt);
@@ -471,41 +464,45 @@ public class MapRoom
     void Steer(Live l, Nav n, double dt)
     {
         var (f, r) = (n.F, l.Room);
-        var node = n.Node == null ? null : r.Nodes.FirstOrDefault(x => x.Id == n.Node && x.Amount > 0);
-        var hostile = n.Hostile == null ? null : r.Hostiles.FirstOrDefault(x => x.Id == n.Hostile);
-        var target = n.Target == null ? null : Here(r).FirstOrDefault(x => x.Id == n.Target && !x.Docked && !x.Wreck);
-        var owner = n.Base == null ? null : w.Players.Values.FirstOrDefault(q => q.Base.Id == n.Base && q.Base.RoomId == r.Id);
-        var boss = n.Boss == null ? null : r.Bosses.FirstOrDefault(x => x.Id == n.Boss);
-        (double X, double Y)? at = n.Node != null ? node == null ? null : (node.X, node.Y)
-            : n.Hostile != null ? hostile == null ? null : (hostile.X, hostile.Y)
-            : n.Target != null ? target == null ? null : (target.X, target.Y)
-            : n.Base != null ? owner == null ? null : (owner.Base.X, owner.Base.Y)
-            : n.Boss != null ? boss == null ? null : (boss.X, boss.Y)
-            : (n.Tx, n.Ty);
-        if (at == null)
+        object it = n.Kind switch
+        {
+            "node" => r.Nodes.FirstOrDefault(x => x.Id == n.Id && x.Amount > 0),
+            "hostile" => r.Hostiles.FirstOrDefault(x => x.Id == n.Id),
+            "fleet" => Here(r).FirstOrDefault(x => x.Id == n.Id && !x.Docked && !x.Wreck),
+            "base" => w.Players.Values.FirstOrDefault(q => q.Base.Id == n.Id && q.Base.RoomId == r.Id),
+            "boss" => r.Bosses.FirstOrDefault(x => x.Id == n.Id),
+            _ => n
+        };
+        if (it == null)
         {
             Stop(n);
-            Tell(f.OwnerId, n.Node != null ? "The node is exhausted" : "The target is gone");
+            Tell(f.OwnerId, n.Kind == "node" ? "The node is exhausted" : "The target is gone");
             return;
         }
-        (n.Tx, n.Ty) = at.Value;
-        var reach = n.Node == null && n.Hostile == null && n.Target == null && n.Base == null && n.Boss == null ? 0 : Reach;
+        (n.Tx, n.Ty) = it switch
+        {
+            Node x => (x.X, x.Y), Hostile x => (x.X, x.Y), Fleet x => (x.X, x.Y), Player x => (x.Base.X, x.Base.Y), Boss x => (x.X, x.Y),
+            _ => (n.Tx, n.Ty)
+        };
+        var reach = it is Nav ? 0 : Reach;
         double dx = n.Tx - f.X, dy = n.Ty - f.Y, d = Math.Sqrt(dx * dx + dy * dy), step = Math.Min(Math.Max(0, d - reach), Speed(f) * dt);
         if (d > 0) { f.X += dx / d * step; f.Y += dy / d * step; }
         if (d - step > reach + 0.5) return;
-        if (node != null) Mine(n, node, dt);
-        else if (hostile != null) { Stop(n); Battle(l, Guns(f), new() { HostileGun(hostile) }, 5); }
-        else if (target != null) { Stop(n); Battle(l, Guns(f), Guns(target), 5); }
-        else if (owner != null) { Stop(n); RaidBase(l, f, owner); }
-        else if (boss != null) f.State = "raiding";
-        else if (n.Home)
+        if (it is Boss) { f.State = "raiding"; return; }
+        Stop(n);
+        switch (it)
         {
-            navs.Remove(f.Id);
-            var p = w.Players[f.OwnerId];
-            (f.Docked, f.Returning, f.State, f.X, f.Y) = (true, false, "docked", p.Base.X, p.Base.Y);
-            Unload(p, f);
+            case Node x: Mine(n, x, dt); break;
+            case Hostile x: Battle(l, Guns(f), new() { HostileGun(x) }, 5); break;
+            case Fleet x: Battle(l, Guns(f), Guns(x), 5); break;
+            case Player x: RaidBase(l, f, x); break;
+            default:
+                if (n.Kind != "home") break;
+                var p = w.Players[f.OwnerId];
+                (f.Docked, f.State, f.X, f.Y) = (true, "docked", p.Base.X, p.Base.Y);
+                Unload(p, f);
+                break;
         }
-        else Stop(n);
     }
 
     void Mine(Nav n, Node node, double dt)
@@ -514,9 +511,11 @@ public class MapRoom
         var got = Math.Min(Math.Min(MineRate(f) * dt, node.Amount), Math.Max(0, Free(f)));
         node.Amount -= got;
         f.Cargo[node.Kind] = f.Cargo.GetValueOrDefault(node.Kind) + got;
-        f.State = "mining";
-        if (Free(f) > 1e-6 && node.Amount > 0) return;
-        Stop(n);
+        if (Free(f) > 1e-6 && node.Amount > 0)
+        {
+            (navs[f.Id], f.State) = (n, "mining");
+            return;
+        }
         Tell(f.OwnerId, Free(f) <= 1e-6 ? "The hold is full" : "The node is exhausted");
     }
 
@@ -534,14 +533,10 @@ public class MapRoom
     {
         var b = owner.Base;
         if (b.ShieldUntil > w.Now) { Tell(f.OwnerId, "The base is under a shield"); return; }
-        var towers = b.Levels.Where(kv => kv.Key.StartsWith("wieza")).Sum(kv => kv.Value);
-        var a = Guns(f);
-        var msg = Fight(a, new() { new Gun { Id = b.Id, Who = owner.Id, Atk = 25 * towers, Hp = 1e9 } }, 1);
-        var won = a.Any(g => g.Hp > 0);
-        msg["winner"] = won ? 0 : 1;
-        Broadcast(l, "combat", msg);
-        Deaths(l, a);
-        if (!won) return;
+        // One volley at the undefended base, then the loot.
+        var msg = Fight(Guns(f), new() { new Gun { Id = b.Id, Who = owner.Id, Hp = 1e9 } }, 1);
+        msg["winner"] = 0;
+        Send(l.Clients, "combat", msg);
         var loot = new Dictionary<string, double>();
         foreach (var k in new[] { "wood", "stone" })
         {
@@ -559,11 +554,11 @@ public class MapRoom
         raids.Remove(id);
         var r = l.Room;
         var boss = r.Bosses.FirstOrDefault(b => b.Id == id);
-        foreach (var n in navs.Values.Where(n => n.Boss == id).ToList()) Stop(n);
+        foreach (var n in navs.Values.Where(n => n.Kind == "boss" && n.Id == id).ToList()) Stop(n);
         if (boss == null) return;
         var fleets = raid.Members.Select(m => Here(r).FirstOrDefault(f => f.Id == m.FleetId))
             .Where(f => f != null && !f.Wreck && Math.Sqrt((f.X - boss.X) * (f.X - boss.X) + (f.Y - boss.Y) * (f.Y - boss.Y)) <= Reach + 1).ToList();
-        if (fleets.Count == 0) { Broadcast(l, "notice", new { text = "The raid broke up: no ship reached the boss" }); return; }
+        if (fleets.Count == 0) { Send(l.Clients, "notice", new { text = "The raid broke up: no ship reached the boss" }); return; }
         if (Battle(l, fleets.SelectMany(Guns).ToList(), new() { BossGun(boss) }, 8) != 0) return;
         var share = Reward(boss) / fleets.Count;
         foreach (var f in fleets.Where(f => !f.Wreck)) f.Cargo["metal"] = f.Cargo.GetValueOrDefault("metal") + Math.Floor(Math.Min(share, Math.Max(0, Free(f))));
@@ -579,7 +574,7 @@ public class MapRoom
         var win = Random.Shared.NextDouble() < chance;
         if (win) { p.Flyer.Wins++; p.Flyer.Fragments += 10 * Math.Max(1, boss.Slot); }
         else p.Flyer.Losses++;
-        Broadcast(l, "flyerBattle", new
+        Send(l.Clients, "flyerBattle", new
         {
             bossId = boss.Id, slot = boss.Slot, playerId = p.Id, win, name = p.Name, chance = Math.Round(chance, 3), shipPower = power, bossPower = boss.Power
         });
@@ -648,7 +643,7 @@ public class MapRoom
     int Battle(Live l, List<Gun> a, List<Gun> b, int most)
     {
         var msg = Fight(a, b, most);
-        Broadcast(l, "combat", msg);
+        Send(l.Clients, "combat", msg);
         Deaths(l, a.Concat(b));
         return (int)msg["winner"];
     }
@@ -661,25 +656,25 @@ public class MapRoom
             if (g.Hostile != null && r.Hostiles.Remove(g.Hostile))
             {
                 dead.Add((r, g.Hostile, w.Now + RespawnMs));
-                Broadcast(l, "kill", new { kind = "hostile", id = g.Hostile.Id, x = g.Hostile.X, y = g.Hostile.Y });
+                Send(l.Clients, "kill", new { kind = "hostile", id = g.Hostile.Id, x = g.Hostile.X, y = g.Hostile.Y });
             }
             if (g.Boss != null && r.Bosses.Remove(g.Boss))
             {
                 raids.Remove(g.Boss.Id);
                 dead.Add((r, g.Boss, w.Now + RespawnMs * 5));
-                Broadcast(l, "kill", new { kind = "boss", id = g.Boss.Id, x = g.Boss.X, y = g.Boss.Y });
+                Send(l.Clients, "kill", new { kind = "boss", id = g.Boss.Id, x = g.Boss.X, y = g.Boss.Y });
             }
         }
         // A sunk fleet is towed home as a wreck, its hold lost.
         foreach (var f in guns.Select(g => g.Fleet).Where(f => f != null && f.Wreck).Distinct().ToList())
         {
-            Broadcast(l, "kill", new { kind = "fleet", id = f.Id, x = f.X, y = f.Y });
+            Send(l.Clients, "kill", new { kind = "fleet", id = f.Id, x = f.X, y = f.Y });
             var p = w.Players[f.OwnerId];
             navs.Remove(f.Id);
             foreach (var raid in raids.Values) raid.Members.RemoveAll(m => m.FleetId == f.Id);
             f.Cargo.Clear();
             (f.Location, f.Docked, f.State, f.Returning, f.X, f.Y) = (p.Base.RoomId, true, "docked", false, p.Base.X, p.Base.Y);
-            ToPlayer(p.Id, "fleetLost", new { fleetId = f.Id });
+            Send(Of(p.Id), "fleetLost", new { fleetId = f.Id });
         }
     }
 }

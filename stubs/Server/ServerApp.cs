@@ -42,6 +42,8 @@ public static class ServerApp
         ApiBase.Map(app, world);
         ApiSocial.Map(app, world);
         MapRoom.Map(app, world);
+        ApiWindows.Map(app, world);
+        ApiShop.Map(app, world);
         return app;
     }
 

@@ -38,7 +38,8 @@ namespace KeelToOrbit.Tests
             FrameLoop.Install();
             foreach (var t in UnityEngine.Object.FindObjectsByType<Transform>(FindObjectsInactive.Include, FindObjectsSortMode.None))
                 if (t != null && t.parent == null) UnityEngine.Object.Destroy(t.gameObject);
-            FrameLoop.Step();
+            // Lets the last test's requests in flight land on the old objects.
+            FrameLoop.RunFor(300);
             var prefs = Path.Combine(Path.GetTempPath(), "kto-tests-" + Guid.NewGuid().ToString("N"));
             Directory.CreateDirectory(prefs);
             Environment.SetEnvironmentVariable("UNITY_PREFS_DIR", prefs);
