@@ -46,6 +46,7 @@ namespace KeelToOrbit
         private string lastError;
         private Label error;
         private JObject data;
+        private bool greeted;
         private IVisualElementScheduledItem poll;
         private string selected;
 
@@ -146,6 +147,8 @@ namespace KeelToOrbit
                 guide.Update(data);
                 lanes.Update(data);
                 App.I.Scene3D.Show(data);
+                // A dock hand meets the visitor once, on entry.
+                if (!greeted) { greeted = true; App.I.Scene3D.GreetAtStart("dok"); }
                 if (ExteriorAtStart)
                 {
                     ExteriorAtStart = false;

@@ -493,8 +493,8 @@ public class MapRoom
         switch (it)
         {
             case Node x: Mine(n, x, dt); break;
-            case Hostile x: Battle(l, Guns(f), new() { HostileGun(x) }, 5); break;
-            case Fleet x: Battle(l, Guns(f), Guns(x), 5); break;
+            case Hostile x: Battle(l, Guns(f), new() { HostileGun(x) }, 5, "hostile"); break;
+            case Fleet x: Battle(l, Guns(f), Guns(x), 5, "pvp"); break;
             case Player x: RaidBase(l, f, x); break;
             default:
                 if (n.Kind != "home") break;
@@ -525,6 +525,7 @@ public class MapRoom
         {
             var have = p.Res.GetValueOrDefault(k);
             p.Res[k] = Math.Max(have, Math.Min(have + v, w.StorageCap(p)));
+            ApiWindows.Mined(w, p, k, v);
         }
         f.Cargo.Clear();
     }
@@ -537,6 +538,7 @@ public class MapRoom
         var msg = Fight(Guns(f), new() { new Gun { Id = b.Id, Who = owner.Id, Hp = 1e9 } }, 1);
         msg["winner"] = 0;
         Send(l.Clients, "combat", msg);
+        Report(l, msg, "raid", Guns(f), new() { new Gun { Id = b.Id, Who = owner.Id } });
         var loot = new Dictionary<string, double>();
         foreach (var k in new[] { "wood", "stone" })
         {
@@ -559,7 +561,7 @@ public class MapRoom
         var fleets = raid.Members.Select(m => Here(r).FirstOrDefault(f => f.Id == m.FleetId))
             .Where(f => f != null && !f.Wreck && Math.Sqrt((f.X - boss.X) * (f.X - boss.X) + (f.Y - boss.Y) * (f.Y - boss.Y)) <= Reach + 1).ToList();
         if (fleets.Count == 0) { Send(l.Clients, "notice", new { text = "The raid broke up: no ship reached the boss" }); return; }
-        if (Battle(l, fleets.SelectMany(Guns).ToList(), new() { BossGun(boss) }, 8) != 0) return;
+        if (Battle(l, fleets.SelectMany(Guns).ToList(), new() { BossGun(boss) }, 8, "boss") != 0) return;
         var share = Reward(boss) / fleets.Count;
         foreach (var f in fleets.Where(f => !f.Wreck)) f.Cargo["metal"] = f.Cargo.GetValueOrDefault("metal") + Math.Floor(Math.Min(share, Math.Max(0, Free(f))));
     }
@@ -640,12 +642,32 @@ public class MapRoom
     }
 
     // Sends the combat, then a kill for each side member brought to 0; returns the winner index (-1 = draw).
-    int Battle(Live l, List<Gun> a, List<Gun> b, int most)
+    int Battle(Live l, List<Gun> a, List<Gun> b, int most, string kind)
     {
         var msg = Fight(a, b, most);
         Send(l.Clients, "combat", msg);
         Deaths(l, a.Concat(b));
+        Report(l, msg, kind, a, b);
         return (int)msg["winner"];
+    }
+
+    // Every player in the fight gets a report and the room's `report` message with his unread count.
+    void Report(Live l, Dictionary<string, object> msg, string kind, params List<Gun>[] guns)
+    {
+        var per = (Dictionary<string, Dictionary<string, double>>)msg["perPlayer"];
+        var sides = guns.Select(s => s.GroupBy(g => g.Who).Select(g => new
+        {
+            id = g.Key, kind = g.First().Boss != null ? "boss" : g.First().Hostile != null ? "hostile" : "fleet",
+            name = w.Players.TryGetValue(g.Key, out var q) ? q.Name : g.First().Boss?.Name ?? g.First().Hostile?.DefId,
+            level = g.First().Boss?.Level ?? g.First().Hostile?.Level ?? 0,
+            kills = per.GetValueOrDefault(g.Key)?["kills"] ?? 0, losses = per.GetValueOrDefault(g.Key)?["losses"] ?? 0
+        }).ToList()).ToList();
+        for (int i = 0; i < guns.Length; i++)
+            foreach (var who in guns[i].Select(g => g.Who).Where(w.Players.ContainsKey).Distinct().ToList())
+                Send(Of(who), "report", new { unread = ApiWindows.AddReport(w, w.Players[who], new
+                {
+                    kind, side = i, winner = msg["winner"], roomName = l.Room.Name, room = l.Room.Id, sides, shots = msg["shots"]
+                }) });
     }
 
     void Deaths(Live l, IEnumerable<Gun> guns)

@@ -48,6 +48,8 @@ namespace KeelToOrbit.Tests
             Api.Token = null;
             Api.Lang = "en";
             Session.PlayerId = null;
+            Social.State = null;
+            Social.ForceReload();
         }
 
         /// <summary>A guest made on the server; its token stored as the game keeps it.</summary>
@@ -108,6 +110,18 @@ namespace KeelToOrbit.Tests
         {
             Assert.True(Until(() => Shows(text)), "not on screen: " + text);
             UiInput.Click(Find(text));
+            FrameLoop.Step();
+        }
+
+        /// <summary>A left click where the camera shows the world point, delivered through the input system.</summary>
+        public static void ClickWorld(Camera cam, Vector3 world)
+        {
+            var p = cam.WorldToScreenPoint(world);
+            UnityEngine.InputSystem.Mouse.current.SetPosition(new Vector2(p.x, p.y));
+            FrameLoop.Step();
+            UnityEngine.InputSystem.Mouse.current.SetButton(0, true);
+            FrameLoop.Step();
+            UnityEngine.InputSystem.Mouse.current.SetButton(0, false);
             FrameLoop.Step();
         }
 

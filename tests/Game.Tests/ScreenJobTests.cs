@@ -17,18 +17,6 @@ namespace KeelToOrbit.Tests
         static Button ButtonOf(string text) =>
             All().OfType<Button>().FirstOrDefault(b => b.text == text || b.text.StartsWith(text + " · "));
 
-        /// <summary>A left click on a point of the 3D scene, as the mouse delivers it.</summary>
-        static void ClickWorld(Vector3 at)
-        {
-            var p = Camera.main.WorldToScreenPoint(at);
-            Mouse.current.SetPosition(new Vector2(p.x, p.y));
-            FrameLoop.Step();
-            Mouse.current.SetButton(0, true);
-            FrameLoop.Step();
-            Mouse.current.SetButton(0, false);
-            FrameLoop.Step();
-        }
-
         [Fact]
         public void GuestLoginShowsSeededBase()
         {
@@ -84,7 +72,7 @@ namespace KeelToOrbit.Tests
             Assert.True(Until(() => Tag(name + " · " + Tr.T("unity.level", ("n", 1))) != null), "no tag for " + name);
 
             var upgrade = Tr.T("unity.upgrade");
-            ClickWorld(App.I.Scene3D.ActiveAnchors[b]);
+            ClickWorld(Camera.main, App.I.Scene3D.ActiveAnchors[b]);
             Assert.True(Until(() => ButtonOf(upgrade)?.enabledInHierarchy == true), name + " panel has no upgrade");
             UiInput.Click(ButtonOf(upgrade));
             Assert.True(Until(() => { lock (World.Lock) return World.Players[id].Base.Upgrades.Count == 1; }), "no upgrade started");

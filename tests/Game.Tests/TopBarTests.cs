@@ -62,7 +62,8 @@ namespace KeelToOrbit.Tests
             {
                 UiInput.Click(Bar(button));
                 Assert.True(Until(() => scene().gameObject.activeSelf && !App.I.Scene3D.gameObject.activeSelf
-                    && App.I.Root.Q(className: "kto-topbar") != null), button);
+                    && App.I.Root.Q(className: "kto-topbar") != null
+                    && (scene() != App.I.Room3D || App.I.Room3D.State != null)), button);
                 UiInput.Click(Bar("common.nav.base"));
                 Assert.True(Until(() => App.I.Scene3D.gameObject.activeSelf && !scene().gameObject.activeSelf), "back to base from " + button);
             }
