@@ -39,7 +39,7 @@ public class Named { public string Name; public List<string> Desc = new(); }
 public class Rules
 {
     public bool AllowGuest = true;
-    public int NickMax = 16, FreeFinishSeconds = 30, BuildLines = 1, MaxLines = 2, LevelCapPerAdmiralty = 3, MaxTier = 5, MarksMax = 20, NoteMax = 40;
+    public int NickMax = 16, FreeFinishSeconds = 300, BuildLines = 1, MaxLines = 2, LevelCapPerAdmiralty = 3, MaxTier = 5, MarksMax = 20, NoteMax = 40;
     public string DiscordUrl = "";
     public double StoragePerLevel = 5000, VaultPerLevel = 500, GoldPerMinute = 2, WoodPerLevel = 0.5, StonePerLevel = 0.4,
         HopSeconds = 8, RepairSecondsPerHp = 0.05, RepairCostPerHp = 0.2, TierSeconds = 20, TierMetal = 100, TierWood = 200;

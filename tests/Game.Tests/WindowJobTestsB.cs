@@ -80,11 +80,12 @@ namespace KeelToOrbit.Tests
         public void ResearchStartsThenFinishesForGold()
         {
             var p = AtBase();
-            // Level 2 → 3 takes 60 s, more than the 30 s free window, so it needs gold.
             lock (World.Lock) p.Tech["hulls"] = 2;
             TechWindow.Open();
             Press(() => Card("Hulls"), Tr.T("game.tech.researchTo"));
             Assert.True(Until(() => { lock (World.Lock) return p.Research?.Id == "hulls"; }), "research not started");
+            // 400 s left, more than the 300 s free window, so it needs gold.
+            lock (World.Lock) p.Research.FinishAt = World.Now + 400_000;
             // The card turns into its running job: a countdown and the speed-up.
             Assert.True(Until(() => Card("Hulls")?.Q<Label>("eta") != null), "no ETA on the card");
             Press(() => Card("Hulls"), Tr.T("views3d.speedup.title"));
