@@ -26,6 +26,7 @@ namespace KeelToOrbit
         public RoomScene Room3D { get; private set; }
         RefitScene refit;
         Action shown;
+        static int reportAtStart;
 
         void Awake()
         {
@@ -77,8 +78,11 @@ namespace KeelToOrbit
             if (await Updater.AtLaunch(Root)) return;
             Updater.Start(Root);
             Updater.Attach(Root);
-            if (await Session.Resume()) ShowBase();
-            else ShowLogin();
+            if (!await Session.Resume()) { ShowLogin(); return; }
+            ShowBase();
+            // A report notification opens that report over the base.
+            if (reportAtStart > 0) ReportsWindow.OpenNth(reportAtStart);
+            reportAtStart = 0;
         }
 
         void Offline()
@@ -168,6 +172,8 @@ namespace KeelToOrbit
             GalaxyView.PickAtStart = Flag("-pick");
             if (Nums("-relocate") is { Length: 2 } r) GalaxyView.RelocateAtStart = new Vector2(r[0], r[1]);
             ShopWindow.Auto = Arg("-buy");
+            reportAtStart = int.TryParse(Arg("-report"), out var n) ? n : 0;
+            if (Nums("-keynav") is { Length: 5 } k) KeyNav.Fake(new Vector2(k[0], k[1]), new Vector2(k[2], k[3]), k[4]);
         }
     }
 }

@@ -677,6 +677,7 @@ namespace KeelToOrbit
                     Ui.Text(Tr.Num((double)tier["legendaryShards"])),
                     Ui.Text((string)leg["name"], cls: "ev-size"));
                 legend.AddToClassList("ev-legend");
+                legend.RegisterCallback<ClickEvent>(_ => AcademyWindow.OpenOfficer((string)leg["id"]));
                 box.Add(legend);
             }
 

@@ -218,7 +218,7 @@ namespace KeelToOrbit
         }
 
         private static JObject Off(string reason) =>
-            reason != null ? JObject.FromObject(new { enabled = false, reason }) : JObject.FromObject(new { enabled = false });
+            reason != null ? JObject.FromObject(new { ok = false, reason }) : JObject.FromObject(new { ok = false });
 
         /// <summary>Каждую секунду: остаток — в строку, пересборка кнопок — только при смене подписи (Render сам).</summary>
         private void Tick()
