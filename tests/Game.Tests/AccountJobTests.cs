@@ -13,7 +13,6 @@ namespace KeelToOrbit.Tests
     public class AccountJobTests
     {
         static VisualElement LoginCard() => App.I.Root.Q<TextField>()?.parent;
-        static VisualElement Top() => App.I.Root.Query<VisualElement>(className: "kto-shade").ToList().LastOrDefault();
         static bool OnBase() => Session.PlayerId != null && App.I.Scene3D.gameObject.activeSelf;
         static GameServer.Player P(string id) { lock (World.Lock) return World.Players.GetValueOrDefault(id); }
 

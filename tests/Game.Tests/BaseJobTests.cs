@@ -12,20 +12,10 @@ namespace KeelToOrbit.Tests
     /// <summary>Jobs of the base screen, its people, the ship, yard and refit screens.</summary>
     public class BaseJobTests
     {
-        static P AtBase(Action<P> before = null)
-        {
-            Reset();
-            var id = Guest();
-            if (before != null) lock (World.Lock) before(World.Players[id]);
-            Start();
-            Wait(() => App.I.Scene3D.gameObject.activeSelf && R.Q(className: "kto-topbar") != null);
-            lock (World.Lock) return World.Players[id];
-        }
 
         static VisualElement R => App.I.Root;
         static T On<T>(Func<T> f) { lock (World.Lock) return f(); }
         static void Wait(Func<bool> ok, string what = null) => Assert.True(Until(ok), what);
-        static VisualElement Top() => R.Query<VisualElement>(className: "kto-shade").ToList().LastOrDefault();
         static VisualElement Panel() => R.Q(className: "kto-bpanel");
         static bool Titled(string key) => Top()?.Q<Label>("title")?.text == key;
         static Button Btn(VisualElement at, string text) => at == null ? null

@@ -13,10 +13,8 @@ namespace KeelToOrbit.Tests
     {
         static void ToBase()
         {
-            Reset();
-            Guest();
-            Start();
-            Assert.True(Until(() => App.I.Scene3D.transform.Find("Stacja") != null), "no base");
+            AtBase();
+            Assert.True(Until(() => App.I.Scene3D.transform.Find("Stacja") != null), "no station");
         }
 
         [Fact]

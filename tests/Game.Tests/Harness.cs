@@ -125,6 +125,22 @@ namespace KeelToOrbit.Tests
             FrameLoop.Step();
         }
 
+        /// <summary>A new guest at the base screen; before changes its server player first.</summary>
+        public static GameServer.Player AtBase(Action<GameServer.Player> before = null)
+        {
+            Reset();
+            var id = Guest();
+            GameServer.Player p;
+            lock (World.Lock) { p = World.Players[id]; before?.Invoke(p); }
+            Start();
+            Assert.True(Until(() => Session.PlayerId == id && App.I.Scene3D.gameObject.activeSelf
+                && App.I.Root.Q(className: "kto-topbar") != null), "no base");
+            return p;
+        }
+
+        /// <summary>The topmost window.</summary>
+        public static VisualElement Top() => App.I.Root.Query<VisualElement>(className: "kto-shade").ToList().LastOrDefault();
+
         /// <summary>A server call with the current token, awaited on the frame loop.</summary>
         public static JObject Get(string path) => Await(Api.Get(path));
         public static JObject Post(string path, object body = null) => Await(Api.Post(path, body));

@@ -33,11 +33,8 @@ namespace KeelToOrbit.Tests
 
         static string OnBase()
         {
-            Reset();
+            var id = AtBase().Id;
             skew = Srv(() => World.Skew);
-            var id = Guest();
-            Start();
-            See(() => Session.PlayerId == id && App.I.Scene3D.gameObject.activeSelf, "no base");
             return id;
         }
 

@@ -16,10 +16,7 @@ namespace KeelToOrbit.Tests
         /// <summary>A guest logged in through the App and settled on its base; gives the player id.</summary>
         static string OnBase()
         {
-            Reset();
-            var id = Guest();
-            Start();
-            Assert.True(Until(() => Session.PlayerId == id && App.I.Scene3D.gameObject.activeSelf), "no base");
+            var id = AtBase().Id;
             Assert.NotNull(Api.Token);
             return id;
         }

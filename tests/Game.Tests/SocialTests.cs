@@ -17,10 +17,7 @@ namespace KeelToOrbit.Tests
         /// <summary>A guest at the base, with Social and the chat box as a fresh game has them.</summary>
         static string AtBase()
         {
-            Reset();
-            var id = Guest();
-            Start();
-            Assert.True(Until(() => App.I.Scene3D.gameObject.activeSelf && App.I.Root.Q(className: "kto-topbar") != null), "no base");
+            var id = Harness.AtBase().Id;
             if (ChatWindow.IsOpen) ChatWindow.Toggle();   // a box left by another test
             Social.ForceReload();
             Social.State = null;

@@ -8,15 +8,6 @@ namespace KeelToOrbit.Tests
 {
     public class TopBarTests
     {
-        static void AtBase(Action<GameServer.Player> before = null)
-        {
-            Reset();
-            var id = Guest();
-            if (before != null) lock (World.Lock) before(World.Players[id]);
-            Start();
-            Assert.True(Until(() => App.I.Scene3D.gameObject.activeSelf && App.I.Root.Q(className: "kto-topbar") != null), "no base");
-        }
-
         /// <summary>The button of the bar on screen whose label is the key.</summary>
         static Button Bar(string key)
         {

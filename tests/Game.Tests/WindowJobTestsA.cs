@@ -9,15 +9,6 @@ namespace KeelToOrbit.Tests
     /// <summary>Issue 14, part A: the academy, missions, reports and admiralty windows doing their main job against the server.</summary>
     public class WindowJobTestsA
     {
-        static string AtBase(Action<GameServer.Player> before = null)
-        {
-            Reset();
-            var id = Guest();
-            if (before != null) lock (World.Lock) before(World.Players[id]);
-            Start();
-            Assert.True(Until(() => App.I.Scene3D.gameObject.activeSelf && App.I.Root.Q(className: "kto-topbar") != null), "no base");
-            return id;
-        }
 
         static void On(string id, Action<GameServer.Player> change) { lock (World.Lock) change(World.Players[id]); }
 
@@ -39,7 +30,7 @@ namespace KeelToOrbit.Tests
         [Fact]
         public void AcademyUnlocksAnOfficerAndTrainsHim()
         {
-            var id = AtBase(p => GameServer.ApiWindows.X(World, p).Officers["brandt"].Shards = 10);
+            var id = AtBase(p => GameServer.ApiWindows.X(World, p).Officers["brandt"].Shards = 10).Id;
             AcademyWindow.Open();
             Button Tile() => All().OfType<Button>().FirstOrDefault(b => b.ClassListContains("off-tile") && All(b).Any(e => TextOf(e) == "Otto Brandt"));
             Assert.True(Until(() => Tile() != null), "no officer tile");
@@ -75,7 +66,7 @@ namespace KeelToOrbit.Tests
         [Fact]
         public void MissionIsAcceptedThenClaimedForItsReward()
         {
-            var id = AtBase();
+            var id = AtBase().Id;
             MissionsWindow.Open();
             Wait("New timber");
             Press(Btn("game.missions.accept"));
@@ -102,7 +93,7 @@ namespace KeelToOrbit.Tests
             {
                 GameServer.ApiWindows.AddReport(World, p, new { kind = "hostile", side = 0, winner = 0, roomName = "Grey Shoals" });
                 GameServer.ApiWindows.AddReport(World, p, new { kind = "pvp", side = 0, winner = 1, roomName = "Harbour Reach" });
-            });
+            }).Id;
             var unread = -1;
             Action<int> seen = n => unread = n;
             ReportsWindow.UnreadChanged += seen;
@@ -138,7 +129,7 @@ namespace KeelToOrbit.Tests
         [Fact]
         public void EraAdvanceIsRefusedUntilItsRequirementsAreMet()
         {
-            var id = AtBase();
+            var id = AtBase().Id;
             AdmiraltyWindow.Open();
             var advance = Btn("views3d.panel.era.advance");
             Assert.False(advance.enabledSelf);

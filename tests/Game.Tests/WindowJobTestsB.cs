@@ -13,16 +13,9 @@ namespace KeelToOrbit.Tests
         /// <summary>A fresh guest on the desktop build, at the base.</summary>
         static GameServer.Player AtBase()
         {
-            Reset();
             Store.Name = null;
-            var id = Guest();
-            Start();
-            Assert.True(Until(() => Session.PlayerId != null && App.I.Scene3D.gameObject.activeSelf), "no base");
-            lock (World.Lock) return World.Players[id];
+            return Harness.AtBase();
         }
-
-        /// <summary>The topmost window.</summary>
-        static VisualElement Top() => App.I.Root.Query<VisualElement>(className: "kto-shade").ToList().LastOrDefault();
 
         static Button ButtonIn(VisualElement scope, string text) =>
             scope == null ? null : All(scope).OfType<Button>().FirstOrDefault(b => b.text == text || b.text.StartsWith(text + " · "));

@@ -13,19 +13,11 @@ namespace KeelToOrbit.Tests
     {
         internal static World W => Harness.World;
 
-        internal static Player AtBase(Action<Player, Sheet> before = null)
-        {
-            Reset();
-            var p = W.Players[Guest()];
-            if (before != null) Set(p, before);
-            Start();
-            Sure(() => App.I.Scene3D.gameObject.activeSelf && App.I.Root.Q(className: "kto-topbar") != null);
-            return p;
-        }
+        /// <summary>Harness.AtBase with the player's window sheet at hand.</summary>
+        internal static Player AtBase(Action<Player, Sheet> before) => Harness.AtBase(p => before(p, ApiWindows.X(W, p)));
 
         internal static void Set(Player p, Action<Player, Sheet> f) => On(p, (p, s) => { f(p, s); return 0; });
         internal static T On<T>(Player p, Func<Player, Sheet, T> f) { lock (W.Lock) return f(p, ApiWindows.X(W, p)); }
-        internal static VisualElement Top() => App.I.Root.Query<VisualElement>(className: "kto-shade").ToList().LastOrDefault();
         internal static string Title() => Top()?.Q<Label>("title")?.text;
         internal static VisualElement In(string cls) => Top()?.Q(className: cls);
         internal static Button Btn(string start, VisualElement scope = null) =>
@@ -58,7 +50,7 @@ namespace KeelToOrbit.Tests
         [Fact]
         public void LegendaryRewardOpensTheCommandersStudy()
         {
-            AtBase();
+            Harness.AtBase();
             EventsWindow.Open();
             UiInput.Click(Has("ev-legend"));
             Wait("A legend of the old fleets");
@@ -72,7 +64,7 @@ namespace KeelToOrbit.Tests
         [Fact]
         public void ShardPackHandsOutTenShardsOrWaitsForMetal()
         {
-            var p = AtBase();
+            var p = Harness.AtBase();
             double Shards() => On(p, (_, s) => s.Officers.Values.Sum(o => o.Shards));
             var before = Shards();
             AcademyWindow.Open();
@@ -91,7 +83,7 @@ namespace KeelToOrbit.Tests
         [Fact]
         public void CrewIsSeatedAndConfirmedOnlyWhileDocked()
         {
-            var p = AtBase();
+            var p = Harness.AtBase();
             var ship = p.Fleets[0].Id;
             AcademyWindow.OpenCrew(ship);
             Wait("game.crew.needCaptain");
@@ -115,7 +107,7 @@ namespace KeelToOrbit.Tests
         [Fact]
         public void ShieldGoesUpWithACountdownElseSaysWhyNot()
         {
-            var p = AtBase();
+            var p = Harness.AtBase();
             AdmiraltyWindow.Open();
             Press("game.shield.activate");
             Wait("The shield is up");
@@ -134,7 +126,7 @@ namespace KeelToOrbit.Tests
         [Fact]
         public void DailyOrderIsSwappedThenClaimedWithTheDaysPack()
         {
-            var p = AtBase();
+            var p = Harness.AtBase();
             EventsWindow.Open();
             string First() => On(p, (_, s) => s.Days[^1].Orders[0].Id);
             Has("ev-orders");
