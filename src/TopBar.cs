@@ -76,11 +76,13 @@ namespace KeelToOrbit
 
             var fps = new FpsMeter();
             bar.Add(fps.El);
-            var tick = bar.schedule.Execute(() =>
+            var tick = bar.schedule.Execute(() => fps.Tick(page)).Every(0);
+            // With the box closed nothing else asks for new lines, so the bar does, at the chat's pace.
+            var news = bar.schedule.Execute(async () =>
             {
-                fps.Tick(page);
+                if (!Social.ChatOpen) try { await Social.Poll(); } catch (ApiException) { }
                 chat.EnableInClassList("news", !Social.ChatOpen && Social.Unread);
-            }).Every(0);
+            }).Every(3000);
 
             bar.RegisterCallback<AttachToPanelEvent>(_ =>
             {
@@ -92,6 +94,7 @@ namespace KeelToOrbit
                 ReportsWindow.UnreadChanged -= onUnread;
                 Session.ProfileChanged -= drawProfile;
                 tick.Pause();
+                news.Pause();
                 fps.Dispose();
             });
             _ = ReportsWindow.Poll();

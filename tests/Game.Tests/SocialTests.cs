@@ -25,14 +25,14 @@ namespace KeelToOrbit.Tests
         }
 
         /// <summary>Another player, made and talking through the server's API with his own token.</summary>
-        static (string id, string name, string token) Other()
+        internal static (string id, string name, string token) Other()
         {
             var name = "O" + Guid.NewGuid().ToString("N").Substring(0, 8);
             var res = Call("/api/session", null, new JObject { ["guest"] = true, ["name"] = name, ["faction"] = "gornik" });
             return ((string)res["playerId"], name, (string)res["token"]);
         }
 
-        static JObject Call(string path, string token, JObject body)
+        internal static JObject Call(string path, string token, JObject body)
         {
             var req = new HttpRequestMessage(HttpMethod.Post, Url + path) { Content = new StringContent(body.ToString(), Encoding.UTF8, "application/json") };
             if (token != null) req.Headers.Add("Authorization", "Bearer " + token);

@@ -1,5 +1,6 @@
 using System;
 using System.Linq;
+using Newtonsoft.Json.Linq;
 using UnityEngine.UIElements;
 using Xunit;
 using static KeelToOrbit.Tests.Harness;
@@ -82,6 +83,22 @@ namespace KeelToOrbit.Tests
             Assert.True(missions.ClassListContains("news"));
             TopBar.MissionNews(false);
             Assert.False(missions.ClassListContains("news"));
+        }
+
+        [Fact]
+        public void ChatButtonMarksAnotherPlayersLineUntilTheBoxOpens()
+        {
+            AtBase();
+            var chat = Bar("common.nav.chat");
+            Assert.True(Until(() => Social.State != null), "the bar does not poll the chat");
+            Social.MarkRead();
+            Assert.True(Until(() => !chat.ClassListContains("news")), "marked with nothing new");
+            var (_, _, token) = SocialTests.Other();
+            SocialTests.Call("/api/social/chat", token, new JObject { ["scope"] = "global", ["text"] = "ahoy" });
+            Assert.True(Until(() => chat.ClassListContains("news")), "another player's line not marked");
+            UiInput.Click(chat);
+            Assert.True(Until(() => !chat.ClassListContains("news")), "still marked with the box open");
+            UiInput.Click(chat);
         }
     }
 }
