@@ -75,8 +75,8 @@ namespace KeelToOrbit
                 Offline();
                 return;
             }
-            if (await Updater.AtLaunch(Root)) return;
             Updater.Start(Root);
+            if (await Updater.AtLaunch(Root)) return;
             Updater.Attach(Root);
             if (!await Session.Resume()) { ShowLogin(); return; }
             ShowBase();
