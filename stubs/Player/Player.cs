@@ -72,13 +72,17 @@ static class Player
                 else UiInput.Type(f, arg);
                 break;
             case "pick":
-                var parts = arg.Split(' ');
-                if (Named(parts[0].TrimStart('#')) is DropdownField d) d.index = int.Parse(parts[1]);
-                else note = "! no dropdown " + parts[0];
+                // By #name, or by the value a visible dropdown shows now (the last word is the index).
+                var (shown, n) = arg.LastIndexOf(' ') is var sp and > 0 ? (arg[..sp], arg[(sp + 1)..]) : (arg, "");
+                if ((Named(shown.TrimStart('#')) as DropdownField ?? Visible().OfType<DropdownField>().FirstOrDefault(x => x.value == shown)) is { } d)
+                    d.index = int.Parse(n);
+                else note = "! no dropdown " + shown;
                 break;
             case "key": note = Press(arg); break;
             case "tap": case "rclick": note = Tap(arg, cmd == "tap" ? 0 : 1); break;
-            default: return "! commands: show, click TEXT|#name, type [#name] TEXT, pick #name N, key NAME, tap X Y, rclick X Y, wait MS, scene, quit";
+            case "drag": case "rdrag": note = Tap(arg, cmd == "drag" ? 0 : 1, true); break;
+            case "wheel": note = Wheel(arg); break;
+            default: return "! commands: show, click TEXT|#name, type [#name] TEXT, pick #name|VALUE N, key NAME, tap X Y, rclick X Y, drag X1 Y1 X2 Y2, rdrag X1 Y1 X2 Y2, wheel X Y N, wait MS, scene, quit";
         }
         FrameLoop.RunFor(300);
         return (note != null ? note + "\n" : "") + Show();
@@ -114,23 +118,52 @@ static class Player
         return null;
     }
 
-    // A click at a screen point (pixels, y from the top as the UI counts). As in the engine both the UI and
-    // the input system's mouse (y from the bottom) get it; the 3D controls ignore presses over picked UI.
-    static string Tap(string arg, int button)
+    // A click at a screen point (pixels, y from the top as the UI counts), or a drag from X1 Y1 to X2 Y2 in
+    // five moves, a frame each. As in the engine both the UI and the input system's mouse (y from the bottom)
+    // get it; the 3D controls ignore presses over picked UI.
+    static string Tap(string arg, int button, bool drag = false)
     {
-        var xy = arg.Split(' ', StringSplitOptions.RemoveEmptyEntries).Select(v => float.Parse(v, CultureInfo.InvariantCulture)).ToArray();
-        var at = RuntimePanelUtils.ScreenToPanel(panel, new Vector2(xy[0], xy[1]));
+        var xy = Numbers(arg);
+        Vector2 from = new(xy[0], xy[1]), to = drag ? new(xy[2], xy[3]) : from;
         var mouse = Mouse.current;
-        mouse.SetPosition(new Vector2(xy[0], Screen.height - xy[1]));
-        UiInput.PointerMove(panel, at);
+        var at = Point(from);
         FrameLoop.Step();
         mouse.SetButton(button, true);
         var hit = UiInput.PointerDown(panel, at, button);
         FrameLoop.Step();
+        for (int k = 1; drag && k <= 5; k++, FrameLoop.Step()) at = Point(from + (to - from) * (k / 5f));
         mouse.SetButton(button, false);
         UiInput.PointerUp(panel, at, button);
-        return hit != null ? "ui: " + Describe(hit) : "ui: nothing there (to the 3D view)";
+        return Under(hit);
     }
+
+    // N wheel notches at a screen point (up positive), one a frame: a WheelEvent to the UI under it (steps,
+    // down positive) and the input system's scroll (120 a notch up).
+    static string Wheel(string arg)
+    {
+        var xy = Numbers(arg);
+        var at = Point(new Vector2(xy[0], xy[1]));
+        FrameLoop.Step();
+        for (int k = 0; k < Math.Abs(xy[2]); k++, FrameLoop.Step())
+        {
+            UiInput.Wheel(panel, at, new Vector2(0, -Math.Sign(xy[2])));
+            Mouse.current.AddScroll(new Vector2(0, 120 * Math.Sign(xy[2])));
+        }
+        return Under(panel.Pick(at));
+    }
+
+    // Moves the pointer to a screen point for the UI and the input system's mouse; returns the panel point.
+    static Vector2 Point(Vector2 screen)
+    {
+        var at = RuntimePanelUtils.ScreenToPanel(panel, screen);
+        Mouse.current.SetPosition(new Vector2(screen.x, Screen.height - screen.y));
+        UiInput.PointerMove(panel, at);
+        return at;
+    }
+
+    static float[] Numbers(string arg) => arg.Split(' ', StringSplitOptions.RemoveEmptyEntries).Select(v => float.Parse(v, CultureInfo.InvariantCulture)).ToArray();
+
+    static string Under(VisualElement hit) => hit != null ? "ui: " + Describe(hit) : "ui: nothing there (to the 3D view)";
 
     static bool Shown(VisualElement e)
     {
