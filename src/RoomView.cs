@@ -743,9 +743,9 @@ namespace KeelToOrbit {
 			// the card; nothing may be added between the two.
 			if (wreck) card[card.childCount - 1]?.SetEnabled(false);
 			Action("views3d.room.order.recall", () => Recall(id, fleetState), false);
-			// Recall is only possible for a ship that is docked and not marked away from home; a
-			// missing atHome does not block it.
-			if (wreck || !f.docked || (bool?)rec?["atHome"] == false) card[card.childCount - 1]?.SetEnabled(false);
+			// Recall is off for a wreck and for a ship docked and not marked away from home; a
+			// missing atHome counts as home.
+			if (wreck || (f.docked && (bool?)rec?["atHome"] != false)) card[card.childCount - 1]?.SetEnabled(false);
 			var injured = false;
 			for (var i = 0; i < f.units.Count; i++) if (f.units[i].hp < f.units[i].maxHp) injured = true;
 			if (injured) RepairBlock(id, f, rec);
@@ -778,9 +778,9 @@ namespace KeelToOrbit {
 			Action("views3d.room.ship.manage", () => ShipWindow.Open(id), false);
 			if (wreck) card[card.childCount - 1]?.SetEnabled(false);
 			Action("views3d.room.order.recall", () => RemoteRecall(id, travelling), false);
-			// Here both docked and atHome must be true, unlike the own-ship card where a missing
-			// atHome is allowed.
-			if (wreck || !((bool?)rec["docked"] == true && (bool?)rec["atHome"] == true)) card[card.childCount - 1]?.SetEnabled(false);
+			// Here Recall is off only when both docked and atHome are true, unlike the own-ship card
+			// where a missing atHome counts as home.
+			if (wreck || ((bool?)rec["docked"] == true && (bool?)rec["atHome"] == true)) card[card.childCount - 1]?.SetEnabled(false);
 			var location = (string)rec["location"];
 			if (!travelling && !string.IsNullOrEmpty(location)) {
 				Action("views3d.room.locate", () => {
