@@ -14,7 +14,7 @@ public static class ApiBase
     public static readonly Dictionary<string, Func<World, Player, Job>> Jobs = new()
     {
         ["upgrade"] = (w, p) => p.Base.Upgrades.MinBy(j => j.FinishAt),
-        ["research"] = (w, p) => p.Research,
+        ["research"] = (w, p) => p.Research.MinBy(j => j.FinishAt),
         ["repair"] = (w, p) => p.Base.Repair,
         ["yard"] = (w, p) => p.Base.Yard.FirstOrDefault(),
         ["shipTier"] = (w, p) => p.Fleets.Select(f => f.TierJob).Where(j => j != null).MinBy(j => j.FinishAt),
@@ -41,8 +41,10 @@ public static class ApiBase
             var s = Pick(Instant(w, p, id), D(b, "levels"));
             if (D(b, "maxGold") < s[2]) throw new Refuse(409, "The price has changed");
             if (p.Gold < s[2]) throw new Refuse(409, "Not enough gold");
+            if (w.GoldTimeNo(p, s[3]) is string no) throw new Refuse(409, no);
             w.Pay(p, new() { ["wood"] = s[0], ["stone"] = s[1] });
             p.Gold -= s[2];
+            w.UseGold(p, s[3]);
             p.Base.Levels[id] = w.Lv(p, id) + (int)D(b, "levels");
             return Text($"Raised to level {p.Base.Levels[id]}");
         });
@@ -146,7 +148,7 @@ public static class ApiBase
             if (ResearchNo(w, p, t) is string no) throw new Refuse(409, no);
             var (cost, seconds) = Step(t.Wood, t.Stone, t.Seconds, p.Tech.GetValueOrDefault(t.Id));
             w.Pay(p, cost);
-            p.Research = new Job(t.Id, At(w, seconds));
+            p.Research.Add(new Job(t.Id, At(w, seconds)));
             return Text("Research started");
         });
         Auth(app, w, "POST", "/api/base/instant-research", (p, b) =>
@@ -182,7 +184,7 @@ public static class ApiBase
     {
         var lv = w.Lv(p, id);
         if (p.Base.Upgrades.Any(j => j.Id == id)) return "Already being upgraded";
-        if (p.Base.Upgrades.Count >= w.Rules.BuildLines) return "All build lanes are busy";
+        if (p.Base.Upgrades.Count >= w.Rules.BuildLines + p.Lanes) return "All build lanes are busy";
         if (lv >= w.MaxLevel(p, id)) return lv >= w.BuildingDef(id).Max ? "Highest level reached" : "Raise the Admiralty first";
         return w.Short(p, w.Step(id, lv).Cost);
     }
@@ -213,7 +215,7 @@ public static class ApiBase
     static List<double[]> Instant(World w, Player p, string id) => p.Base.Upgrades.Any(j => j.Id == id) ? new()
         : Steps(w, w.Lv(p, id), w.MaxLevel(p, id), k => w.Step(id, k));
 
-    static List<double[]> TechInstant(World w, Player p, TechDef t) => p.Research?.Id == t.Id || Locked(w, p, t) != null ? new()
+    static List<double[]> TechInstant(World w, Player p, TechDef t) => Studying(p, t) || Locked(w, p, t) != null ? new()
         : Steps(w, p.Tech.GetValueOrDefault(t.Id), t.MaxLevel, k => Step(t.Wood, t.Stone, t.Seconds, k));
 
     /// <summary>Cost and seconds of level lv+1 of a module or research.</summary>
@@ -261,6 +263,14 @@ public static class ApiBase
 
     static TechDef Tech(World w, string id) => w.Seed.Techs.FirstOrDefault(t => t.Id == id) ?? throw new Refuse(404, "Unknown research");
 
+    static bool Studying(Player p, TechDef t) => p.Research.Any(j => j.Id == t.Id);
+
+    /// <summary>"Forestry 2: +20% wood" for each researched tech (of one effect when given).</summary>
+    public static IEnumerable<string> Bonuses(World w, Player p, string effect = null) =>
+        w.Seed.Techs.Where(t => p.Tech.GetValueOrDefault(t.Id) > 0 && (effect ?? t.Effect) == t.Effect).Select(t => $"{t.Name} {p.Tech[t.Id]}: {Effect(t, p.Tech[t.Id])} {t.Effect}");
+
+    static string Effect(TechDef t, int lv) => $"+{Math.Round(lv * t.Per * 100)}%";
+
     static string Locked(World w, Player p, TechDef t) => t.Requires != null && p.Tech.GetValueOrDefault(t.Requires) < 1 ? "Needs " + Tech(w, t.Requires).Name : null;
 
     static string ResearchNo(World w, Player p, TechDef t)
@@ -268,7 +278,7 @@ public static class ApiBase
         var lv = p.Tech.GetValueOrDefault(t.Id);
         if (w.Lv(p, "laboratorium") < 1) return "Build a laboratory first";
         if (lv >= t.MaxLevel) return "Fully researched";
-        return Locked(w, p, t) ?? (p.Research != null ? "The laboratory is busy" : w.Short(p, Step(t.Wood, t.Stone, t.Seconds, lv).Item1));
+        return Locked(w, p, t) ?? (Studying(p, t) ? "Already being researched" : p.Research.Count > p.LabLanes ? "The laboratory is busy" : w.Short(p, Step(t.Wood, t.Stone, t.Seconds, lv).Item1));
     }
 
     // ---- The card ----
@@ -284,7 +294,8 @@ public static class ApiBase
         var o = JsonSerializer.SerializeToNode(new
         {
             homeRoomId = b.RoomId, missionClaimable = false, gold = p.Gold, storageCap = w.StorageCap(p), levelCap = w.LevelCap(p),
-            maxLines = r.MaxLines, buildLines = r.BuildLines, freeFinishSeconds = r.FreeFinishSeconds, resources = Res(p.Res),
+            maxLines = r.MaxLines, buildLines = r.BuildLines + p.Lanes, freeFinishSeconds = r.FreeFinishSeconds, resources = Res(p.Res), raw = Res(p.Raw),
+            refinery = new { perSecond = w.Refine(p), next = w.Refine(p, 1) },
             production = World.ResKeys.ToDictionary(k => k, k => Math.Round(w.Production(p, k), 2)),
             productionNext = new { wood = Math.Round(w.Production(p, "wood", 1), 2), stone = Math.Round(w.Production(p, "stone", 1), 2) },
             vault = new { wood = w.Lv(p, "magazyn") * r.VaultPerLevel, stone = w.Lv(p, "magazyn") * r.VaultPerLevel },
@@ -335,8 +346,8 @@ public static class ApiBase
             },
             research = new
             {
-                laboratoriumLevel = w.Lv(p, "laboratorium"), researched = p.Tech.Values.Sum(), total = tree.Sum(t => t.MaxLevel), era = p.Era, researchLines = 1,
-                slots = p.Research == null ? Array.Empty<object>() : new[] { new { techId = p.Research.Id, finishAt = p.Research.FinishAt } },
+                laboratoriumLevel = w.Lv(p, "laboratorium"), researched = p.Tech.Values.Sum(), total = tree.Sum(t => t.MaxLevel), era = p.Era, researchLines = 1 + p.LabLanes,
+                bonusLines = Bonuses(w, p), slots = p.Research.Select(j => new { techId = j.Id, finishAt = j.FinishAt }),
                 branches = w.Seed.Branches.ToDictionary(kv => kv.Key, kv => new { name = kv.Value.Name, desc = string.Join(" ", kv.Value.Desc) }),
                 branchProgress = w.Seed.Branches.Keys.ToDictionary(id => id, id => new
                 {
@@ -350,8 +361,8 @@ public static class ApiBase
                     {
                         id = t.Id, name = t.Name, branch = t.Branch, desc = t.Desc, level = lv, maxLevel = t.MaxLevel,
                         requires = t.Requires == null ? null : new { tech = t.Requires, level = 1 }, locked = Locked(w, p, t) != null,
-                        inProgress = p.Research?.Id == t.Id, can = Check(ResearchNo(w, p, t)),
-                        effectNow = $"+{Math.Round(lv * t.Per * 100)}%", effectPerLevel = $"+{Math.Round(t.Per * 100)}%",
+                        inProgress = Studying(p, t), can = Check(ResearchNo(w, p, t)),
+                        effectNow = Effect(t, lv), effectPerLevel = Effect(t, 1),
                         nextCost = lv < t.MaxLevel ? Res(cost) : null, nextSeconds = seconds,
                         instant = TechInstant(w, p, t).Select(s => new { minutes = s[3], cost = new { wood = s[0], stone = s[1] }, gold = s[2] })
                     };
@@ -371,7 +382,7 @@ public static class ApiBase
         var (repairCost, repairSeconds) = RepairQuote(w, f);
         return new
         {
-            id = f.Id, dock = f.Dock, captain = true, atHome = home, docked = home && f.Docked, wreck = f.Wreck, state = f.State, location = f.Location,
+            id = f.Id, dock = f.Dock, captain = ApiWindows.X(w, p).Crews.GetValueOrDefault(f.Id)?[0].Count > 0, atHome = home, docked = home && f.Docked, wreck = f.Wreck, state = f.State, location = f.Location,
             locationName = w.Rooms.GetValueOrDefault(f.Location ?? "")?.Name ?? "", travelToName = f.Travelling ? w.Rooms[f.TravelTo].Name : null,
             travelPath = f.Travelling ? f.Path : null, departAt = f.DepartAt, arriveAt = f.ArriveAt,
             jumpRange = w.JumpRange(f), power = w.Power(p, f), cargo = Math.Floor(f.Cargo.Values.Sum()), cargoCap = w.CargoCap(f),

@@ -353,8 +353,18 @@ public static class ApiCore
                     attackBy = w.Players.Values.Where(q => q.Flyer.Attack?.BossId == x.Id).Select(q => new { name = q.Name, startsAt = q.Flyer.Attack.StartsAt }).FirstOrDefault()
                 })
             }),
-            tickets = new { have = fl.Tickets, holdMax = 10, freeMax = 3, nextFreeInMs = fl.NextTicketAt > 0 ? fl.NextTicketAt - w.Now : 0, freeEveryMs = 86_400_000 },
-            refinery = new { level = w.Lv(p, "rafineria") },
+            tickets = new
+            {
+                have = fl.Tickets, holdMax = 10, freeMax = 3, nextFreeInMs = fl.NextTicketAt > 0 ? fl.NextTicketAt - w.Now : 0, freeEveryMs = 86_400_000,
+                hostileToday = fl.HostileDay == w.Today ? fl.HostileToday : 0, hostilePerDay = w.Rules.HostilePerDay
+            },
+            refinery = new
+            {
+                level = w.Lv(p, "rafineria"), lootMs = w.LootMs(p), queue = fl.Loot.Skip(fl.LootAt > 0 ? 1 : 0).Select(x => new { room = x.Room, slot = x.Slot }),
+                lootJob = fl.LootAt > 0 ? new { finishAt = fl.LootAt, room = fl.Loot[0].Room, slot = fl.Loot[0].Slot } : null
+            },
+            loot = new { shardsBase = w.Seed.Flyer.LootShards, resourcePerRoom = w.Seed.Flyer.LootMetal },
+            research = new { power = Math.Round(w.TechMul(p, "flyer") - 1, 3), lootRefine = Math.Round(1 / w.TechMul(p, "flyer"), 3), lines = ApiBase.Bonuses(w, p, "flyer") },
             crew = ApiWindows.FlyerCrew(w, p)
         };
     }

@@ -10,17 +10,11 @@ public static class ApiSocial
 {
     const int TextMax = 200, Kept = 500;
 
-    record Alliance(string Id, string Name, string Tag);   // nothing builds the headquarters yet: level 1, no materials
     record Line(long Seq, string Scope, string AllianceId, string From, string Name, string Tag, string Text, long At);
 
     /// <summary>The social state of one world; read and changed under world.Lock.</summary>
     class Hub
     {
-        public readonly List<Alliance> Alliances = new()
-        {
-            new Alliance("a1", "Northern Tide", "NTD"),
-            new Alliance("a2", "Iron Keel", "IRK"),
-        };
         public readonly Dictionary<string, string> Member = new();          // player id → alliance id
         public readonly Dictionary<string, List<string>> Blocked = new();   // player id → blocked player ids
         public readonly List<Line> Lines = new();
@@ -33,15 +27,19 @@ public static class ApiSocial
     static ApiSocial() => ApiBase.CardParts.Add((w, p, o) =>
     {
         if (AllianceOf(w, p) is Alliance a)
-            o["alliance"] = JsonSerializer.SerializeToNode(new { id = a.Id, name = a.Name, tag = a.Tag, hq = 1, hqMax = HqMax(w), materials = 0 }, Json);
+            o["alliance"] = JsonSerializer.SerializeToNode(new
+            {
+                id = a.Id, name = a.Name, tag = a.Tag, hqMax = HqMax(w), materials = a.Materials,   // the world's alliance; a member's HQ upgrade raises its level
+                hq = Of(w).Member.Where(kv => kv.Value == a.Id && w.Players.ContainsKey(kv.Key)).Select(kv => w.Lv(w.Players[kv.Key], "siedziba")).Append(a.Hq).Max()
+            }, Json);
     });
 
     static int HqMax(World w) => w.Seed.Buildings.TryGetValue("siedziba", out var d) ? d.Max : 5;
 
-    static Alliance AllianceOf(World w, Player p)
+    public static Alliance AllianceOf(World w, Player p)
     {
         var h = Of(w);
-        return h.Member.TryGetValue(p.Id, out var id) ? h.Alliances.FirstOrDefault(a => a.Id == id) : null;
+        return h.Member.TryGetValue(p.Id, out var id) ? w.Seed.Alliances.FirstOrDefault(a => a.Id == id) : null;
     }
 
     static List<string> BlockedBy(Hub h, Player p) => h.Blocked.TryGetValue(p.Id, out var l) ? l : h.Blocked[p.Id] = new List<string>();
@@ -136,13 +134,13 @@ public static class ApiSocial
         Auth(app, w, "GET", "/api/alliances", (p, b) =>
         {
             var h = Of(w);
-            return new { list = h.Alliances.Select(a => new { id = a.Id, name = a.Name, tag = a.Tag, members = h.Member.Values.Count(v => v == a.Id) }).ToList() };
+            return new { list = w.Seed.Alliances.Select(a => new { id = a.Id, name = a.Name, tag = a.Tag, members = h.Member.Values.Count(v => v == a.Id) }).ToList() };
         });
 
         Auth(app, w, "POST", "/api/alliances/join", (p, b) =>
         {
             var h = Of(w);
-            var a = h.Alliances.FirstOrDefault(x => x.Id == S(b, "id")) ?? throw new Refuse(404, "Unknown alliance");
+            var a = w.Seed.Alliances.FirstOrDefault(x => x.Id == S(b, "id")) ?? throw new Refuse(404, "Unknown alliance");
             if (AllianceOf(w, p) != null) throw new Refuse(409, "You are already in an alliance");
             h.Member[p.Id] = a.Id;
             Say(h, w, "alliance", a.Id, null, null, $"{p.Name} joined the alliance.");

@@ -47,7 +47,7 @@ public class Sheet
     public List<JsonObject> Reports = new();
     public double PveWins, BestBoss, Kills, Losses, Raids, RaidsTaken, PassPoints, SeasonBase, VipPoints;
     public Dictionary<string, double> Mined = new(), Raided = new();
-    public bool TutorialClosed, TutorialPaid;
+    public bool TutorialClosed, TutorialPaid, Founder;
     public HashSet<string> Hints = new(), Claimed = new();
     public List<Parcel> Mail = new();
     public List<Day> Days = new();
@@ -143,6 +143,7 @@ public static class ApiWindows
         var kind = (string)r["kind"];
         var foes = Side(r, 1 - side);
         if (won && kind is "boss" or "hostile") s.PveWins++;
+        if (won && kind == "hostile") w.HostileWon(p);
         if (won && kind == "boss") s.BestBoss = Math.Max(s.BestBoss, foes.Select(f => Num(f?["level"])).DefaultIfEmpty(0).Max());
         if (Pvp(kind) && Side(r, side).FirstOrDefault(x => (string)x?["id"] == p.Id) is JsonNode me)
         {
@@ -428,7 +429,7 @@ public static class ApiWindows
                 total = list.Count, resources = World.ResKeys.Where(k => list.Any(q => by(q)?.GetValueOrDefault(k) > 0)),
                 top = list.Take(50).Select(q => new
                 {
-                    playerId = q.Id, name = q.Name, faction = q.Faction, value = Value(w, q, kind), kills = X(w, q).Kills, losses = X(w, q).Losses,
+                    playerId = q.Id, name = q.Name, faction = q.Faction, founder = X(w, q).Founder, value = Value(w, q, kind), kills = X(w, q).Kills, losses = X(w, q).Losses,
                     kd = Math.Round(X(w, q).Kills / Math.Max(1, X(w, q).Losses), 2), by = by(q)
                 })
             };
@@ -773,7 +774,7 @@ public static class ApiWindows
                 }),
                 pass = new { resetAt = reset, points = s.PassPoints, tiers = Pass.Select((t, i) => new { n = i + 1, points = t.Points, reached = s.PassPoints >= t.Points, reward = t.Prize.Card }) }
             },
-            nextSeason = new { startsAt = reset, name = "Next harbour season" },
+            nextSeason = new { startsAt = reset, name = "Next harbour season" }, nextTheme = NextTheme(w), premiere = PremiereCard(w, p), raid = RaidCard(w, p),
             live = l.Name == null && !admin ? null : new
             {
                 @event = l.Name == null ? null : new
@@ -789,7 +790,7 @@ public static class ApiWindows
                 new
                 {
                     id = "season", name = "Harbour season", desc = "Grow your harbour and win battles to climb the tiers.", periodLabel = "Season", period = "season",
-                    resetAt = reset, points, tierMul = 1,
+                    resetAt = reset, points, tierMul = 1, alliance = AllianceGoal(w, p),
                     tiers = Season.Select((t, i) => new
                     {
                         n = i + 1, points = t.Points, claimed = s.Claimed.Contains($"season:{now / Week}:{i + 1}"), reached = points >= t.Points, reward = t.Prize.Res,
@@ -802,6 +803,76 @@ public static class ApiWindows
                     }
                 }
             }
+        };
+    }
+
+    static object NextTheme(World w)
+    {
+        var (every, themes) = ((long)(w.Seed.Events.ThemeDays * Day), w.Seed.Events.Themes);
+        var k = w.Now / every + 1;
+        return themes.Count == 0 ? null : new { startsAt = k * every, name = themes[(int)(k % themes.Count)] };
+    }
+
+    /// <summary>The era premiere of this week: its stages one after another, each met by a daily order's measure.</summary>
+    static object PremiereCard(World w, Player p)
+    {
+        var d = w.Seed.Events.Premiere;
+        var eligible = p.Era >= d.Era;
+        long span = (long)(d.StageDays * Day), start = w.Now / Week * Week, end = start + span * d.Stages.Count;
+        var stages = d.Stages.Select((st, i) =>
+        {
+            long from = start + span * i, to = from + span;
+            var got = OrderDefs.First(o => o.Id == st.Measure).Measure(w, p);
+            var done = eligible && w.Now >= from && got >= st.Goal;
+            return new
+            {
+                n = i + 1, name = st.Name, desc = st.Desc, unit = st.Unit, done, over = w.Now >= to && !done, live = w.Now >= from && w.Now < to, qualified = done,
+                startsAt = from, endsAt = to, goal = st.Goal, progress = Math.Min(st.Goal, got), myPoints = got, minPoints = st.Goal
+            };
+        }).ToList();
+        var qualified = stages.Count(x => x.qualified);
+        // Enough stages met: the reward and the badge, once a week.
+        if (qualified >= d.MinStages && X(w, p).Claimed.Add("premiere:" + start))
+        {
+            new Prize(d.Reward).Give(w, p);
+            X(w, p).Badges["premiere"] = X(w, p).Badges.GetValueOrDefault("premiere") + 1;
+        }
+        return new
+        {
+            era = d.Era, name = d.Name, desc = d.Desc, active = w.Now < end, over = w.Now >= end, eligible, startsAt = start, endsAt = end, reward = new Prize(d.Reward).Lines, stages,
+            completion = new { badgeId = "premiere", badge = d.Badge, minStages = d.MinStages, qualified, cosmetic = new { id = "premiere", name = d.Cosmetic } }
+        };
+    }
+
+    /// <summary>This week's era raid: the era bosses' shared pool, and each player's damage from his boss reports there.</summary>
+    static object RaidCard(World w, Player p)
+    {
+        var d = w.Seed.Events.Raid;
+        var bosses = w.Rooms.Values.SelectMany(r => r.Bosses.Where(x => x.EraRaid != null).Select(x => (Room: r, Boss: x))).ToList();
+        if (bosses.Count == 0) return null;
+        long start = w.Now / Week * Week;
+        double Damage(Player q) => X(w, q).Reports.Where(r => (string)r["kind"] == "boss" && bosses.Any(x => x.Room.Id == (string)r["room"]) && (long)r["at"] >= start)
+            .Sum(r => Side(r, Int(r["side"]) ?? 0).Where(x => (string)x?["id"] == q.Id).Sum(x => Num(x["hull"]) + Num(x["shields"])));
+        double mine = Damage(p), max = bosses.Sum(x => x.Boss.RaidPoolMax), left = Math.Max(0, max - bosses.Sum(x => x.Boss.RaidPool));
+        foreach (var (t, n) in d.Tiers.Select((t, i) => (t, i + 1)).Where(x => mine >= x.t.Damage).ToList())
+            if (X(w, p).Claimed.Add($"raid:{start}:{n}")) new Prize(t.Reward).Give(w, p);
+        return new
+        {
+            active = true, done = left <= 0, name = d.Name, desc = d.Desc, era = bosses.Min(x => x.Room.Era), startsAt = start, endsAt = start + Week,
+            poolMax = max, pool = left, participants = w.Players.Values.Count(q => Damage(q) > 0), myDamage = mine, poolMetal = d.PoolMetal,
+            tiers = d.Tiers.Select((t, i) => new { n = i + 1, damage = t.Damage, reward = string.Join(", ", new Prize(t.Reward).Lines), reached = mine >= t.Damage }),
+            rooms = bosses.Select(x => new { name = x.Room.Name, level = x.Boss.Level })
+        };
+    }
+
+    /// <summary>The season's alliance goal: the members' season points together.</summary>
+    static object AllianceGoal(World w, Player p)
+    {
+        var a = ApiSocial.AllianceOf(w, p);
+        var points = w.Players.Values.Where(q => a != null && ApiSocial.AllianceOf(w, q) == a).Sum(q => SeasonPoints(w, q));
+        return a == null ? null : new
+        {
+            member = true, tag = a.Tag, points, tiers = w.Seed.Events.AllianceGoal.Select((t, i) => new { n = i + 1, points = t.Points, marks = t.Marks, reached = points >= t.Points })
         };
     }
 
@@ -856,6 +927,7 @@ public static class ApiWindows
             ok = no == null, reason = no ?? "", options = w.Seed.Factions.Where(kv => kv.Key != p.Faction).Select(kv => new { id = kv.Key, name = kv.Value.Name, desc = kv.Value.Desc })
         });
         o["vip"] = Node(new { level = ApiShop.Vip(s.VipPoints).Level });
+        o["founder"] = s.Founder;
         o["pvp"] = Node(new
         {
             kills = s.Kills, losses = s.Losses, kd = Math.Round(s.Kills / Math.Max(1, s.Losses), 2), place, players = w.Players.Count,

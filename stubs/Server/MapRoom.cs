@@ -25,7 +25,7 @@ public class MapRoom
     class Nav { public Fleet F; public string Room, Kind, Id; public double Tx, Ty; } // kind: node hostile fleet base boss home, null = plain move
     class Member { public string PlayerId, FleetId; public double Power; public bool Starred; }
     class Raid { public string Room, LeaderId; public long At; public readonly List<Member> Members = new(); }
-    class Gun { public string Id, Who; public double Atk, Hp, Sh; public Fleet Fleet; public Unit Unit; public Hostile Hostile; public Boss Boss; }
+    class Gun { public string Id, Who; public double Atk, Hp, Sh, Hp0, Sh0; public Fleet Fleet; public Unit Unit; public Hostile Hostile; public Boss Boss; }
 
     readonly World w;
     readonly Dictionary<string, (string Room, string PlayerId)> seats = new(); // session id → seat
@@ -199,6 +199,8 @@ public class MapRoom
 
     static double Reward(Boss b) => b.Level * 100;
 
+    static int Level(Fleet f) => Math.Min(f.Tier * 10, 1 + (int)(f.Xp / 100));
+
     Dictionary<string, object> State(Live l)
     {
         var r = l.Room;
@@ -252,7 +254,7 @@ public class MapRoom
     {
         var p = w.Players[f.OwnerId];
         var n = navs.GetValueOrDefault(f.Id);
-        var level = Math.Min(f.Tier * 10, 1 + (int)(f.Xp / 100));
+        var level = Level(f);
         return new
         {
             id = f.Id, ownerId = f.OwnerId, x = R(f.X), y = R(f.Y), tx = R(n?.Tx ?? f.X), ty = R(n?.Ty ?? f.Y), speed = R(Speed(f)),
@@ -277,12 +279,12 @@ public class MapRoom
         return new
         {
             id = b.Id, x = b.X, y = b.Y, level = b.Level, hp = R(b.Hp), maxHp = b.MaxHp, shield = R(b.Shield), maxShield = b.MaxShield,
-            raidAt = raid?.At ?? flyer?.Flyer.Attack.StartsAt ?? 0, raidAllianceId = (string)null, raidFailed = false,
+            raidAt = raid?.At ?? flyer?.Flyer.Attack.StartsAt ?? 0, raidAllianceId = leader == null ? null : ApiSocial.AllianceOf(w, leader)?.Id, raidFailed = false,
             raidLeaderId = leader?.Id, raidLeaderName = leader?.Name,
             raidMembers = (raid?.Members ?? new List<Member>())
                 .Select(m => new { playerId = m.PlayerId, name = w.Players[m.PlayerId].Name, fleetId = m.FleetId, power = m.Power, starred = m.Starred }),
             reward = b.Flyer ? 0 : Reward(b), rewardKind = b.Flyer ? null : "metal", flyer = b.Flyer, slot = b.Slot, power = b.Power,
-            eraRaid = (string)null, raidPool = 0, raidPoolMax = 0, live = (string)null
+            eraRaid = b.EraRaid, raidPool = R(b.RaidPool), raidPoolMax = b.RaidPoolMax, live = (string)null
         };
     }
 
@@ -535,10 +537,10 @@ public class MapRoom
         var b = owner.Base;
         if (b.ShieldUntil > w.Now) { Tell(f.OwnerId, "The base is under a shield"); return; }
         // One volley at the undefended base, then the loot.
-        var msg = Fight(Guns(f), new() { new Gun { Id = b.Id, Who = owner.Id, Hp = 1e9 } }, 1);
+        var (mine, theirs) = (Guns(f), new List<Gun> { new() { Id = b.Id, Who = owner.Id, Hp = 1e9 } });
+        var (msg, log) = Fight(mine, theirs, 1);
         msg["winner"] = 0;
         Send(l.Clients, "combat", msg);
-        Report(l, msg, "raid", Guns(f), new() { new Gun { Id = b.Id, Who = owner.Id } });
         var loot = new Dictionary<string, double>();
         foreach (var k in new[] { "wood", "stone" })
         {
@@ -546,6 +548,7 @@ public class MapRoom
             owner.Res[k] = owner.Res.GetValueOrDefault(k) - loot[k];
             f.Cargo[k] = f.Cargo.GetValueOrDefault(k) + loot[k];
         }
+        Report(l, msg, log, "raid", mine, theirs, loot, owner.Id);
         b.ShieldUntil = w.Now + 600_000;
         Tell(f.OwnerId, $"Raided the base of {owner.Name}: {loot["wood"]} wood, {loot["stone"]} stone");
         Tell(owner.Id, $"{w.Players[f.OwnerId].Name} raided your base");
@@ -561,7 +564,11 @@ public class MapRoom
         var fleets = raid.Members.Select(m => Here(r).FirstOrDefault(f => f.Id == m.FleetId))
             .Where(f => f != null && !f.Wreck && Math.Sqrt((f.X - boss.X) * (f.X - boss.X) + (f.Y - boss.Y) * (f.Y - boss.Y)) <= Reach + 1).ToList();
         if (fleets.Count == 0) { Send(l.Clients, "notice", new { text = "The raid broke up: no ship reached the boss" }); return; }
-        if (Battle(l, fleets.SelectMany(Guns).ToList(), new() { BossGun(boss) }, 8, "boss") != 0) return;
+        var before = boss.Hp + boss.Shield;
+        var won = Battle(l, fleets.SelectMany(Guns).ToList(), new() { BossGun(boss) }, 8, "boss") == 0;
+        // An era raid's pool fills with the damage its raids deal.
+        if (boss.EraRaid != null) boss.RaidPool = Math.Min(boss.RaidPoolMax, boss.RaidPool + before - boss.Hp - boss.Shield);
+        if (!won) return;
         var share = Reward(boss) / fleets.Count;
         foreach (var f in fleets.Where(f => !f.Wreck)) f.Cargo["metal"] = f.Cargo.GetValueOrDefault("metal") + Math.Floor(Math.Min(share, Math.Max(0, Free(f))));
     }
@@ -600,10 +607,12 @@ public class MapRoom
 
     static Gun BossGun(Boss b) => new() { Id = b.Id, Who = "boss", Atk = Math.Max(20, b.Power / 4), Hp = b.Hp, Sh = b.Shield, Boss = b };
 
-    Dictionary<string, object> Fight(List<Gun> a, List<Gun> b, int most)
+    // Returns the combat message and the report's log: [round, from, to, hull, shield, killed], units numbered over a then b.
+    (Dictionary<string, object> Msg, List<object[]> Log) Fight(List<Gun> a, List<Gun> b, int most)
     {
-        var shots = new List<object>();
-        var per = a.Concat(b).Select(g => g.Who).Where(w.Players.ContainsKey).Distinct()
+        var (shots, log, all) = (new List<object>(), new List<object[]>(), a.Concat(b).ToList());
+        foreach (var g in all) (g.Hp0, g.Sh0) = (g.Hp, g.Sh);
+        var per = all.Select(g => g.Who).Where(w.Players.ContainsKey).Distinct()
             .ToDictionary(x => x, _ => new Dictionary<string, double> { ["damageDealt"] = 0, ["kills"] = 0, ["losses"] = 0 });
         var round = 0;
         while (round < most && a.Any(g => g.Hp > 0) && b.Any(g => g.Hp > 0))
@@ -624,49 +633,67 @@ public class MapRoom
                     if (killed && per.TryGetValue(t.Who, out var theirs)) theirs["losses"]++;
                     if (g.Fleet != null) g.Fleet.Xp += dmg / 10;
                     shots.Add(new { round, attacker = g.Id, target = t.Id, damage = dmg - soak, killed });
+                    log.Add(new object[] { round, all.IndexOf(g), all.IndexOf(t), dmg - soak, soak, killed });
                 }
         }
-        foreach (var g in a.Concat(b))
+        foreach (var g in all)
         {
             if (g.Unit != null) (g.Unit.Hp, g.Unit.Shield) = (g.Hp, g.Sh);
             if (g.Hostile != null) (g.Hostile.Hp, g.Hostile.Shield) = (g.Hp, g.Sh);
             if (g.Boss != null) (g.Boss.Hp, g.Boss.Shield) = (g.Hp, g.Sh);
         }
         var sides = new[] { a, b }.Select(s => s.Select(g => g.Who).Distinct().ToList()).ToList();
-        return new Dictionary<string, object>
+        return (new Dictionary<string, object>
         {
             ["winner"] = !b.Any(g => g.Hp > 0) ? 0 : !a.Any(g => g.Hp > 0) ? 1 : -1, ["sides"] = sides,
             ["names"] = sides.SelectMany(s => s).Where(w.Players.ContainsKey).Distinct().ToDictionary(x => x, x => w.Players[x].Name),
             ["perPlayer"] = per, ["rounds"] = Math.Max(1, round), ["shots"] = shots
-        };
+        }, log);
     }
 
     // Sends the combat, then a kill for each side member brought to 0; returns the winner index (-1 = draw).
     int Battle(Live l, List<Gun> a, List<Gun> b, int most, string kind)
     {
-        var msg = Fight(a, b, most);
+        var (msg, log) = Fight(a, b, most);
         Send(l.Clients, "combat", msg);
         Deaths(l, a.Concat(b));
-        Report(l, msg, kind, a, b);
+        Report(l, msg, log, kind, a, b);
         return (int)msg["winner"];
     }
 
-    // Every player in the fight gets a report and the room's `report` message with his unread count.
-    void Report(Live l, Dictionary<string, object> msg, string kind, params List<Gun>[] guns)
+    // Every player in the fight gets a report of it (GET /api/reports/{id}'s shape) and the room's `report` message with his unread count.
+    void Report(Live l, Dictionary<string, object> msg, List<object[]> log, string kind, List<Gun> a, List<Gun> b,
+        Dictionary<string, double> loot = null, string @base = null)
     {
-        var per = (Dictionary<string, Dictionary<string, double>>)msg["perPlayer"];
-        var sides = guns.Select(s => s.GroupBy(g => g.Who).Select(g => new
+        var all = a.Concat(b).ToList();
+        var units = all.Select(g => new
         {
-            id = g.Key, kind = g.First().Boss != null ? "boss" : g.First().Hostile != null ? "hostile" : "fleet",
-            name = w.Players.TryGetValue(g.Key, out var q) ? q.Name : g.First().Boss?.Name ?? g.First().Hostile?.DefId,
-            level = g.First().Boss?.Level ?? g.First().Hostile?.Level ?? 0,
-            kills = per.GetValueOrDefault(g.Key)?["kills"] ?? 0, losses = per.GetValueOrDefault(g.Key)?["losses"] ?? 0
+            defId = g.Unit?.DefId ?? g.Hostile?.DefId ?? (g.Boss != null ? "boss" : "base"),
+            level = g.Fleet != null ? Level(g.Fleet) : g.Boss?.Level ?? g.Hostile?.Level ?? 1,
+            hp0 = R(g.Hp0), hp1 = g.Hp > 0 ? R(g.Hp) : (double?)null, maxHp = g.Unit?.MaxHp ?? g.Hostile?.MaxHp ?? g.Boss?.MaxHp ?? g.Hp0,
+            sh0 = R(g.Sh0), sh1 = R(g.Sh), maxSh = g.Unit?.MaxShield ?? g.Hostile?.MaxShield ?? g.Boss?.MaxShield ?? 0
+        });
+        var sides = new[] { a, b }.Select(s => s.GroupBy(g => g.Who).Select(g =>
+        {
+            var q = w.Players.GetValueOrDefault(g.Key);
+            var shots = log.Where(x => all[(int)x[1]].Who == g.Key).ToList();
+            return new
+            {
+                id = g.Key, kind = q != null ? "player" : g.First().Boss != null ? "boss" : "hostile",
+                name = q?.Name ?? g.First().Boss?.Name ?? g.First().Hostile?.DefId, tag = q == null ? null : ApiSocial.AllianceOf(w, q)?.Tag,
+                level = g.First().Boss?.Level ?? g.First().Hostile?.Level ?? 0,
+                hull = shots.Sum(x => (double)x[3]), shields = shots.Sum(x => (double)x[4]), kills = shots.Count(x => (bool)x[5]), losses = g.Count(x => x.Hp <= 0),
+                ships = g.GroupBy(x => (object)x.Fleet ?? x.Hostile ?? (object)x.Boss).Where(x => x.Key != null)
+                    .Select(x => new { units = x.Select(y => all.IndexOf(y)), wreck = x.Key is Fleet f && f.Wreck })
+            };
         }).ToList()).ToList();
-        for (int i = 0; i < guns.Length; i++)
-            foreach (var who in guns[i].Select(g => g.Who).Where(w.Players.ContainsKey).Distinct().ToList())
-                Send(Of(who), "report", new { unread = ApiWindows.AddReport(w, w.Players[who], new
+        var mvp = sides.SelectMany(s => s).Where(x => x.kind == "player").MaxBy(x => x.hull + x.shields)?.id;
+        for (int i = 0; i < 2; i++)
+            foreach (var me in sides[i].Where(x => x.kind == "player"))
+                Send(Of(me.id), "report", new { unread = ApiWindows.AddReport(w, w.Players[me.id], new
                 {
-                    kind, side = i, winner = msg["winner"], roomName = l.Room.Name, room = l.Room.Id, sides, shots = msg["shots"]
+                    kind, side = i, winner = msg["winner"], rounds = msg["rounds"], roomName = l.Room.Name, room = l.Room.Id, mvp, @base,
+                    sides, units, loot, reward = new { xp = R((me.hull + me.shields) / 10) }, log
                 }) });
     }
 

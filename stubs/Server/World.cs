@@ -12,7 +12,7 @@ public class Refuse : Exception
 
 // ---- Seed shapes (Data/world.json); rooms and their contents stay live in the world. ----
 public class Node { public string Id, Kind; public double X, Y, Amount; }
-public class Boss { public string Id, Name; public double X, Y, Level = 1, Slot, Hp, MaxHp, Shield, MaxShield, Power; public bool Flyer; }
+public class Boss { public string Id, Name, EraRaid; public double X, Y, Level = 1, Slot, Hp, MaxHp, Shield, MaxShield, Power, RaidPool, RaidPoolMax; public bool Flyer; }
 public class Hostile { public string Id, DefId; public double X, Y, Level = 1, Hp, MaxHp, Shield, MaxShield; }
 public class Region { public string Kind, Faction, Name; }
 public class Room
@@ -34,23 +34,32 @@ public class UnitDef
 public class BuildingDef { public string Name; public double Wood, Stone, Seconds; public int Max = 10; }
 public class TechDef { public string Id, Name, Branch, Desc, Requires, Effect; public int MaxLevel = 5; public double Per, Wood, Stone, Seconds; }
 public class ModuleDef { public string Id, Name, Desc, Effect; public double Per, Wood, Stone, Seconds; }
-public class FlyerDef { public string Name; public double ShardsNeed = 200, Seconds = 20, Power = 100; public int MaxTier = 3, ModulesPerTier = 8; public Dictionary<string, double> Cost = new(); }
+public class FlyerDef { public string Name; public double ShardsNeed = 200, Seconds = 20, Power = 100, LootMs = 600_000, LootShards, LootMetal; public int MaxTier = 3, ModulesPerTier = 8; public Dictionary<string, double> Cost = new(); }
 public class Named { public string Name; public List<string> Desc = new(); }
+public class Alliance { public string Id, Name, Tag; public int Hq = 1; public double Materials; }
+public class Loot { public string Room; public double Slot; }   // a sky boss's part waiting in the refinery
+public class Tier { public double Points, Marks, Damage; public string Reward = ""; }
+public class Stage { public string Name, Desc, Unit, Measure; public double Goal; }   // measure = a daily order id
+public class Premiere { public int Era = 2, MinStages = 1; public string Name, Desc, Badge, Cosmetic, Reward = ""; public double StageDays = 1; public List<Stage> Stages = new(); }
+public class RaidDef { public string Name, Desc; public double PoolMetal; public List<Tier> Tiers = new(); }
+public class Events { public double ThemeDays = 3; public List<string> Themes = new(); public Premiere Premiere = new(); public RaidDef Raid = new(); public List<Tier> AllianceGoal = new(); }
 public class Rules
 {
     public bool AllowGuest = true;
-    public int NickMax = 16, FreeFinishSeconds = 300, BuildLines = 1, MaxLines = 2, LevelCapPerAdmiralty = 3, MaxTier = 5, MarksMax = 20, NoteMax = 40;
+    public int NickMax = 16, FreeFinishSeconds = 300, BuildLines = 1, MaxLines = 2, LevelCapPerAdmiralty = 3, MaxTier = 5, MarksMax = 20, NoteMax = 40, HostilePerDay = 1;
     public string DiscordUrl = "";
     public double StoragePerLevel = 5000, VaultPerLevel = 500, GoldPerMinute = 2, WoodPerLevel = 0.5, StonePerLevel = 0.4,
-        HopSeconds = 8, RepairSecondsPerHp = 0.05, RepairCostPerHp = 0.2, TierSeconds = 20, TierMetal = 100, TierWood = 200;
+        HopSeconds = 8, RepairSecondsPerHp = 0.05, RepairCostPerHp = 0.2, TierSeconds = 20, TierMetal = 100, TierWood = 200,
+        GoldTime = 60, RefinePerLevel = 0.05;   // gold time: minutes a day that gold may skip; refinery: raw units a second per level and kind
 }
 public class StartUnit { public string DefId; public double Hp = 1; }
 public class Start
 {
     public string Room; public double Gold, FlyerShards; public int RelocateTokens = 1, Tickets = 3;
-    public Dictionary<string, double> Resources = new();
+    public Dictionary<string, double> Resources = new(), Raw = new();
     public Dictionary<string, int> Buildings = new(), FlyerModules = new();
     public List<StartUnit> Fleet = new();
+    public List<Loot> FlyerLoot = new();
 }
 public class Seed
 {
@@ -65,6 +74,8 @@ public class Seed
     public List<ModuleDef> Modules = new();
     public FlyerDef Flyer = new();
     public Start Start = new();
+    public List<Alliance> Alliances = new();
+    public Events Events = new();
 }
 
 // ---- Player state ----
@@ -89,9 +100,10 @@ public class FlyerAttack { public string BossId, RoomId; public long StartsAt; p
 public class Flyer
 {
     public bool Unlocked; public double Shards, Fragments;
-    public int Tier = 1, Dock = -1, Tickets, Wins, Losses;
+    public int Tier = 1, Dock = -1, Tickets, Wins, Losses, HostileToday;
     public string Location; // room id; null = at home
-    public long NextTicketAt;
+    public long NextTicketAt, HostileDay, LootAt;   // LootAt: when the refinery is done with Loot[0]; 0 = idle
+    public List<Loot> Loot = new();
     public Dictionary<int, int> Modules = new();
     public FlyerAttack Attack;
 }
@@ -106,10 +118,10 @@ public class Base
 public class Player
 {
     public string Id, Name, Faction, Avatar = "kapitan";
-    public bool Guest = true; public int Era = 1; public long CreatedAt; public double Gold;
-    public Dictionary<string, double> Res = new(), Parts = new();
+    public bool Guest = true; public int Era = 1, Lanes, LabLanes; public long CreatedAt, GoldDay; public double Gold, GoldUsed; // lanes bought beyond the first
+    public Dictionary<string, double> Res = new(), Parts = new(), Raw = new();
     public Dictionary<string, int> Tech = new();
-    public Job Research;
+    public List<Job> Research = new();
     public Base Base = new();
     public List<Fleet> Fleets = new();
     public Flyer Flyer = new();
@@ -159,7 +171,7 @@ public class World
     public Player NewPlayer(string name, string faction)
     {
         var s = Seed.Start;
-        var p = new Player { Id = NextId("p"), Name = name, Faction = faction, CreatedAt = Now, Gold = s.Gold };
+        var p = new Player { Id = NextId("p"), Name = name, Faction = faction, CreatedAt = Now, Gold = s.Gold, Raw = new(s.Raw) };
         foreach (var k in ResKeys) p.Res[k] = s.Resources.GetValueOrDefault(k);
         // The home room: the starting room with the fewest bases.
         var home = Rooms.Values.Where(r => r.Type == "starting").OrderBy(r => Players.Values.Count(q => q.Base.RoomId == r.Id))
@@ -178,7 +190,7 @@ public class World
         Refresh(p, fleet);
         for (var i = 0; i < s.Fleet.Count; i++) fleet.Units[i].Hp = Math.Round(fleet.Units[i].MaxHp * s.Fleet[i].Hp);
         p.Fleets.Add(fleet);
-        p.Flyer = new Flyer { Shards = s.FlyerShards, Tickets = s.Tickets };
+        p.Flyer = new Flyer { Shards = s.FlyerShards, Tickets = s.Tickets, Loot = new(s.FlyerLoot) };
         foreach (var kv in s.FlyerModules) p.Flyer.Modules[int.Parse(kv.Key)] = kv.Value;
         Players[p.Id] = p;
         return p;
@@ -193,6 +205,21 @@ public class World
     public double Production(Player p, string res, int plus = 0) =>
         res == "wood" ? (Lv(p, "tartak") + plus) * Rules.WoodPerLevel * TechMul(p, "wood")
         : res == "stone" ? (Lv(p, "kamieniolom") + plus) * Rules.StonePerLevel * TechMul(p, "stone") : 0;
+    public double Refine(Player p, int plus = 0) => (Lv(p, "rafineria") + plus) * Rules.RefinePerLevel;
+    public long Today => Now / 86_400_000;
+
+    /// <summary>Minutes gold may still skip today (instant upgrades, gold speed-ups); UseGold spends them.</summary>
+    public double GoldLeft(Player p) => Rules.GoldTime - (p.GoldDay == Today ? p.GoldUsed : 0);
+    public string GoldTimeNo(Player p, double minutes) => minutes > GoldLeft(p) ? "Today's gold time is used up" : null;
+    public void UseGold(Player p, double minutes) => (p.GoldUsed, p.GoldDay) = (Rules.GoldTime - GoldLeft(p) + minutes, Today);
+
+    /// <summary>A hostile beaten: one more flyer ticket, up to the day's allowance and the hold.</summary>
+    public void HostileWon(Player p)
+    {
+        var fl = p.Flyer;
+        if (fl.HostileDay != Today) (fl.HostileDay, fl.HostileToday) = (Today, 0);
+        if (fl.HostileToday < Rules.HostilePerDay && fl.Tickets < 10) (fl.HostileToday, fl.Tickets) = (fl.HostileToday + 1, fl.Tickets + 1);
+    }
 
     public BuildingDef BuildingDef(string id) =>
         Seed.Buildings.GetValueOrDefault(id.StartsWith("dok") ? "dok" : id.StartsWith("wieza") ? "wieza" : id);
@@ -229,7 +256,8 @@ public class World
     public double CargoCap(Fleet f) => f.Units.Sum(u => Seed.Units[u.DefId].Cargo);
     public double HopMs(Player p, Fleet f) => Rules.HopSeconds * 1000 / Mul(p, f, "speed");
     public bool AtHome(Player p, Fleet f) => !f.Travelling && f.Location == p.Base.RoomId;
-    public double FlyerPower(Player p) => Seed.Flyer.Power * p.Flyer.Tier;
+    public double FlyerPower(Player p) => Math.Round(Seed.Flyer.Power * p.Flyer.Tier * TechMul(p, "flyer"));
+    public double LootMs(Player p) => Math.Round(Seed.Flyer.LootMs / TechMul(p, "flyer"));
 
     /// <summary>Fog: a room is known in the player's era or once visited.</summary>
     public bool Known(Player p, Room r) => r.Era <= p.Era || p.Visited.Contains(r.Id);
@@ -299,11 +327,16 @@ public class World
                 foreach (var u in p.Fleets.Where(f => f.Id == b.Repair.Id).SelectMany(f => f.Units)) { u.Hp = u.MaxHp; u.Shield = u.MaxShield; }
                 b.Repair = null;
             }
-            if (p.Research != null && p.Research.FinishAt <= now)
+            foreach (var j in p.Research.Where(j => j.FinishAt <= now).ToList())
             {
-                p.Tech[p.Research.Id] = p.Tech.GetValueOrDefault(p.Research.Id) + 1;
-                p.Research = null;
+                p.Research.Remove(j);
+                p.Tech[j.Id] = p.Tech.GetValueOrDefault(j.Id) + 1;
                 foreach (var f in p.Fleets) Refresh(p, f);
+            }
+            foreach (var k in p.Raw.Keys.ToList())
+            {
+                var n = Math.Min(p.Raw[k], Refine(p) * dt);
+                (p.Raw[k], p.Res[k]) = (p.Raw[k] - n, p.Res.GetValueOrDefault(k) + n);
             }
             foreach (var f in p.Fleets)
             {
@@ -317,6 +350,13 @@ public class World
                 if (f.Travelling && f.ArriveAt <= now) Arrive(p, f);
             }
             var fl = p.Flyer;
+            // The refinery takes the sky loot one part at a time: shards and metal when a part is done.
+            if (fl.LootAt > 0 && fl.LootAt <= now)
+            {
+                (fl.Shards, p.Res["metal"], fl.LootAt) = (fl.Shards + Seed.Flyer.LootShards, p.Res.GetValueOrDefault("metal") + Seed.Flyer.LootMetal, 0);
+                fl.Loot.RemoveAt(0);
+            }
+            if (fl.LootAt == 0 && fl.Loot.Count > 0 && Lv(p, "rafineria") > 0) fl.LootAt = now + (long)LootMs(p);
             if (fl.Tickets >= 3) fl.NextTicketAt = 0;
             else if (fl.NextTicketAt == 0) fl.NextTicketAt = now + 86_400_000;
             else if (fl.NextTicketAt <= now) { fl.Tickets++; fl.NextTicketAt = fl.Tickets < 3 ? now + 86_400_000 : 0; }
