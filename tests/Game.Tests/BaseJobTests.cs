@@ -101,6 +101,9 @@ namespace KeelToOrbit.Tests
             lock (World.Lock) p.Gold = 1;
             Press(Panel, "views3d.panel.instant");
             Wait(() => Has(Panel(), "Not enough gold", "views3d.speedup.noGold"));
+            // Today's gold time spent: no step fits any more, and the gold-time hint says so.
+            lock (World.Lock) (p.Gold, p.GoldUsed, p.GoldDay) = (500, World.Rules.GoldTime, World.Today);
+            Wait(() => Has(Panel(), "views3d.goldTime.over") && !Btn(Panel(), "views3d.panel.instant").enabledSelf);
         }
 
         [Fact]
@@ -153,12 +156,12 @@ namespace KeelToOrbit.Tests
             var f = p.Fleets[0];
             Select("dok1");
             Press(Panel, "views3d.room.ship.manage");
-            Wait(() => Titled("views3d.refit.title") && Card("mod-engine") != null);
+            Wait(() => Titled("views3d.refit.title") && Card("mod-kotly") != null);
             Assert.True(Has(Top(), "views3d.panel.shipUpgrade.maxHp", "200 → ", "views3d.panel.xp"));
             Off(Top(), "views3d.panel.tierUp", "Not enough metal");
-            Press(() => Card("mod-guns"), "views3d.panel.refit.do");
-            Wait(() => Card("mod-guns")?.Q<Label>("eta") != null);   // the refit counts down on its card
-            Assert.Equal("guns", On(() => f.ModuleJob?.Id));
+            Press(() => Card("mod-dziala"), "views3d.panel.refit.do");
+            Wait(() => Card("mod-dziala")?.Q<Label>("eta") != null);   // the refit counts down on its card
+            Assert.Equal("dziala", On(() => f.ModuleJob?.Id));
             Window.Close();
             lock (World.Lock) p.Res["metal"] = 500;
             ShipWindow.Open(f.Id);
@@ -211,11 +214,13 @@ namespace KeelToOrbit.Tests
             Press(Top, Tr.T("unity.view3d"));
             Wait(() => Camera.main?.transform.parent.GetComponent<RefitScene>() != null && !Window.IsOpen);
             var scene = Camera.main.transform.parent.GetComponent<RefitScene>();
-            Wait(() => R.Q<Label>("title")?.text == "views3d.refit.title.named" && R.Q("mod-armor") != null);
+            Wait(() => R.Q<Label>("title")?.text == "views3d.refit.title.named" && R.Q("mod-pancerz") != null);
             (bool, bool) Lit(string id) => (R.Q<Button>(id, "slot").ClassListContains("on"), R.Q("mod-" + id).ClassListContains("highlight"));
-            Assert.Equal((true, true), Lit("armor"));
-            Assert.True(UiInput.Click(R.Q<Button>("guns", "slot")));
-            Assert.Equal(((true, true), (false, false)), (Lit("guns"), Lit("armor")));
+            Assert.Equal((true, true), Lit("pancerz"));
+            FrameLoop.RunFor(300);   // every module's tile sits on its anchor, none hidden
+            Assert.Equal(3, R.Query<Button>(className: "slot").ToList().Count(t => t.style.display.value == DisplayStyle.Flex));
+            Assert.True(UiInput.Click(R.Q<Button>("dziala", "slot")));
+            Assert.Equal(((true, true), (false, false)), (Lit("dziala"), Lit("pancerz")));
             var orbit = Camera.main.GetComponent<CameraOrbit>();
             foreach (var on in new[] { false, true })
             {

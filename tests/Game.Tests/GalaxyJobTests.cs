@@ -159,13 +159,15 @@ public class GalaxyJobTests
     [Fact]
     public void ShipRowSelectsAndFliesRecallAbortsVoyageOrSendsHome()
     {
-        var me = Galaxy(AddShip);
+        var me = Galaxy(p => { Captains(p); AddShip(p); });   // the new ironclad has no captain
         var fleets = Locked(() => me.Fleets.ToArray());
         const string iron = "Ironclad · T1", cruiser = "Cruiser · T1", back = "→ Harbour Reach (";
         See(() => Ship(iron)?.Q<Label>("where")?.text == "Grey Shoals");
         Ok(Picked(cruiser) && !Btn(Side, Recall).enabledSelf);   // docked at home
+        Ok(Ship(iron).Q(className: "nocap") != null && Ship(cruiser).Q(className: "nocap") == null);   // no one crewed the new ship
         Tap(Ship(iron).Q<Label>("where"));
         See(() => Picked(iron) && Ship(iron).Q(className: "ship-summary") != null && !Picked(cruiser));
+        Ok(Ship(iron).Q(className: "nocap-link") != null);
         Ok(Flown(Pos("r2"), 70));
         Hit(Side, Recall);
         See(() => Says(Ship(iron), back) && Locked(() => fleets[1].Returning && fleets[1].TravelTo == "r1"));
@@ -219,7 +221,7 @@ public class GalaxyJobTests
     [Fact]
     public void ClickedRoomCardRightClickTravelAndWhyNot()
     {
-        var me = Galaxy();
+        var me = Galaxy(Captains);
         Aim("r2");
         See(() => CardOf("Grey Shoals"));
         Assert.Equal(new[] { V + "region.text", "23000:22500", "common.res.coal", "1", V + "bosses.value" },
@@ -233,11 +235,14 @@ public class GalaxyJobTests
         Ok(Row("nodes") == null && Row("bosses") == null && Btn(Card, "enterRoom") == null);
         Hit(Card, Go);
         See(() => Says(Card, "Out of jump range (needs 2)"));
-        // A right click sends the ship; the card then says why no second order.
+        // A right click sends the ship (the card closed: it covers most of the map's column); the
+        // card then says why no second order.
+        Hit(Card, "×");
         Aim("r2", 1);
         var f = Locked(() => me.Fleets[0]);
         See(() => Locked(() => f.Travelling && f.TravelTo == "r2"));
-        See(() => Btn(Card, Go)?.enabledSelf == false && Says(Card, "travel.busy"));
+        Aim("r2");
+        See(() => CardOf("Grey Shoals") && Btn(Card, Go)?.enabledSelf == false && Says(Card, "travel.busy"));
     }
 
     [Fact]

@@ -138,6 +138,17 @@ namespace KeelToOrbit.Tests
             return p;
         }
 
+        /// <summary>Seats an officer of the player's as captain of each ship, in order, as the crew tab saves it; call under World.Lock.</summary>
+        public static void Captains(GameServer.Player p)
+        {
+            var s = GameServer.ApiWindows.X(World, p);
+            foreach (var (f, o) in p.Fleets.Zip(new[] { "hale", "brandt", "quill" }))
+            {
+                s.Officers[o] = new GameServer.Sheet.Officer { Owned = true, Stars = 1 };
+                s.Crews[f.Id] = new[] { new List<string> { o }, new List<string>() };
+            }
+        }
+
         /// <summary>The topmost window.</summary>
         public static VisualElement Top() => App.I.Root.Query<VisualElement>(className: "kto-shade").ToList().LastOrDefault();
 

@@ -51,7 +51,8 @@ namespace KeelToOrbit.Tests
             Sure(() => Cell("stone") != null, "no stone");
             Assert.Equal(("common.res.stone: 5,000 / 5,000", "5,000"), (Cell("stone").tooltip, Cell("stone").text));
             Assert.Equal((true, false), (Cell("stone").parent.parent.ClassListContains("full"), Cell("wood").parent.parent.ClassListContains("full")));
-            Assert.Null(Cell("gas"));
+            Assert.Null(Cell("uranium"));
+            Assert.Equal("views3d.base.res.raw", Cell("gas").parent.Q<Label>(className: "res-note").text);   // raw gas waits for the refinery
         }
 
         [Fact]
@@ -67,25 +68,40 @@ namespace KeelToOrbit.Tests
         });
 
         [Fact]
-        public void BoostersCutALongJobUntilItFinishesFree() => Synced(() =>
+        public void BoostersThenAutoWithGoldFinishALongJob() => Synced(() =>
         {
-            var p = AtBase((p, s) => { p.Base.Upgrades.Add(new Job("tartak", W.Now + 38 * 60_000)); s.Boosters["upgrade:15"] = 2; });
+            var p = AtBase((p, s) => { p.Base.Upgrades.Add(new Job("tartak", W.Now + 43 * 60_000)); s.Boosters["upgrade:15"] = 2; });
             int Boosters() => On(p, (_, s) => s.Boosters["upgrade:15"]);
             VisualElement Row(int i) => Top()?.Query<VisualElement>(className: "sp-row").ToList().ElementAtOrDefault(i);
             Press("»", () => Lane("build"));
             Sure(() => Title() == "views3d.speedup.title", "no speed-up window");
-            // 33 minutes to cut, 30 owned: the smart finish is off and says what is missing.
+            // 38 minutes to cut, 30 owned: the smart finish is off and says what is missing.
             Off("views3d.speedup.smart", "views3d.speedup.smart.need");
             Press("views3d.speedup.use", () => Row(1));
             Sure(() => Boosters() == 1, "15-minute booster not used");
-            Press("views3d.speedup.auto");
-            Sure(() => Boosters() == 0, "auto used nothing");
             Press("views3d.speedup.buy", () => Row(0));
             Sure(() => On(p, (p, _) => p.Gold) == 496, "5 minutes not bought");
-            Press("views3d.speedup.free");
+            // 18 left, 15 owned: auto uses the booster, gold the other 3 minutes (a 5-minute size), and the job ends.
+            Press("views3d.speedup.auto");
+            Sure(() => Boosters() == 0 && On(p, (p, _) => p.Gold) == 492, "auto did not cover the rest with gold");
             Sure(() => !Window.IsOpen, "window stays after the job ended");
             Assert.Equal((2, 0), On(p, (p, _) => (p.Base.Levels["tartak"], p.Base.Upgrades.Count)));
         });
+
+        [Fact]
+        public void LanePlusOpensTheShopOnTheLaneGoodAndBuyingItAddsALane()
+        {
+            var p = AtBase();
+            try
+            {
+                Press("+", () => Lane("build"));
+                Sure(() => Card("Second build lane")?.ClassListContains("highlight") == true, "lane good not highlighted");
+                Press("shop.buyForGold", () => Card("Second build lane"));
+                Sure(() => Lane("build").Query<VisualElement>(className: "empty").ToList().Count == 2 && Hidden(Lane("build").Q<Button>(className: "add")), "no second lane");
+                Assert.Equal(200, On(p, (p, _) => p.Gold));
+            }
+            finally { Reset(typeof(ShopWindow), "tab", null); }
+        }
 
         [Fact]
         public void InstantResearchBuysTheChosenLevelsForGold()
@@ -244,10 +260,11 @@ namespace KeelToOrbit.Tests
         public void EventsWindowOpensWithItsSections()
         {
             AtBase();
+            Post("/api/alliances/join", new { id = "a2" });   // a member sees the alliance goal
             EventsWindow.Open();
             Assert.Equal(3, Has("ev-season").Query<VisualElement>(className: "ev-tier").ToList().Count);
-            foreach (var c in new[] { "ev-mail", "ev-orders", "ev-pass", "ev-next" }) Assert.NotNull(In(c));
-            Seen("game.events.intro", "Harbour season", "game.events.nextSeason", "game.events.scoringTitle");
+            foreach (var c in new[] { "ev-mail", "ev-orders", "ev-pass", "ev-next", "ev-prem", "ev-raid", "ev-ally" }) Assert.NotNull(In(c));
+            Seen("game.events.intro", "Harbour season", "game.events.nextSeason", "game.events.nextTheme", "game.events.scoringTitle", "Leviathan hunt", "Premiere of the Age of Steam");
         }
     }
 }

@@ -17,6 +17,7 @@ namespace KeelToOrbit.Tests
         const BindingFlags Own = BindingFlags.NonPublic | BindingFlags.Instance | BindingFlags.Static;
         static RoomScene Scene => App.I.Room3D;
         static VisualElement Root => App.I.Root;
+        const string Recall = "views3d.room.order.recall";
         static VisualElement Card => Root.Q(className: "kto-roomcard");
         static string Title => (Card?.Q("title") as Label)?.text;
         static Button Btn(string text) => Card == null ? null : All(Card).OfType<Button>().FirstOrDefault(b => b.text == text);
@@ -33,7 +34,7 @@ namespace KeelToOrbit.Tests
 
         static string OnBase()
         {
-            var id = AtBase().Id;
+            var id = AtBase(Captains).Id;   // ships without a captain take no orders
             skew = Srv(() => World.Skew);
             return id;
         }
@@ -83,7 +84,7 @@ namespace KeelToOrbit.Tests
             UiInput.Click(Btn(text));
         }
 
-        /// <summary>J38–J45, J49: marks; list pick, move, mine, quick attack, join, combat.</summary>
+        /// <summary>J31, J38–J45, J49: marks; list pick, move, mine, quick attack, join, combat, recall.</summary>
         [Fact]
         public void HomeRoomShipsTakeOrdersAndFight()
         {
@@ -100,6 +101,7 @@ namespace KeelToOrbit.Tests
                 fb.Units.Add(new GameServer.Unit { Uid = World.NextId("u"), DefId = "krazownik" });
                 World.Refresh(p, fb);
                 p.Fleets.Add(fb);
+                Captains(p);
                 p.Base.ShieldUntil = World.Now + 600_000;
                 var r = World.Rooms[home];
                 // Far: the join comes first; tough: it outlasts both.
@@ -121,7 +123,7 @@ namespace KeelToOrbit.Tests
                 See(() => Root.Q(a) != null, "no row");
                 UiInput.Click(Root.Q(a));
                 See(() => Title == "Cruiser" && Btn("views3d.room.ship.manage") != null, "no ship card");
-                Assert.False(Shows("views3d.room.order.return"));
+                Assert.False(Shows("views3d.room.order.return") || Btn(Recall).enabledSelf);
 
                 // J41: the sea sends it there; undocked, it offers Return and leaves a wake.
                 ClickAt(Scene.World(sx, sy));
@@ -153,6 +155,16 @@ namespace KeelToOrbit.Tests
                 Assert.True(Scene.Fx.HoldLeft > 0);
                 See(() => unread > 0, "no unread count");
                 See(() => Shows("views3d.room.combat."), "no summary");
+
+                // J31: Recall sends a ship away from its dock home, then is off; a voyage's turns back.
+                UiInput.Click(Root.Q(a));
+                Press(Recall);
+                See(() => Live(a).docked && Btn(Recall)?.enabledSelf == false, "not home", 30000);
+                Post("/api/fleet/travel", new { fleetId = b, target = "r2" });
+                See(() => Root.Q(b)?.Q<Label>("where")?.text.Contains("→ ") == true, "not under way");
+                UiInput.Click(Root.Q(b));
+                Press(Recall);
+                See(() => Srv(() => World.Players[me].Fleets[1].TravelTo) == home, "voyage not aborted");
                 Leave(home);
             }
             finally

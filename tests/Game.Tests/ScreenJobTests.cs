@@ -34,13 +34,14 @@ namespace KeelToOrbit.Tests
             Assert.NotNull(Tag("Dock 2 · " + Tr.T("unity.level", ("n", 1))));
             Assert.Null(Tag("Academy · " + Tr.T("unity.level", ("n", 1))));
 
-            // The resource bar: wood and stone from the seed, metal shown, gas and uranium (zero) left out.
+            // The resource bar: wood and stone from the seed, metal shown, gas for its raw load, uranium (zero) left out.
             var tips = All().Where(e => e.ClassListContains("res")).SelectMany(e => All(e)).OfType<Label>()
                 .Select(l => l.tooltip).Where(t => !string.IsNullOrEmpty(t)).ToList();
             Assert.Contains(tips, t => t.StartsWith("common.res.wood: 3,0"));
             Assert.Contains(tips, t => t.StartsWith("common.res.stone: 3,0"));
             Assert.Contains(tips, t => t == "common.res.metal: 500 / 5,000");
-            Assert.DoesNotContain(tips, t => t.StartsWith("common.res.gas"));
+            Assert.Contains(tips, t => t.StartsWith("common.res.gas"));
+            Assert.DoesNotContain(tips, t => t.StartsWith("common.res.uranium"));
         }
 
         [Fact]
@@ -98,6 +99,7 @@ namespace KeelToOrbit.Tests
         {
             Reset();
             var id = Guest();
+            lock (World.Lock) Captains(World.Players[id]);   // a ship without a captain takes no travel order
             Start();
             Assert.True(Until(OnBase), "no base");
             GalaxyView.SelectAtStart = "r2";   // the room card the player opens

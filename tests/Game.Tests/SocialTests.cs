@@ -129,11 +129,13 @@ namespace KeelToOrbit.Tests
             SelectHq();
             Press(Tr.T("views3d.base.hq.open"));
             int max;
-            lock (World.Lock) max = World.Seed.Buildings["siedziba"].Max;
-            var level = Tr.T("views3d.base.hq.levelValue", ("n", Tr.Num(1)), ("max", Tr.Num(max)));
+            GameServer.Alliance a1;   // level and materials are the world's alliance's
+            lock (World.Lock) (max, a1) = (World.Seed.Buildings["siedziba"].Max, World.Seed.Alliances[0]);
+            var level = Tr.T("views3d.base.hq.levelValue", ("n", Tr.Num(a1.Hq)), ("max", Tr.Num(max)));
             Assert.True(Until(() => Texts(Hq()).Contains(level)), "headquarters shows no level");
             var texts = Texts(Hq());
             Assert.Contains("Northern Tide [NTD]", texts);
+            Assert.Contains(Tr.Num(a1.Materials), texts);
             Assert.Contains(mate, texts);
             lock (World.Lock) Assert.Contains(World.Players[me].Name, texts);
         }

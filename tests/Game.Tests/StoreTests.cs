@@ -1,5 +1,6 @@
 using System;
 using System.Linq;
+using System.Reflection;
 using Newtonsoft.Json.Linq;
 using UnityEngine;
 using UnityEngine.Purchasing;
@@ -51,6 +52,14 @@ namespace KeelToOrbit.Tests
             lock (World.Lock) return World.Players[id].Gold;
         }
 
+        /// <summary>The purchase token of the paid order the store still owes (the app keeps its store private).</summary>
+        static string Receipt()
+        {
+            var store = typeof(Store).GetField("store", BindingFlags.NonPublic | BindingFlags.Static).GetValue(null);
+            var owed = (System.Collections.IEnumerable)typeof(StoreController).GetField("owed", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(store);
+            return owed.Cast<PendingOrder>().Last().Info.Google.PurchaseToken;
+        }
+
         static int Confirmed() => StoreStandIn.Confirmed.Count(o => o.CartOrdered.Items()[0].Product.definition.id == Pack);
 
         [Fact]
@@ -77,6 +86,11 @@ namespace KeelToOrbit.Tests
             var before = BuyOnPhone(id =>
             {
                 player = id;
+                // The store paid; the server's billing stand-in refuses until the test marks the receipt paid.
+                Assert.True(Until(() => Shows("The payment has not arrived")), "no refusal");
+                Assert.Equal(500, Gold(id));   // nothing credited yet
+                Assert.True(GameServer.ApiShop.MarkPaid(World, Receipt()));
+                Await(Store.Restore());   // the store hands the still unconfirmed order back
                 Assert.True(Until(() => Shows(PackName + ": +550 gold")), "no credit text");
             });
             // Let any late delivery (a resent order) arrive before counting.

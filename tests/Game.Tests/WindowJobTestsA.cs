@@ -126,6 +126,28 @@ namespace KeelToOrbit.Tests
             finally { ReportsWindow.UnreadChanged -= seen; }
         }
 
+        /// <summary>J90 + J92: a fight in the live room files a report: units hull before→after, MVP, shot log; Back lists.</summary>
+        [Fact]
+        public void RoomFightReportShowsUnitsMvpAndShotLog()
+        {
+            var p = AtBase();
+            var (home, hx, link) = (Session.RoomId, World.NextId("h"), new RoomLink());
+            On(p.Id, _ => World.Rooms[home].Hostiles.Add(new GameServer.Hostile { Id = hx, DefId = "wydobywczy", X = p.Fleets[0].X + 100, Y = p.Fleets[0].Y, Hp = 500, MaxHp = 500 }));
+            try
+            {
+                Await(link.Join(home));
+                link.Order("attackHostile", p.Fleets[0].Id, new { id = hx });
+                Assert.True(Until(() => { lock (World.Lock) return GameServer.ApiWindows.X(World, p).Reports.Count > 0; }, 20000), "no report");
+                ReportsWindow.OpenNth(1);
+                Assert.True(Until(() => All().Any(e => e.ClassListContains("rep-shot"))), "no shot log");
+                Assert.True(Shows("Mining barge game.reports.level") && Shows(p.Name + "  ★ game.reports.mvp"));
+                Assert.Contains(All().OfType<Label>(), l => l.text.StartsWith("game.reports.hull  500 → "));
+                Press(Btn("game.reports.back"));
+                Assert.True(Until(() => All().Any(e => e.ClassListContains("rep-row"))) && !Shows("game.reports.delete"), "no list after back");
+            }
+            finally { Await(link.Leave()); On(p.Id, _ => World.Rooms[home].Hostiles.RemoveAll(h => h.Id == hx)); }
+        }
+
         [Fact]
         public void EraAdvanceIsRefusedUntilItsRequirementsAreMet()
         {

@@ -76,16 +76,16 @@ namespace KeelToOrbit.Tests
             lock (World.Lock) p.Tech["hulls"] = 2;
             TechWindow.Open();
             Press(() => Card("Hulls"), Tr.T("game.tech.researchTo"));
-            Assert.True(Until(() => { lock (World.Lock) return p.Research?.Id == "hulls"; }), "research not started");
+            Assert.True(Until(() => { lock (World.Lock) return p.Research.FirstOrDefault()?.Id == "hulls"; }), "research not started");
             // 400 s left, more than the 300 s free window, so it needs gold.
-            lock (World.Lock) p.Research.FinishAt = World.Now + 400_000;
+            lock (World.Lock) p.Research[0].FinishAt = World.Now + 400_000;
             // The card turns into its running job: a countdown and the speed-up.
             Assert.True(Until(() => Card("Hulls")?.Q<Label>("eta") != null), "no ETA on the card");
             Press(() => Card("Hulls"), Tr.T("views3d.speedup.title"));
             Assert.True(Until(() => Top()?.Q<Label>("title")?.text == Tr.T("views3d.speedup.title")), "no speed-up window");
             Press(Top, Tr.T("views3d.speedup.now"));
             // Done: the level is in, the 5-minute size's gold is paid and the window closes itself.
-            Assert.True(Until(() => { lock (World.Lock) return p.Tech["hulls"] == 3 && p.Research == null; }), "research not finished");
+            Assert.True(Until(() => { lock (World.Lock) return p.Tech["hulls"] == 3 && p.Research.Count == 0; }), "research not finished");
             Assert.Equal(496, Gold(p));
             Assert.True(Until(() => Top()?.Q<Label>("title")?.text == Tr.T("game.tech.title")), "speed-up window still open");
         }

@@ -94,6 +94,7 @@ namespace KeelToOrbit.Tests
             Press("game.crew.confirm");
             Wait("game.crew.saved");
             Assert.Equal(new[] { "hale" }, On(p, (_, s) => s.Crews[ship][0].ToArray()));
+            Assert.True((bool)Get("/api/base")["fleets"][0]["captain"]);   // the no-captain tag and link go
             // Away from its dock nothing can be picked or saved.
             Set(p, (p, _) => p.Fleets[0].Docked = false);
             Window.Close();
@@ -214,8 +215,11 @@ namespace KeelToOrbit.Tests
         [Fact]
         public void FlyerUpgradesFliesToARoomAndReturns()
         {
-            var p = AtBase((p, _) => (p.Flyer.Unlocked, p.Flyer.Dock) = (true, 1));
+            var p = AtBase((p, _) => (p.Flyer.Unlocked, p.Flyer.Dock, p.Tech["skyworks"]) = (true, 1, 1));
             FlyerWindow.Open();
+            // The refinery's loot part counting down, the research line, the hostile tickets of the day.
+            Sure(() => Find("game.flyer.loot.item")?.parent.Q<Label>("eta") != null, "no loot job");
+            Seen("• Skyworks 1: +10% flyer", "game.flyer.tickets.hostile", "0 / 1");
             Press("game.flyer.ship.upgrade");
             Wait("Flyer raised to tier 2");
             Wait("game.flyer.ship.needModules");
