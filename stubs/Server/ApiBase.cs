@@ -382,7 +382,7 @@ public static class ApiBase
         var (repairCost, repairSeconds) = RepairQuote(w, f);
         return new
         {
-            id = f.Id, dock = f.Dock, captain = ApiWindows.X(w, p).Crews.GetValueOrDefault(f.Id)?[0].Count > 0, atHome = home, docked = home && f.Docked, wreck = f.Wreck, state = f.State, location = f.Location,
+            id = f.Id, dock = f.Dock, captain = ApiWindows.Crew(ApiWindows.X(w, p), f.Id)[0].Count > 0, atHome = home, docked = home && f.Docked, wreck = f.Wreck, state = f.State, location = f.Location,
             locationName = w.Rooms.GetValueOrDefault(f.Location ?? "")?.Name ?? "", travelToName = f.Travelling ? w.Rooms[f.TravelTo].Name : null,
             travelPath = f.Travelling ? f.Path : null, departAt = f.DepartAt, arriveAt = f.ArriveAt,
             jumpRange = w.JumpRange(f), power = w.Power(p, f), cargo = Math.Floor(f.Cargo.Values.Sum()), cargoCap = w.CargoCap(f),

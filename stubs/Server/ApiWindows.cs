@@ -545,7 +545,7 @@ public static class ApiWindows
         return w.Short(p, TrainCost(o).Item1);
     }
 
-    static List<string>[] Crew(Sheet s, string ship) => s.Crews.GetValueOrDefault(ship) ?? new[] { new List<string>(), new List<string>() };
+    public static List<string>[] Crew(Sheet s, string ship) => s.Crews.GetValueOrDefault(ship) ?? new[] { new List<string>(), new List<string>() };
     static double Strength(World w, Player p, List<string>[] c) =>
         Math.Round(c[0].Sum(id => Power(Officers.First(d => d.Id == id), X(w, p).Officers[id])) + 0.5 * c[1].Sum(id => Power(Officers.First(d => d.Id == id), X(w, p).Officers[id])));
 
@@ -868,9 +868,9 @@ public static class ApiWindows
     /// <summary>The season's alliance goal: the members' season points together.</summary>
     static object AllianceGoal(World w, Player p)
     {
-        var a = ApiSocial.AllianceOf(w, p);
-        var points = w.Players.Values.Where(q => a != null && ApiSocial.AllianceOf(w, q) == a).Sum(q => SeasonPoints(w, q));
-        return a == null ? null : new
+        if (ApiSocial.AllianceOf(w, p) is not Alliance a) return null;
+        var points = w.Players.Values.Where(q => ApiSocial.AllianceOf(w, q) == a).Sum(q => SeasonPoints(w, q));
+        return new
         {
             member = true, tag = a.Tag, points, tiers = w.Seed.Events.AllianceGoal.Select((t, i) => new { n = i + 1, points = t.Points, marks = t.Marks, reached = points >= t.Points })
         };
