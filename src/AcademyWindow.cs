@@ -74,10 +74,12 @@ namespace KeelToOrbit
         async Task AddFlyer()
         {
             JObject flyer;
+            // This load's ship list, taken before the await lets another load replace the data.
+            var ships = A?["ships"] as JArray;
             // A failed flyer request leaves the crew tab with the regular ships only.
             try { flyer = await Api.Get("/api/flyer"); }
             catch (ApiException) { return; }
-            if (A?["ships"] is not JArray ships || flyer["unlocked"]?.ToObject<bool?>() != true)
+            if (ships == null || flyer["unlocked"]?.ToObject<bool?>() != true)
                 return;
             // A flyer with no dock reads as -2. Together with the check below, it then never
             // counts as docked.
@@ -271,7 +273,7 @@ namespace KeelToOrbit
             if (!(A["job"] is JObject job) || (string)job["kind"] != "train") return;
             var finish = (long)job["finishAt"];
             var bar = Ui.Row("progress", Ui.Text(Tr.T("game.academy.training") + ": "
-                + (Name(Officer((string)job["commanderId"])) ?? (string)job["commanderId"]), null), Ui.Eta(finish));
+                + (Officer((string)job["commanderId"]) is JObject trainee ? Name(trainee) : (string)job["commanderId"]), null), Ui.Eta(finish));
             // 300 seconds is the five-minute free-finish window.
             if (Ui.Left(finish) <= 300)
             {
@@ -428,6 +430,8 @@ namespace KeelToOrbit
             // same list objects, so seat edits change the draft in place and last until confirm or
             // reset.
             if (!drafts.TryGetValue(id, out var slots)) drafts[id] = slots = Saved(ship);
+            // A kept draft gets the bridge seats a reload added since.
+            while (slots.bridge.Count < Seats) slots.bridge.Add("");
             return slots;
         }
 

@@ -20,6 +20,7 @@ namespace KeelToOrbit
         private static Material glowMat, smokeMat, flagMat;
         private static Mesh quad;
         private static string flagCode;
+        private static Texture2D flagTex;
 
         private static readonly int BaseColor = Shader.PropertyToID("_BaseColor");
         private static readonly int BaseMap = Shader.PropertyToID("_BaseMap");
@@ -95,9 +96,12 @@ namespace KeelToOrbit
 
             // The 2x2 size is only a placeholder; LoadImage resizes the texture to the image.
             var tex = new Texture2D(2, 2, TextureFormat.RGBA32, true) { name = "Flaga " + code, wrapMode = TextureWrapMode.Clamp, anisoLevel = 4 };
-            if (!ImageConversion.LoadImage(tex, png.bytes, true)) return;
+            if (!ImageConversion.LoadImage(tex, png.bytes, true)) { Destroy(tex); return; }
 
             var material = FlagMaterial();
+            // The last country's texture is freed once the new one replaces it.
+            if (flagTex != null) Destroy(flagTex);
+            flagTex = tex;
             // Every flag shares this one material, so a single call recolours all flags on all
             // bases.
             material.SetTexture(BaseMap, tex);

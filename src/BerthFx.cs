@@ -312,8 +312,9 @@ namespace KeelToOrbit
                 // Progress is the fraction of totalMs already elapsed. It never drops below 0.002,
                 // so the sector is never empty, and it reaches 1 after finishAt.
                 var f = Mathf.Clamp(1f - Mathf.Max(0f, finishAt - Ui.Now) / totalMs, .002f, 1f);
-                // The mesh is rebuilt only after a change of at least 0.4%, not every frame.
-                if (Mathf.Abs(f - shownProgress) >= .004f)
+                // The mesh is rebuilt only after a change of at least 0.4%, not every frame, and
+                // once more when the sector closes.
+                if (Mathf.Abs(f - shownProgress) >= .004f || (f >= 1f && shownProgress < 1f))
                 {
                     shownProgress = f;
                     // The old mesh is destroyed before being replaced, otherwise each rebuild

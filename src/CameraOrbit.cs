@@ -73,6 +73,8 @@ namespace KeelToOrbit
         /// </summary>
         void OnEnable() => EnhancedTouchSupport.Enable();
 
+        void OnDisable() => EnhancedTouchSupport.Disable();
+
         public float Yaw => yaw;
         public float Pitch => pitch;
 

@@ -84,12 +84,12 @@ namespace KeelToOrbit
 
         private static void Materials()
         {
-            if (hull is null)
+            if (hull == null)
             {
                 hull = Lit(new Color32(0xC9, 0xCE, 0xD5, 0xFF), 0.4f, 0.55f);
             }
 
-            if (dark is null)
+            if (dark == null)
             {
                 dark = Lit(new Color32(0x1B, 0x1F, 0x26, 0xFF), 0.2f, 0.15f);
             }

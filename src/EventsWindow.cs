@@ -19,7 +19,7 @@ namespace KeelToOrbit
         readonly List<(Label label, long at, Func<string, string> text, bool reload)> clocks = new();
         JObject data;
         long skew;
-        string message, shown;
+        string message, shown, loadError;
         bool loading;
         string liveRoom = "", liveNote = "";
         int liveTemplate;
@@ -44,8 +44,14 @@ namespace KeelToOrbit
             // Skips overlapping loads, whether they come from the timer, from Tick or from Show.
             if (loading) return;
             loading = true;
-            try { Apply(await Api.Get("/api/events")); }
-            catch (ApiException e) { message = e.Message; }
+            try
+            {
+                Apply(await Api.Get("/api/events"));
+                // A load that works again clears its own earlier failure, not an action's message.
+                if (message == loadError) message = null;
+                loadError = null;
+            }
+            catch (ApiException e) { message = loadError = e.Message; }
             finally { loading = false; }
             Render();
         }

@@ -214,6 +214,7 @@ namespace KeelToOrbit
             // Księżyc: ciemnoczerwona, lekko świecąca bryła.
             var moon = Add(space, "Księżyc", Shapes.Sphere, Mats.Lit(0x7A2A2A, 0f, 0.9f, 0x3A0D0D), false);
             moon.localPosition = new Vector3(-520, 330, -760); moon.localScale = Vector3.one * Shapes.SphereScale(70);
+            owned.Add(moon.GetComponent<MeshRenderer>().sharedMaterial);
         }
 
         /// <summary>Jednokanałowy szum przestrzenny dla planety.</summary>

@@ -122,9 +122,11 @@ namespace KeelToOrbit
         {
             // The signature covers every input the view draws from, so a reload that changes
             // nothing skips the rebuild and keeps scroll position and focus; a new field read in a
-            // section must be added here or its changes will not show.
+            // section must be added here or its changes will not show. The attack's start passing
+            // turns its countdown into the fight, with no change on the server.
             var sig = JsonConvert.SerializeObject(new object[]
-                { f, baseCard?["gold"], baseCard?["era"]?["current"], baseCard?["academy"]?["officers"], message, busy, Api.Lang });
+                { f, baseCard?["gold"], baseCard?["era"]?["current"], baseCard?["academy"]?["officers"], message, busy, Api.Lang,
+                  (long?)f?["attack"]?["startsAt"] <= Ui.Now });
             if (sig == shown) return;
             shown = sig;
             body.Clear();

@@ -51,7 +51,7 @@ namespace KeelToOrbit
             // Up to seven digits per side and no decimals, so a name like "Sector 12" with a word
             // in it still falls to the name search.
             var m = Regex.Match(query ?? "",
-                @"^\s*(-?\d{1,7})\s*(?:[:;,x/]| +)\s*(-?\d{1,7})\s*$",
+                @"^\s*(-?[0-9]{1,7})\s*(?:[:;,x/]| +)\s*(-?[0-9]{1,7})\s*$",
                 RegexOptions.IgnoreCase);
             return m.Success
                 ? (float.Parse(m.Groups[1].Value), float.Parse(m.Groups[2].Value))

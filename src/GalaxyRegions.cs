@@ -40,7 +40,7 @@ namespace KeelToOrbit
         };
         public static readonly Color32 Plain = new Color32(216, 221, 230, 255);
         private static readonly string[] EnclaveKeys =
-            {"enclave_purple", "enclave_yellow", "enclave_purple"};
+            {"enclave_purple", "enclave_yellow"};
 
         /// The colour key for every room, once.
         public static string[] ColorKeys(IList<JObject> rooms)

@@ -114,7 +114,15 @@ namespace KeelToOrbit
             // The map is rebuilt only when it is missing or the key has changed.
             if (mapRoot != null && key == builtKey) return;
             builtKey = key;
-            if (mapRoot != null) Destroy(mapRoot.gameObject);
+            if (mapRoot != null)
+            {
+                // The map's own meshes and nebula materials go with it; the rings, the fleet dot and
+                // the cached colours stay shared.
+                foreach (var mf in mapRoot.GetComponentsInChildren<MeshFilter>())
+                    if (mf.sharedMesh != homeRing && mf.sharedMesh != selectRing && mf.sharedMesh != dot) Destroy(mf.sharedMesh);
+                foreach (var mr in mapRoot.GetComponentsInChildren<MeshRenderer>()) if (mr.name == "Mgławica") Destroy(mr.sharedMaterial);
+                Destroy(mapRoot.gameObject);
+            }
             mapRoot = new GameObject("Mapa").transform;
             mapRoot.SetParent(transform, false);
             Rooms.Clear();
@@ -375,7 +383,12 @@ namespace KeelToOrbit
         public void ShowPlayer(JObject baseCard, string selectedId)
         {
             // Old markers are removed even when no map exists, so no stale rings remain.
-            if (marks != null) Destroy(marks.gameObject);
+            if (marks != null)
+            {
+                // Each route line has its own mesh.
+                foreach (var mf in marks.GetComponentsInChildren<MeshFilter>()) if (mf.name == "Trasa") Destroy(mf.sharedMesh);
+                Destroy(marks.gameObject);
+            }
             if (mapRoot == null) return;
             marks = new GameObject("Znaczniki").transform;
             marks.SetParent(mapRoot, false);

@@ -225,6 +225,7 @@ namespace KeelToOrbit
                     findField.value = FindAtStart;
                     FindAtStart = null;
                     if (PickAtStart) FindKey(KeyCode.Return);
+                    PickAtStart = false;
                 }
             }
             catch (ApiException e) { error.text = e.Message; }

@@ -220,6 +220,8 @@ public class GuideCard
         closed = true;
         Render();
         var result = await Post("/api/tutorial/close", new { });
+        // Не закрыто на сервере — награды нет: гид снова на последнем шаге.
+        if (result == null) { claimed = null; closed = false; Render(); return; }
         // Игрок мог уже нажать OK за это время — тогда не показываем снова; иначе доверяем ответу.
         if (claimed != null && result?["reward"] is JArray list)
         {

@@ -130,9 +130,9 @@ namespace KeelToOrbit
                 apple = new Button(() => _ = Go("apple", apple)) { text = Tr.T("unity.login.apple") };
                 card.Add(google);
                 card.Add(apple);
-                // Any Auto still set here is a provider login. Every prefix other than "apple"
-                // falls back to Google.
-                if (Auto != null)
+                // Any Auto still set here, but a guest one (guests not allowed), is a provider login.
+                // Every prefix other than "apple" falls back to Google.
+                if (Auto != null && !Auto.StartsWith("guest", System.StringComparison.Ordinal))
                 {
                     var parts = Auto.Split(':');
                     Auto = null;

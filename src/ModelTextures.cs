@@ -33,7 +33,7 @@ namespace KeelToOrbit
             /// </summary>
             public Task<IDownload> Request(Uri url)
                 => url.Host == Host
-                    ? Task.FromResult<IDownload>(new NameDownload(url.AbsolutePath.TrimStart('/')))
+                    ? Task.FromResult<IDownload>(new NameDownload(Uri.UnescapeDataString(url.AbsolutePath.TrimStart('/'))))
                     : web.Request(url);
 
             /// <summary>

@@ -70,6 +70,7 @@ namespace KeelToOrbit
                         Json = original
                     };
                 }
+                gltf.Dispose();
             }
             catch (ApiException e)
             {

@@ -83,9 +83,11 @@ namespace KeelToOrbit
                 hub.localPosition = At(s["at"]);
                 var part = new GameObject("Część").transform;
                 part.SetParent(hub, false);
-                // A part that fails to load, or finishes after the component is destroyed, is
-                // skipped. Its empty hub stays in place.
-                if (!await Models.Fill(part, "lot/" + (string)s["part"]) || this == null) continue;
+                // A part that fails to load is skipped and its empty hub stays in place; once the
+                // component is destroyed, the build stops.
+                var loaded = await Models.Fill(part, "lot/" + (string)s["part"]);
+                if (this == null) return;
+                if (!loaded) continue;
                 part.localScale = Vector3.one * scale;
                 if (s["mirror"] is JArray m && m.Count == 3)
                     part.localScale = Vector3.Scale(part.localScale, new Vector3((float)m[0], (float)m[2], (float)m[1]));

@@ -242,7 +242,7 @@ namespace KeelToOrbit
                 // walking, not to work.
                 foreach (var p in plot.Crew) if (p.State != "greet") { p.State = "work"; p.Timer = 3 + Random.value * 4; }
             }
-            else foreach (var p in persons) if (p.State == "work") { p.State = "walk"; p.To = NextNode(p); }
+            else foreach (var p in persons) if (p.State == "work") p.State = "walk";
         }
 
         /// Następny węzeł: czasem most do sąsiada, zwykle dalej po chodniku, bez zawracania.
@@ -369,13 +369,12 @@ namespace KeelToOrbit
                     var nxt = nodes[p.To];
                     float dx = nxt.X - p.X, dz = nxt.Z - p.Z, d = Mathf.Sqrt(dx * dx + dz * dz);
                     float step = p.Speed * dt;
-                    // Arriving snaps exactly onto the node and makes it From, which NextNode
-                    // relies on to avoid turning back.
-                    if (d <= step) { p.X = nxt.X; p.Z = nxt.Z; p.From = p.To;
+                    // Arriving snaps exactly onto the node; the next node is chosen while From is
+                    // still the node left behind, which NextNode relies on to avoid turning back.
+                    if (d <= step) { p.X = nxt.X; p.Z = nxt.Z; var next = NextNode(p); p.From = p.To; p.To = next;
                         // At a construction plot arrivals stop to work 60% of the time, elsewhere
                         // 22% of arrivals idle briefly with a random slow turn rate in Look.
                         if (Random.value < (building ? 0.6f : 0.22f)) { p.State = building ? "work" : "idle"; p.Timer = building ? 3 + Random.value * 4 : 1.2f + Random.value * 2.5f; p.Look = (Random.value - 0.5f) * 1.6f; }
-                        else p.To = NextNode(p);
                     }
                     else { p.X += dx / d * step; p.Z += dz / d * step; wantYaw = Mathf.Atan2(dx, dz); }
                     p.Phase += dt * p.Speed * 4.4f;
@@ -389,7 +388,8 @@ namespace KeelToOrbit
                     if (p.State == "greet") { wantYaw = Mathf.Atan2(-camL.x - p.X, camL.z - p.Z); armX = 2.5f + Mathf.Sin(t * 11) * 0.3f; }
                     else if (p.State == "work") { armX = -1.1f + Mathf.Sin(t * 8 + i) * 0.8f; armZ = 0.2f; bob = Mathf.Max(0, Mathf.Sin(t * 8 + i)) * 0.03f; }
                     else wantYaw = p.Yaw + p.Look * dt;
-                    if (p.Timer <= 0) { p.State = "walk"; p.To = NextNode(p); }
+                    // To is still the node the walker was heading for when it stopped.
+                    if (p.Timer <= 0) p.State = "walk";
                 }
 
                 // skręt zawsze najkrótszą drogą (bez przeskoku 350°)

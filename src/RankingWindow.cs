@@ -26,7 +26,7 @@ namespace KeelToOrbit
                 // the user has already left.
                 if (kind == wanted) Render(d);
             }
-            catch (ApiException e) { body.Clear(); body.Add(Ui.Text(e.Message, "error")); }
+            catch (ApiException e) { if (kind == wanted) { body.Clear(); body.Add(Ui.Text(e.Message, "error")); } }
         }
 
         void Render(JObject data)

@@ -177,10 +177,11 @@ namespace KeelToOrbit
             holder.SetParent(transform, false);
             var hull = holder;
             var path = RoomScene.ShipModel(defId);
-            // The model load is awaited, so another SetShip call can replace or destroy the holder
+            // The model loads are awaited, so another SetShip call can replace or destroy the holder
             // meanwhile; if this hull is gone or no longer the current one, the result is dropped.
             if (!await Models.Fill(hull, path) || hull == null || hull != holder) return;
             var raw = await Models.Load(path);
+            if (hull == null || hull != holder) return;
             var meta = raw?.Ship;
             Bounds mb = Models.LocalBoundsOf(hull);
             // Metadata values win over measured bounds; the Max floors keep L at least 1 so the

@@ -26,14 +26,15 @@ public class ReportsWindow {
   public static void SetUnread(JToken n) { UnreadChanged?.Invoke(Math.Max(0, (int?)n ?? 0)); }
   public static async Task Poll() { try { SetUnread((await Api.Get("/api/reports/unread"))["unread"]); } catch (ApiException) {} }
   /// <summary>
-  /// Set by OpenNth and reset to 0 in Log the first time a report with shots renders, so later
-  /// reloads of the list do not jump into a report again.
+  /// Set by OpenNth and reset to 0 in Log the first time a report with shots renders, or when the
+  /// window goes back from a report to the list, so later reloads do not jump into a report again.
   /// </summary>
   int auto;                 // потребляется при рендере — иначе перерисовки снова откроют
 
   void Show() { body = Window.Open(Tr.T("game.reports.title")); Load(); }
 
   async Task Load() {
+    if (openId != null) auto = 0; // назад из отчёта — к списку
     openId = null;
     if (list == null) body.Add(Ui.Text(Tr.T("common.loading"), "why"));
     try {

@@ -107,7 +107,7 @@ namespace KeelToOrbit {
                 for (int i = 1; i <= tubular; i++) {
                     int a = (tubular + 1) * j + i - 1, b = (tubular + 1) * (j - 1) + i - 1;
                     int c = (tubular + 1) * (j - 1) + i, d = (tubular + 1) * j + i;
-                    tri.AddRange(new[] { a, d, b, b, d, c });
+                    tri.AddRange(new[] { a, b, d, b, c, d });
                 }
             }
             m = new Mesh { name = "Torus" };

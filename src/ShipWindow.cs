@@ -16,7 +16,7 @@ namespace KeelToOrbit
     {
         ScrollView body;
         string fleetId;
-        string message;
+        string message, loadError;
         string shown;
         string highlighted;
         JObject data, units;
@@ -74,10 +74,13 @@ namespace KeelToOrbit
                 // Unit definitions are fetched once; the ship itself comes from /api/base.
                 if (units == null) units = await Ui.Units();
                 data = await Api.Get("/api/base");
+                // A load that works again clears its own earlier failure, not an action's message.
+                if (message == loadError) message = null;
+                loadError = null;
             }
             catch (ApiException e)
             {
-                message = e.Message;
+                message = loadError = e.Message;
             }
             finally
             {

@@ -150,7 +150,7 @@ namespace KeelToOrbit
             var need = (int)Math.Max(0, Math.Ceiling((finish - Ui.Now - FreeWindowMs) / 60000.0));
             // Smart finish first spends all owned minutes. Only the shortfall goes to gold.
             var smart = Math.Max(0, need - HaveMinutes);                   // минуты, которые не покрыть своими ускорителями
-            var price = smart > 0 ? Cheapest(smart, Prices) : 0;            // смарт-финиш по голде — ровно добить
+            var price = smart > 0 ? Cheapest(smart, new JObject(Prices.Properties().Where(p => int.TryParse(p.Name, out var m) && Sold(m) != null))) : 0;            // смарт-финиш по голде — ровно добить
             // Подпись только из того, что меняется не по часам (осталось — тикает раз в секунду, его не в подпись).
             var sig = Newtonsoft.Json.JsonConvert.SerializeObject(new object[] { name, finish, free, need, HaveMinutes, Gold, price, Own, Prices, GoldTime, message, Api.Lang });
             // Skipping the rebuild on the 1-second ticks keeps the button elements alive, so a

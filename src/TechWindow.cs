@@ -24,7 +24,7 @@ public class TechWindow
 	static string tab = "all";		// base.js research-tab
 	ScrollView body;
 	JObject data;
-	string notice, error;
+	string notice, error, loadError;
 	bool freeShown;
 	long heldAt;		// when a slider drag began, redraws wait for it.
 
@@ -44,8 +44,14 @@ public class TechWindow
 
 	async Task Load()
 	{
-		try { data = await Api.Get("/api/base"); }
-		catch (ApiException e) { error = e.Message; }
+		try
+		{
+			data = await Api.Get("/api/base");
+			// A load that works again clears its own earlier failure, not an action's error.
+			if (error == loadError) error = null;
+			loadError = null;
+		}
+		catch (ApiException e) { error = loadError = e.Message; }
 		Render();
 	}
 

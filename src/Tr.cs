@@ -264,10 +264,10 @@ public static class Tr {
 
     /// <summary>
     /// Whole numbers get no decimals and any fraction gets exactly one: 3 → "3", 2.45 → "2.5"
-    /// (culture rounding), 1234.5 → "1,234.5" in en-US or "1 234,5" in pl-PL. The "N" format adds
-    /// group separators.
+    /// (culture rounding), 2.97 → "3" (whole once rounded), 1234.5 → "1,234.5" in en-US or
+    /// "1 234,5" in pl-PL. The "N" format adds group separators.
     /// </summary>
-    public static string Num(double n) => Num(n, n % 1 == 0 ? 0 : 1); // I18N.num: 1 decimal, no trailing .0
+    public static string Num(double n) => Num(n, Math.Round(n, 1, MidpointRounding.AwayFromZero) % 1 == 0 ? 0 : 1); // I18N.num: 1 decimal, no trailing .0
     public static string Num(double n, int decimals) => n.ToString("N" + decimals, Culture);
 
     // I18N.compact — short form for the resource badges from a million up.

@@ -16,7 +16,7 @@ namespace KeelToOrbit
 
         ScrollView body;
         JObject data, units;
-        string notice, error;
+        string notice, error, loadError;
         bool freeShown;
 
         void Show()
@@ -34,8 +34,11 @@ namespace KeelToOrbit
                 // is still rendered under the error.
                 units = await Ui.Units();
                 data = await Api.Get("/api/base");
+                // A load that works again clears its own earlier failure, not an action's error.
+                if (error == loadError) error = null;
+                loadError = null;
             }
-            catch (ApiException ex) { error = ex.Message; }
+            catch (ApiException ex) { error = loadError = ex.Message; }
             Render();
         }
 

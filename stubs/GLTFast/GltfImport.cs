@@ -86,6 +86,14 @@ namespace GLTFast
             }
         }
 
+        /// <summary>Frees the meshes and materials this import built.</summary>
+        public void Dispose()
+        {
+            foreach (var m in meshes ?? Array.Empty<(UnityEngine.Mesh, UnityEngine.Material[])>()) UnityEngine.Object.Destroy(m.Item1);
+            foreach (var m in (materials ?? Array.Empty<UnityEngine.Material>()).Append(defaultMaterial)) if (m != null) UnityEngine.Object.Destroy(m);
+            (root, meshes, materials, defaultMaterial) = (null, null, null, null);
+        }
+
         static bool Fail(string message)
         {
             Debug.LogError(message);

@@ -183,8 +183,9 @@ namespace UnityEngine.InputSystem.EnhancedTouch
 {
     public static class EnhancedTouchSupport
     {
-        // Touches are always tracked here; enabling only has to exist.
+        // Touches are always tracked here; enabling and disabling only have to exist.
         public static void Enable() { }
+        public static void Disable() { }
     }
 
     public readonly struct Touch

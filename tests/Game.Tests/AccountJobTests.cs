@@ -257,6 +257,12 @@ namespace KeelToOrbit.Tests
             Wait(() => Shots().Length == 2, "shot log not open");
             Assert.True(Shots()[0].ClassListContains("ours"));
             Assert.True(Shots()[1].ClassListContains("theirs"));
+
+            // A report without a shot log: Back shows the list and stays there.
+            Window.Close();
+            ReportsWindow.OpenNth(1);
+            Press("game.reports.back");
+            Wait(() => All().Count(e => e.ClassListContains("rep-row")) == 2, "no list");
         }
 
         [Fact]

@@ -150,6 +150,30 @@ namespace KeelToOrbit.Tests
         }
 
         [Fact]
+        public void WalkersGoOnAtEachNodeWithoutTurningBack()
+        {
+            AtBase();
+            Wait(() => App.I.Scene3D.People != null);
+            var people = App.I.Scene3D.People;
+            const System.Reflection.BindingFlags own = System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance;
+            System.Collections.IList Field(string name) => (System.Collections.IList)typeof(People).GetField(name, own).GetValue(people);
+            object Get(object o, string f) => o.GetType().GetField(f).GetValue(o);
+            var (nodes, persons) = (Field("nodes"), Field("persons"));
+            int arrivals = 0;
+            for (int round = 0; round < 10; round++)
+            {
+                // Walkers off the bridges are set on the node they head for; the next frame they arrive.
+                var walkers = persons.Cast<object>().Where(w => (string)Get(w, "State") == "walk"
+                    && ((System.Collections.IList)Get(nodes[(int)Get(w, "To")], "Bridge")).Count == 0).Select(w => (w, from: (int)Get(w, "From"))).ToList();
+                foreach (var (w, _) in walkers)
+                    foreach (var f in new[] { "X", "Z" }) w.GetType().GetField(f).SetValue(w, Get(nodes[(int)Get(w, "To")], f));
+                FrameLoop.Step();
+                foreach (var (w, from) in walkers) { arrivals++; Assert.NotEqual(from, (int)Get(w, "To")); }
+            }
+            Assert.True(arrivals >= 20, arrivals + " arrivals");
+        }
+
+        [Fact]
         public void ShipWindowRefitsAndRaisesTier()
         {
             var p = AtBase(q => q.Res["metal"] = 0);

@@ -50,6 +50,18 @@ namespace KeelToOrbit.Tests
         }
 
         [Fact]
+        public void TorusFacesOutward()
+        {
+            var m = Shapes.Torus(13.25f, 0.3f, 6, 48, Mathf.PI * 1.15f);
+            var (v, n, t) = (m.vertices, m.normals, m.triangles);
+            for (int i = 0; i < t.Length; i += 3)
+            {
+                var face = Vector3.Cross(v[t[i + 1]] - v[t[i]], v[t[i + 2]] - v[t[i]]);
+                Assert.True(Vector3.Dot(face, n[t[i]] + n[t[i + 1]] + n[t[i + 2]]) > 0, $"triangle {i / 3} faces inward");
+            }
+        }
+
+        [Fact]
         public void DisabledActShowsItsReason()
         {
             var off = Ui.Act("Go", () => Task.CompletedTask, new JObject { ["ok"] = false, ["reason"] = "Too poor" });

@@ -28,6 +28,13 @@ namespace KeelToOrbit.Tests
         }
 
         [Fact]
+        public void TextureNameComesBackUnescaped()
+        {
+            var d = Await(new ModelTextures.Provider().Request(new Uri("https://tekstury.kto/stal ciemna_łódź")));
+            Assert.Equal("stal ciemna_łódź", d.Text);
+        }
+
+        [Fact]
         public void FailedDownloadIsNotRetried()
         {
             Reset();

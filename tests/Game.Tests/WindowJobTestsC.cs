@@ -236,5 +236,21 @@ namespace KeelToOrbit.Tests
             Wait("The flyer is back in its dock");
             Assert.Equal((2, null), On(p, (p, _) => (p.Flyer.Tier, p.Flyer.Location)));
         }
+
+        [Fact]
+        public void FlyerAttackCountdownTurnsIntoTheFight()
+        {
+            var p = AtBase((p, _) => p.Flyer.Unlocked = true);
+            // No room runs the fight, so the server's data stays the same once the start passes.
+            Set(p, (p, _) => p.Flyer.Attack = new FlyerAttack { BossId = "b3", RoomId = "s1", StartsAt = Ui.Now + 3000, Slot = 1 });
+            try
+            {
+                FlyerWindow.Open();
+                Wait("game.flyer.attack.startsIn");
+                Wait("game.flyer.attack.fighting");
+                Off("game.flyer.attack.cancel", null);
+            }
+            finally { Set(p, (p, _) => p.Flyer.Attack = null); }
+        }
     }
 }
