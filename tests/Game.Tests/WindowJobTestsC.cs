@@ -242,7 +242,7 @@ namespace KeelToOrbit.Tests
         {
             var p = AtBase((p, _) => p.Flyer.Unlocked = true);
             // No room runs the fight, so the server's data stays the same once the start passes.
-            Set(p, (p, _) => p.Flyer.Attack = new FlyerAttack { BossId = "b3", RoomId = "s1", StartsAt = Ui.Now + 3000, Slot = 1 });
+            Set(p, (p, _) => p.Flyer.Attack = new FlyerAttack { BossId = "b3", RoomId = "s1", StartsAt = Ui.Now + 5000, Slot = 1 });
             try
             {
                 FlyerWindow.Open();
