@@ -116,10 +116,8 @@ namespace KeelToOrbit
             builtKey = key;
             if (mapRoot != null)
             {
-                // The map's own meshes and nebula materials go with it; the rings, the fleet dot and
-                // the cached colours stay shared.
-                foreach (var mf in mapRoot.GetComponentsInChildren<MeshFilter>())
-                    if (mf.sharedMesh != homeRing && mf.sharedMesh != selectRing && mf.sharedMesh != dot) Destroy(mf.sharedMesh);
+                // The nebula materials go with the map's own meshes; the cached colours stay shared.
+                DestroyMeshes(mapRoot);
                 foreach (var mr in mapRoot.GetComponentsInChildren<MeshRenderer>()) if (mr.name == "Mgławica") Destroy(mr.sharedMaterial);
                 Destroy(mapRoot.gameObject);
             }
@@ -347,6 +345,14 @@ namespace KeelToOrbit
             }
         }
 
+        /// <summary>Destroys the meshes made for objects under root (stars, links, nebulae, routes); the
+        /// rings and the fleet dot stay shared.</summary>
+        void DestroyMeshes(Transform root)
+        {
+            foreach (var mf in root.GetComponentsInChildren<MeshFilter>())
+                if (mf.sharedMesh != homeRing && mf.sharedMesh != selectRing && mf.sharedMesh != dot) Destroy(mf.sharedMesh);
+        }
+
         Transform Add(string name, Mesh mesh, Material material, Transform parent = null)
         {
             var go = new GameObject(name, typeof(MeshFilter), typeof(MeshRenderer));
@@ -385,8 +391,7 @@ namespace KeelToOrbit
             // Old markers are removed even when no map exists, so no stale rings remain.
             if (marks != null)
             {
-                // Each route line has its own mesh.
-                foreach (var mf in marks.GetComponentsInChildren<MeshFilter>()) if (mf.name == "Trasa") Destroy(mf.sharedMesh);
+                DestroyMeshes(marks);
                 Destroy(marks.gameObject);
             }
             if (mapRoot == null) return;

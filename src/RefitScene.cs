@@ -179,7 +179,7 @@ namespace KeelToOrbit
             var path = RoomScene.ShipModel(defId);
             // The model loads are awaited, so another SetShip call can replace or destroy the holder
             // meanwhile; if this hull is gone or no longer the current one, the result is dropped.
-            if (!await Models.Fill(hull, path) || hull == null || hull != holder) return;
+            if (!await Models.Fill(hull, path)) return;
             var raw = await Models.Load(path);
             if (hull == null || hull != holder) return;
             var meta = raw?.Ship;
