@@ -275,7 +275,7 @@ namespace KeelToOrbit
             var bar = Ui.Row("progress", Ui.Text(Tr.T("game.academy.training") + ": "
                 + (Officer((string)job["commanderId"]) is JObject trainee ? Name(trainee) : (string)job["commanderId"]), null), Ui.Eta(finish));
             // 300 seconds is the five-minute free-finish window.
-            if (Ui.Left(finish) <= 300)
+            if (Ui.Left(finish) <= Ui.FreeFinishSeconds)
             {
                 freeShown = true;
                 bar.Add(Ui.Act(Tr.T("game.freeFinish"), () => Do("/api/base/finish-free", new { queue = "academy" })));
@@ -752,7 +752,7 @@ namespace KeelToOrbit
             // before the server calls it done and drops the job.
             if (!crew && officerId == null && !freeShown
                 && A?["job"] is JObject job && (string)job["kind"] == "train"
-                && Ui.Left((long)job["finishAt"]) <= 300)
+                && Ui.Left((long)job["finishAt"]) <= Ui.FreeFinishSeconds)
                 Render();
         }
     }

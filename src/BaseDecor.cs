@@ -13,7 +13,7 @@ namespace KeelToOrbit
     /// </summary>
     public class BaseDecor : MonoBehaviour
     {
-        private const float ModelScale = 6.6666665f;
+        private const float ModelScale = 25f / 3.75f;
         private const float FlagW = 1.6f, FlagH = 1.2f;
         private const int FlagCols = 16, FlagRows = 6;
 

@@ -12,7 +12,7 @@ namespace KeelToOrbit
     /// </summary>
     public class BaseScene : MonoBehaviour
     {
-        private const float S = 20f, T = 1.2f, PlotR = 14f, ModelScale = 6.6666665f;
+        private const float S = 20f, T = 1.2f, PlotR = 14f, ModelScale = 25f / 3.75f;
         private const float DeckRadius = 105f;
         private readonly Dictionary<string, GameObject> buildings = new Dictionary<string, GameObject>();
         private Transform root;

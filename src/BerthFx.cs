@@ -232,7 +232,7 @@ namespace KeelToOrbit
         {
             Mats();
             // przechył na burtę — widać od razu, że to wrak.
-            ship.localRotation *= Quaternion.Euler(0, 0, 12.605072f);
+            ship.localRotation *= Quaternion.Euler(0, 0, ShipVisuals.WreckList);
             // kadłub osiada nieco niżej.
             ship.localPosition += Vector3.down * (length * .03f);
 

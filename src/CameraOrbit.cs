@@ -153,13 +153,13 @@ namespace KeelToOrbit
                 var mid = new Vector2(Screen.width, Screen.height) * .5f;
                 // Moving the point under the centre by walk·600·dt pixels makes the pan speed
                 // depend on the screen scale.
-                Pan(mid, mid - walk * (600 * dt));
+                Pan(mid, mid - walk * (KeyNav.PanSpeed * dt));
                 lastInput = Time.unscaledTime;
             }
             if (yaw != Vector2.zero)
             {
-                this.yaw   += yaw.x * 60 * dt;
-                this.pitch += yaw.y * 40 * dt;
+                this.yaw   += yaw.x * KeyNav.YawSpeed * dt;
+                this.pitch += yaw.y * KeyNav.PitchSpeed * dt;
                 lastInput = Time.unscaledTime;
             }
         }

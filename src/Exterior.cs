@@ -121,7 +121,7 @@ namespace KeelToOrbit
             sun.transform.SetParent(transform, false);
             sun.type = LightType.Directional;
             sun.color = look.LightSun;
-            sun.intensity = look.Sun * 0.53051645f;
+            sun.intensity = look.Sun * EraLook.LightScale;
             sun.shadows = Gfx.SunShadows;
             Vector3 sd = look.SunDir;
             // The X component is negated to match the mirrored station space. LookRotation takes
@@ -143,9 +143,9 @@ namespace KeelToOrbit
             var l = EraLook.Of(6);
             l.Apply(true);
             RenderSettings.ambientMode = UnityEngine.Rendering.AmbientMode.Trilight;
-            RenderSettings.ambientSkyColor = (l.HemiSky.linear * l.Hemi * 0.53051645f).gamma;
-            RenderSettings.ambientEquatorColor = (Color.Lerp(l.HemiSky.linear, l.HemiGround.linear, 0.5f) * l.Hemi * 0.53051645f).gamma;
-            RenderSettings.ambientGroundColor = (l.HemiGround.linear * l.Hemi * 0.53051645f).gamma;
+            RenderSettings.ambientSkyColor = (l.HemiSky.linear * l.Hemi * EraLook.LightScale).gamma;
+            RenderSettings.ambientEquatorColor = (Color.Lerp(l.HemiSky.linear, l.HemiGround.linear, 0.5f) * l.Hemi * EraLook.LightScale).gamma;
+            RenderSettings.ambientGroundColor = (l.HemiGround.linear * l.Hemi * EraLook.LightScale).gamma;
             if (sun != null) sun.shadows = Gfx.SunShadows;
         }
 

@@ -173,7 +173,7 @@ namespace KeelToOrbit
             cx = minX + w / 2; cy = minY + h / 2;
             float hw = w * k / 2, hd = h * k / 2;
             var corners = new[] { new Vector3(-hw, 0, -hd), new Vector3(hw, 0, -hd), new Vector3(hw, 0, hd), new Vector3(-hw, 0, hd) };
-            var rot = Quaternion.Euler(58, 0, 0);
+            var rot = Quaternion.Euler(MapCamera.Pitch, 0, 0);
             float lo = 10, hi = 5000;
             // This binary search runs between distances 10 and 5000. After 26 halvings the step is
             // far below one unit. The smallest distance kept is the one that puts all four map

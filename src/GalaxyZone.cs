@@ -303,12 +303,12 @@ public class MapCamera : MonoBehaviour {
             var s = new Vector2(Screen.width, Screen.height) / 2f;
             // Panning by the difference between two ground points keeps the ground under the
             // screen centre tracking the key motion at any distance or pitch.
-            Vector3 drag = Ground(s) - Ground(s - pan * (600f * dt));
+            Vector3 drag = Ground(s) - Ground(s - pan * (KeyNav.PanSpeed * dt));
             goalTarget += drag; Target += drag;    // cel i widok razem: bez dolepiania animacji
         }
         if (turn != Vector2.zero) {
-            yaw += turn.x * 60f * dt;
-            pitch = Mathf.Clamp(pitch + turn.y * 40f * dt, MinPitch, MaxPitch);
+            yaw += turn.x * KeyNav.YawSpeed * dt;
+            pitch = Mathf.Clamp(pitch + turn.y * KeyNav.PitchSpeed * dt, MinPitch, MaxPitch);
         }
     }
 

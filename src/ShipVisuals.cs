@@ -16,7 +16,7 @@ namespace KeelToOrbit
         private const float BarWidth = 2.4f;
         private const float BarHeight = 0.22f;
         private const float BarY = 1.9f;
-        private const float WreckList = 12.605072f;
+        internal const float WreckList = 12.605072f;
         private const float WreckSink = -0.26f;
         private const float AlphaGamma = 1.5f;
         private static readonly Vector2[][] Formation = {

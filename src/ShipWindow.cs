@@ -241,7 +241,7 @@ namespace KeelToOrbit
                     Ui.Eta(at));
                 // Within five minutes of the finish the free button is offered at once. Further
                 // out, only a wake time is recorded, and Tick repaints when it arrives.
-                if (Ui.Left(at) <= 300) row.Add(Ui.Act(Tr.T("views3d.panel.finishFree"), () => Do("/api/base/finish-free", new { kind = "shipTier" }), null, "sp-free"));
+                if (Ui.Left(at) <= Ui.FreeFinishSeconds) row.Add(Ui.Act(Tr.T("views3d.panel.finishFree"), () => Do("/api/base/finish-free", new { kind = "shipTier" }), null, "sp-free"));
                 else WatchFree(at);
                 body.Add(row);
                 return;
@@ -331,7 +331,7 @@ namespace KeelToOrbit
                     card.Add(Ui.Row("progress", Ui.Text(Tr.T("views3d.panel.refit.doing", ("level", Tr.Num(lvl + 1))), null), Ui.Eta(at)));
                     // Same rule as the tier raise. Only the module currently being worked on
                     // carries a countdown.
-                    if (Ui.Left(at) <= 300) card.Add(Ui.Act(Tr.T("views3d.panel.finishFree"), () => Do("/api/base/finish-free", new { kind = "shipRefit" }), null, "sp-free"));
+                    if (Ui.Left(at) <= Ui.FreeFinishSeconds) card.Add(Ui.Act(Tr.T("views3d.panel.finishFree"), () => Do("/api/base/finish-free", new { kind = "shipRefit" }), null, "sp-free"));
                     else WatchFree(at);
                 }
                 else

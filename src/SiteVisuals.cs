@@ -485,7 +485,7 @@ namespace KeelToOrbit
             fill.localScale = new Vector3(w, BarHeight, 1);
             // Keeps the left edge pinned at -1.7, half of BarWidth 3.4, so the fill drains toward
             // the left: at f = 0.5, w = 1.7 and the centre sits at -0.85.
-            fill.localPosition = new Vector3(-1.7f + w / 2, fill.localPosition.y, fill.localPosition.z);
+            fill.localPosition = new Vector3(-BarWidth / 2 + w / 2, fill.localPosition.y, fill.localPosition.z);
         }
 
         // kopula tarczy: polkula generowana w kodzie, bez glb

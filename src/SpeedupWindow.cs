@@ -52,7 +52,7 @@ namespace KeelToOrbit
 
         // --- данные ---------------------------------------------------------------
 
-        private double FreeWindowMs => (double?)data?["freeFinishSeconds"] * 1000 ?? 300 * 1000;
+        private double FreeWindowMs => (double?)data?["freeFinishSeconds"] * 1000 ?? Ui.FreeFinishSeconds * 1000;
         private JObject Prices => data?["speedupPrices"] as JObject ?? new JObject();
         private double Gold => Math.Floor((double?)data?["gold"] ?? 0);
         private JObject GoldTime => data?["goldTime"] as JObject;

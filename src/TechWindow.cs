@@ -414,7 +414,7 @@ public class TechWindow
 	void AddFinishButtons(VisualElement row, long finishAt)
 	{
 		// base.js canFreeFinishNow().
-		if (Ui.Left(finishAt) <= 300)
+		if (Ui.Left(finishAt) <= Ui.FreeFinishSeconds)
 		{
 			freeShown = true;
 			row.Add(Ui.Act(Tr.T("game.freeFinish"),
@@ -548,7 +548,7 @@ public class TechWindow
 		if (Ui.TickEtas(body)) _ = Load();
 		else if (!freeShown && data["research"] is JObject r
 			&& Jobs(r).FirstOrDefault() is JObject j
-			&& Ui.Left((long)j["finishAt"]) <= 300) Render();
+			&& Ui.Left((long)j["finishAt"]) <= Ui.FreeFinishSeconds) Render();
 	}
 }
 }

@@ -278,7 +278,7 @@ namespace KeelToOrbit
                     ("ship", fixing != null ? Name(fixing) : "—")), null), Ui.Eta(at));
                 // With 300 seconds or less left, the finish is offered for free. Otherwise the
                 // speed-up window is opened; at 301 seconds left it is still the speed-up button.
-                if (Ui.Left(at) <= 300) { freeShown = true; row.Add(
+                if (Ui.Left(at) <= Ui.FreeFinishSeconds) { freeShown = true; row.Add(
                     Ui.Act(Tr.T("game.freeFinish"), () => Do("/api/base/finish-free", new { kind = "repair" }))); }
                 else row.Add(new Button(() => SpeedupWindow.Open("repair"))
                     { text = Tr.T("views3d.speedup.title") });
@@ -327,7 +327,7 @@ namespace KeelToOrbit
             var j = (data["repair"] as JObject)?["inProgress"] as JObject;
             // Mirrors the test in Repairs: a repair waiting for its fleet shows no timer, and 300
             // seconds is the free-finish threshold used there.
-            if (j != null && (bool?)data["repair"]?["waitingForFleet"] != true && Ui.Left((long)j["finishAt"]) <= 300) Render();
+            if (j != null && (bool?)data["repair"]?["waitingForFleet"] != true && Ui.Left((long)j["finishAt"]) <= Ui.FreeFinishSeconds) Render();
         }
     }
 }
