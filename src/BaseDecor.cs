@@ -308,7 +308,7 @@ namespace KeelToOrbit
             var pulse = 0.6f + 0.4f * Mathf.Max(0f, Mathf.Sin(time * 3.5f));    // pulsowanie migacza
             // The pulse runs from 0.6 to 1.0, so a blinker's scale moves between about 0.144 and
             // 0.24 world units. This overrides the 0.24 set when the blinker was mounted.
-            foreach (var light in blinks) { light.rotation = face; light.localScale = Vector3.one * (FlagW * pulse / ModelScale); }
+            foreach (var light in blinks) { light.rotation = face; light.localScale = Vector3.one * (1.6f * pulse / ModelScale); }
 
             for (var i = 0; i < turrets.Count; i++)
                 if (turrets[i] != null)

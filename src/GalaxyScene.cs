@@ -327,7 +327,7 @@ namespace KeelToOrbit
             int neb = 0;
             foreach (var region in GalaxyRegions.Build(rooms, colorKeys))
             {
-                region.LabelAt = World(region.Centre.x, region.Centre.y) + Vector3.up * FogGlow;
+                region.LabelAt = World(region.Centre.x, region.Centre.y) + Vector3.up * 0.4f;
                 Regions.Add(region);
                 // This region keeps its label but gets no nebula or outline.
                 if (region.Key == "przestworza") continue;

@@ -104,7 +104,7 @@ namespace KeelToOrbit
                 lights.Add((tex, (float?)l["blink"] ?? 0, (float?)l["phase"] ?? 0, (float?)l["flash"] ?? 0));
             }
             foreach (var g in (info["glow"] as JArray) ?? new JArray())
-                Glow(glow, (string)g["color"] ?? "#9fd8ff", ((float?)g["size"] ?? MPerUnit) / 10f * scale, At(g["at"]), 0.7f);
+                Glow(glow, (string)g["color"] ?? "#9fd8ff", ((float?)g["size"] ?? 1.5f) / 10f * scale, At(g["at"]), 0.7f);
 
             var fp = info["flight"] as JObject ?? new JObject();
             bool cw = (bool?)fp["clockwise"] == true;
@@ -139,9 +139,9 @@ namespace KeelToOrbit
             var r = go.GetComponent<MeshRenderer>();
             var m = new Material(template);
             ColorUtility.TryParseHtmlString(hex, out var c);
-            // Alpha is raised to the power MPerUnit (1.5). For example, 0.95 becomes about 0.926
+            // Alpha is raised to the power 1.5. For example, 0.95 becomes about 0.926
             // and 0.7 about 0.586.
-            c.a = Mathf.Pow(alpha, MPerUnit);
+            c.a = Mathf.Pow(alpha, 1.5f);
             m.SetColor("_BaseColor", c);
             m.SetTexture("_BaseMap", ShipVisuals.Glow);
             r.sharedMaterial = m;

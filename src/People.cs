@@ -378,7 +378,7 @@ namespace KeelToOrbit
                     }
                     else { p.X += dx / d * step; p.Z += dz / d * step; wantYaw = Mathf.Atan2(dx, dz); }
                     p.Phase += dt * p.Speed * 4.4f;
-                    legA = Scale; armA = 0.42f; bob = Mathf.Abs(Mathf.Sin(p.Phase)) * 0.05f;
+                    legA = 0.55f; armA = 0.42f; bob = Mathf.Abs(Mathf.Sin(p.Phase)) * 0.05f;
                 }
                 else
                 {
