@@ -8,7 +8,7 @@ using static KeelToOrbit.Tests.Harness;
 
 namespace KeelToOrbit.Tests
 {
-    /// <summary>The base's rules that had a fault (issue 4): exterior camera, deck mesh, disabled actions.</summary>
+    /// <summary>The base's rules that had a fault: exterior camera, deck mesh, disabled actions.</summary>
     public class BaseLogicTests
     {
         static void ToBase()

@@ -6,7 +6,7 @@ using Xunit;
 
 namespace KeelToOrbit.Tests
 {
-    /// <summary>The galaxy's client-side rules: room search (issue 2) and region hulls (issue 4).</summary>
+    /// <summary>The galaxy's client-side rules: room search and region hulls.</summary>
     public class GalaxyLogicTests
     {
         static List<GalaxyScene.Room> Rooms(params (string name, float x, float y)[] rs) =>

@@ -10,7 +10,7 @@ using static KeelToOrbit.Tests.Harness;
 
 namespace KeelToOrbit.Tests
 {
-    /// <summary>Issue 10: the live room (RoomLink over the room client) against the server stand-in's map_room.</summary>
+    /// <summary>The live room (RoomLink over the room client) against the server stand-in's map_room.</summary>
     public class RoomLinkTests
     {
         /// <summary>A guest logged in through the App and settled on its base; gives the player id.</summary>

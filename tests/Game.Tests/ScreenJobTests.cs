@@ -7,7 +7,7 @@ using static KeelToOrbit.Tests.Harness;
 
 namespace KeelToOrbit.Tests
 {
-    /// <summary>The server jobs of issue 6 through the client's own screens: login, base, upgrade, travel.</summary>
+    /// <summary>The server jobs through the client's own screens: login, base, upgrade, travel.</summary>
     public class ScreenJobTests
     {
         static bool OnBase() => Session.PlayerId != null && App.I.Scene3D.gameObject.activeSelf;

@@ -7,7 +7,7 @@ using static KeelToOrbit.Tests.Harness;
 
 namespace KeelToOrbit.Tests
 {
-    /// <summary>App's start (issue 7): the offline card and its retry, the language switch, the start options.</summary>
+    /// <summary>App's start: the offline card and its retry, the language switch, the start options.</summary>
     public class StartFlowTests
     {
         static VisualElement LoginCard() => App.I.Root.Q<TextField>()?.parent;

@@ -6,7 +6,7 @@ using static KeelToOrbit.Tests.Harness;
 
 namespace KeelToOrbit.Tests
 {
-    /// <summary>Issue 14, part A: the academy, missions, reports and admiralty windows doing their main job against the server.</summary>
+    /// <summary>The academy, missions, reports and admiralty windows doing their main job against the server.</summary>
     public class WindowJobTestsA
     {
 

@@ -7,7 +7,7 @@ using static KeelToOrbit.Tests.Harness;
 
 namespace KeelToOrbit.Tests
 {
-    /// <summary>Issue 14, part B: the main job of the shop, research, account and events windows against the server stand-in.</summary>
+    /// <summary>The main job of the shop, research, account and events windows against the server stand-in.</summary>
     public class WindowJobTestsB
     {
         /// <summary>A fresh guest on the desktop build, at the base.</summary>
