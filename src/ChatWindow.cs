@@ -146,8 +146,8 @@ namespace KeelToOrbit
 
             // ChatOpen follows panel attachment, so a box removed by a screen rebuild counts as
             // closed until Reattach adds it again.
-            frame.RegisterCallback<AttachToPanelEvent>(_ => { Social.ChatOpen = true; Social.MarkRead(); }, TrickleDown.NoTrickleDown);
-            frame.RegisterCallback<DetachFromPanelEvent>(_ => Social.ChatOpen = false, TrickleDown.NoTrickleDown);
+            frame.RegisterCallback<AttachToPanelEvent>(_ => { Social.ChatOpen = true; Social.MarkRead(); });
+            frame.RegisterCallback<DetachFromPanelEvent>(_ => Social.ChatOpen = false);
 
             // A move must survive geometry changes. The first ones can arrive before the box
             // is laid out, which would zero the size and clamp to 0,0 again.
@@ -182,12 +182,12 @@ namespace KeelToOrbit
                 dragFrom = (Vector2)e.position - new Vector2(frame.layout.x, frame.layout.y);
                 head.CapturePointer(e.pointerId);
                 e.StopPropagation();
-            }, TrickleDown.NoTrickleDown);
+            });
 
             head.RegisterCallback<PointerMoveEvent>(e => {
                 if (dragFrom is Vector2 at && head.HasPointerCapture(e.pointerId))
                     Place((Vector2)e.position - at);
-            }, TrickleDown.NoTrickleDown);
+            });
 
             head.RegisterCallback<PointerUpEvent>(e => {
                 if (dragFrom == null) return;
@@ -196,7 +196,7 @@ namespace KeelToOrbit
                 // Invariant culture, to match the invariant parse in Restore.
                 PlayerPrefs.SetString(PosKey, FormattableString.Invariant($"{frame.layout.x},{frame.layout.y}"));
                 PlayerPrefs.Save();
-            }, TrickleDown.NoTrickleDown);
+            });
         }
 
         void Place(Vector2 at)
@@ -225,12 +225,12 @@ namespace KeelToOrbit
 
             // Invariant and checked. A culture with "," as a decimal made a coordinate of
             // "231,69" parse as 23169, and the box was placed off every panel, forever.
-            var en = CultureInfo.InvariantCulture;
+            var invariant = CultureInfo.InvariantCulture;
             // Anything but exactly two parsable numbers leaves the stylesheet place, including an
             // empty or missing key.
             if (raw.Length == 2
-                && float.TryParse(raw[0], NumberStyles.Float, en, out var x)
-                && float.TryParse(raw[1], NumberStyles.Float, en, out var y))
+                && float.TryParse(raw[0], NumberStyles.Float, invariant, out var x)
+                && float.TryParse(raw[1], NumberStyles.Float, invariant, out var y))
                 Place(new Vector2(x, y));
         }
 
@@ -293,7 +293,7 @@ namespace KeelToOrbit
                     line.AddToClassList("act");
                     // A second click on the same line closes its row. Any click clears the pending
                     // question so it never carries over to another line.
-                    line.RegisterCallback<ClickEvent>(_ => { actsFor = actsFor == seq ? -1 : seq; asking = null; Render(); }, TrickleDown.NoTrickleDown);
+                    line.RegisterCallback<ClickEvent>(_ => { actsFor = actsFor == seq ? -1 : seq; asking = null; Render(); });
                 }
                 list.Add(line);
                 if (seq == actsFor) list.Add(Acts(m));

@@ -46,10 +46,10 @@ namespace KeelToOrbit
                 var scene = json["scenes"]?[0]?["extras"];
 
                 var infoText = (scene?["kto_model"] as JValue)?.Type == JTokenType.String
-                    ? (string)(JToken)scene["kto_model"] : null;
+                    ? (string)scene["kto_model"] : null;
                 var info = infoText == null ? null : JObject.Parse(infoText);
                 var shipText = (scene?["kto_ship"] as JValue)?.Type == JTokenType.String
-                    ? (string)(JToken)scene["kto_ship"] : null;
+                    ? (string)scene["kto_ship"] : null;
                 var ship = shipText == null ? null : JObject.Parse(shipText);
 
                 // The untouched copy is kept for Model.Json because PrepareJson rewrites the

@@ -74,7 +74,7 @@ public class ReportsWindow {
       Filters.Select(f => {
         // Counts come from the full list per tab, so "all" always equals pvp plus pve.
         int n = list.Count(r => Unread(r) && InFilter(r, f));
-        return ((string)f, Tr.T("game.reports.filter." + f) + (n > 0 ? " (" + Tr.Num(n) + ")" : ""));
+        return (f, Tr.T("game.reports.filter." + f) + (n > 0 ? " (" + Tr.Num(n) + ")" : ""));
       }),
       filter, f => { filter = f; message = null; RenderList(); }));
     if (list.Any(Unread)) body.Add(Ui.Act(Tr.T("game.reports.readAll"), ReadAll));
@@ -176,11 +176,11 @@ public class ReportsWindow {
   // Строка добычи и наград для списка.
   static string GainLine(JObject r) {
     var line = new List<string>();
-    if (r["loot"] is JObject loss) {
+    if (r["loot"] is JObject loot) {
       // Side 0 is the attacker and gains loot; any other side shows it with a minus.
       string sign = (int?)r["side"] == 0 ? "+" : "−";
       foreach (var k in new[] { "wood", "stone" })
-        if ((double?)loss[k] > 0) line.Add(Res(k, (double)loss[k], sign));
+        if ((double?)loot[k] > 0) line.Add(Res(k, (double)loot[k], sign));
     }
     if (r["reward"]?["res"] is JObject res) {
       // The list line merges carried and wreck amounts into one figure, e.g. 120 carried plus 30
@@ -199,9 +199,9 @@ public class ReportsWindow {
     body.Add(Ui.Text(Tr.T("common.loading"), "why"));
     JObject r;
     try {
-      var x = await Api.Get("/api/reports/" + Uri.EscapeDataString(id));
-      r = x["report"] as JObject;
-      SetUnread(x["unread"]);
+      var reply = await Api.Get("/api/reports/" + Uri.EscapeDataString(id));
+      r = reply["report"] as JObject;
+      SetUnread(reply["unread"]);
     } catch (ApiException x) {
       // Each OpenReport call captures its own id, so a slow reply for an earlier report is dropped
       // once another report has been opened or the list reloaded.
@@ -291,9 +291,9 @@ public class ReportsWindow {
     }
     // Чей юнит — по его номеру в бою.
     var owner = new Dictionary<int, JObject>(); // номер юнита в разрезе всего боя
-    foreach (var ev in mine.Concat(enemies))
-      foreach (int i in (ev["ships"] as JArray)?.OfType<JObject>().SelectMany(s => s["units"] as JArray ?? new JArray()).Select(i => (int)i) ?? Enumerable.Empty<int>())
-        owner[i] = ev;
+    foreach (var p in mine.Concat(enemies))
+      foreach (int i in (p["ships"] as JArray)?.OfType<JObject>().SelectMany(s => s["units"] as JArray ?? new JArray()).Select(i => (int)i) ?? Enumerable.Empty<int>())
+        owner[i] = p;
     var sidesRow = Ui.Row("rep-sides");
     sidesRow.Add(Side(mine, "mine", r, unitList, FirstDefId));
     sidesRow.Add(Side(enemies, "enemy", r, unitList, FirstDefId));

@@ -371,12 +371,11 @@ namespace KeelToOrbit {
 				row.Add(new Label($"{ShipName(defId)} · T{tier}") { name = "name" });
 				var wreck = (bool?)rec?["wreck"] == true || (f != null && Wreck(id));
 				var travelling = (string)rec?["state"] == "travelling";
-				// This local shadows the state field for the rest of the loop body.
-				var state = wreck ? Tr.T("views3d.room.ship.state.wreck")
+				var status = wreck ? Tr.T("views3d.room.ship.state.wreck")
 					: f == null ? (travelling ? "→ " + (string)rec?["travelToName"] : ((string)rec?["locationName"] ?? ""))
 					: (f.docked ? Tr.T("views3d.room.docked") : Tr.T("views3d.room.state." + f.state));
-				if (dock is int d) state = Tr.T("views3d.room.dock", ("n", Tr.Num(d + 1))) + " · " + state;
-				row.Add(new Label(state) { name = "where" });
+				if (dock is int d) status = Tr.T("views3d.room.dock", ("n", Tr.Num(d + 1))) + " · " + status;
+				row.Add(new Label(status) { name = "where" });
 				if (wreck) row.AddToClassList("wreck");
 				else if (noCaptain.Contains(id)) row.Add(Ui.Text(Tr.T("views3d.room.ship.noCaptain.short"), "nocap"));
 				row.Add(Bar(hp, max, "hp"));
@@ -770,9 +769,9 @@ namespace KeelToOrbit {
 			}
 			var wreck = (bool?)rec["wreck"] == true;
 			var travelling = (string)rec["state"] == "travelling";
-			var state = wreck ? Tr.T("views3d.room.ship.state.wreck") : travelling
+			var status = wreck ? Tr.T("views3d.room.ship.state.wreck") : travelling
 				? "→ " + (string)rec["travelToName"] : (string)rec["locationName"] ?? "";
-			card.Add(Ui.Text(state, wreck ? "shipstate wreck" : "shipstate"));
+			card.Add(Ui.Text(status, wreck ? "shipstate wreck" : "shipstate"));
 			if (!wreck && (long?)rec["arriveAt"] is long arrive && arrive > Ui.Now) TimerRow(Tr.T("views3d.room.arrival"), arrive, false);
 			card.Add(Ui.Text(Tr.T(wreck ? "views3d.room.ship.wreck.hint" : travelling ? "views3d.room.remote.travelling" : "views3d.room.remote.hint"), "why"));
 			Action("views3d.room.ship.manage", () => ShipWindow.Open(id), false);
@@ -804,8 +803,7 @@ namespace KeelToOrbit {
 		}
 
 		void RepairBlock(string id, Fleet f, JObject rec) {
-			var fleetId = id;
-			var (live, bar, hint, run) = ShipCard.Repair(fleetId, f.docked && (bool?)rec?["atHome"] != false, rec?["repair"] as JObject, repairState,
+			var (live, bar, hint, run) = ShipCard.Repair(id, f.docked && (bool?)rec?["atHome"] != false, rec?["repair"] as JObject, repairState,
 				m => Say(m, "warn"));
 			Action("views3d.room.ship.repair", run, false);
 			if (!live) card[card.childCount - 1]?.SetEnabled(false);

@@ -193,7 +193,7 @@ namespace KeelToOrbit
         /// Przebudowuje modele: do trzech okrętów w szyku, zabarwionych kolorem
         /// właściciela albo jako wraki.
         private void Rebuild(List<(string defId, float hp, float hpMax, float sh, float shMax)> units,
-                             Color32 tint, float k, bool isWreck)
+                             Color32 tint, float tintStrength, bool isWreck)
         {
             // Destroy is deferred to the end of the frame, so old ships stay children for now;
             // counting down and filtering by name leaves the wake and smoke sprites, also children
@@ -215,11 +215,11 @@ namespace KeelToOrbit
                 slot.localPosition = new Vector3(Formation[n - 1][i].x, 0f, Formation[n - 1][i].y) * ShipLength;
                 // Loading runs fire-and-forget, so several loads may be in flight at once; each
                 // one only touches its own slot.
-                _ = Load(slot, ordered[i].defId, tint, k, isWreck);
+                _ = Load(slot, ordered[i].defId, tint, tintStrength, isWreck);
             }
         }
 
-        private static async Task Load(Transform ship, string defId, Color tint, float k, bool isWreck)
+        private static async Task Load(Transform ship, string defId, Color tint, float tintStrength, bool isWreck)
         {
             if (!await Models.Fill(ship, RoomScene.ShipModel(defId))) return;
             // The slot can be destroyed by Rebuild while the model loads; Unity's overloaded null
@@ -256,9 +256,9 @@ namespace KeelToOrbit
                     }
                     else if (hull)
                     {
-                        // k is the tint strength. The player's own fleet uses a fixed warm colour
-                        // at 0.18, others their owner's colour at 0.35.
-                        m.SetColor(colorProp, Color.Lerp(m.GetColor(colorProp), tint, k));
+                        // The player's own fleet uses a fixed warm colour at a tint strength of
+                        // 0.18, others their owner's colour at 0.35.
+                        m.SetColor(colorProp, Color.Lerp(m.GetColor(colorProp), tint, tintStrength));
                     }
                 }
                 kid.materials = mats;
@@ -283,7 +283,7 @@ namespace KeelToOrbit
             {
                 var p = puffs[i];
                 if (!p.gameObject.activeSelf) continue;
-                var scale = wreck ? 1.6f : 1f; // wrak dymi mocniej
+                var density = wreck ? 1.6f : 1f; // wrak dymi mocniej
                 // life runs 0..1 and wraps, and each puff has its own offset. Wrecks cycle slower
                 // (0.3 vs 0.45 per second) and drift back less, so the smoke rises more
                 // vertically.
@@ -293,7 +293,7 @@ namespace KeelToOrbit
                 p.rotation = facing;
                 // Alpha fades linearly with life before gamma is applied. A fresh puff has 0.26,
                 // becoming 0.26^1.5 ≈ 0.13 after gamma; a wreck puff has 0.416.
-                Paint(p, wreck ? WreckSmoke : SmokeColor, 0.26f * scale * (1f - life));
+                Paint(p, wreck ? WreckSmoke : SmokeColor, 0.26f * density * (1f - life));
             }
             if (bars.gameObject.activeSelf) bars.rotation = facing;
         }

@@ -27,7 +27,7 @@ namespace KeelToOrbit
         static string target, staged, downloadUrl;
         static float progress;
         static bool checking, applied;
-        static UnityEngine.UIElements.Button banner;
+        static Button banner;
         static UnityWebRequest download;
 
         public static void Start(VisualElement root)
@@ -43,8 +43,7 @@ namespace KeelToOrbit
         static async Task<JObject> Latest()
         {
             var cfg = await Api.Get("/api/config");
-            var d = (cfg["downloads"] as JArray)?.OfType<JObject>().FirstOrDefault(d => (string)d["id"] == "windows");
-            return d;
+            return (cfg["downloads"] as JArray)?.OfType<JObject>().FirstOrDefault(d => (string)d["id"] == "windows");
         }
 
         // Sprawdzenie przy starcie. Gdy jest nowsze i da się podmienić na miejscu (przeniesiona skrętka) — ściąga,
@@ -121,7 +120,7 @@ namespace KeelToOrbit
         {
             if (banner == null)
             {
-                banner = new UnityEngine.UIElements.Button(Act);
+                banner = new Button(Act);
                 banner.AddToClassList("kto-update");
                 banner.style.display = DisplayStyle.None;
                 banner.schedule.Execute(() => { if (stage == Stage.Downloading) { if (download != null) progress = download.downloadProgress; Show(); } }).Every(500);

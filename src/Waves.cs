@@ -13,7 +13,7 @@ namespace KeelToOrbit {
             // Built only once and then shared; later calls return the same texture.
             if (normals != null) return normals;
 
-            var wx = new List<(int x, int y, float amp, float phase, float sharpen)>();
+            var waves = new List<(int x, int y, float amp, float phase, float sharpen)>();
             uint seed = 1905;
             // A fixed linear congruential generator with a fixed seed makes the pattern the same
             // on every run.
@@ -28,7 +28,7 @@ namespace KeelToOrbit {
                 float len = Mathf.Sqrt(x * x + y * y);
                 // Amplitude falls as length^-1.25, so fine waves add less height. Example: len 5
                 // gives about 0.13.
-                wx.Add((x, y, 1f / Mathf.Pow(len, 1.25f), Rnd() * Mathf.PI * 2f, 1.2f + Rnd() * .8f));
+                waves.Add((x, y, 1f / Mathf.Pow(len, 1.25f), Rnd() * Mathf.PI * 2f, 1.2f + Rnd() * .8f));
             }
 
             var h = new float[Size * Size];
@@ -38,7 +38,7 @@ namespace KeelToOrbit {
                     // at the texture edges.
                     float u = x / (float)Size * Mathf.PI * 2f, v = y / (float)Size * Mathf.PI * 2f;
                     float s = 0;
-                    foreach (var w in wx) {
+                    foreach (var w in waves) {
                         float t = Mathf.Sin(w.x * u + w.y * v + w.phase);
                         // Raising |sin| to a power above 1 keeps the sign but sharpens crests and
                         // flattens troughs.

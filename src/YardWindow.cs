@@ -97,7 +97,7 @@ namespace KeelToOrbit
 
             var cards = Ui.Row("cards");
             foreach (var u in sy["units"] as JArray ?? new JArray())
-                if (u is JObject) cards.Add(ShipCard((JObject)u));
+                if (u is JObject ship) cards.Add(ShipCard(ship));
             if (sy["flyer"] is JObject f) cards.Add(FlyerCard(f));
             body.Add(cards);
             // Restored after all cards are added, so the content is tall enough to take the old
@@ -211,36 +211,36 @@ namespace KeelToOrbit
                         () => Do("/api/base/dock", new { dock = n, fleetId = id })));
                 body.Add(row);
             }
-            if (data["flyerDock"] is JObject g)
+            if (data["flyerDock"] is JObject flyerDock)
             {
-                int fdock = (int?)g["dock"] ?? -1;
+                int fdock = (int?)flyerDock["dock"] ?? -1;
                 string where = fdock < 0 ? Tr.T("views3d.panel.hangar")
                     : Tr.T("views3d.panel.dock", ("n", Tr.Num(fdock + 1)));
                 // When the flyer is not docked, its location name is shown, falling back to the
                 // dock or hangar label.
-                string row3 = (bool?)g["docked"] != true ? (string)g["locationName"] ?? where : where;
-                var row4 = Ui.Row("progress",
-                    Ui.Text(Tr.T("game.flyer.title") + " · T" + Tr.Num((double?)g["tier"] ?? 1) +
-                            " · " + row3, null),
+                string location = (bool?)flyerDock["docked"] != true ? (string)flyerDock["locationName"] ?? where : where;
+                var row = Ui.Row("progress",
+                    Ui.Text(Tr.T("game.flyer.title") + " · T" + Tr.Num((double?)flyerDock["tier"] ?? 1) +
+                            " · " + location, null),
                     new Button(() => FlyerWindow.Open()) { text = Tr.T("views3d.room.ship.manage") });
                 // A flyer away or attacking cannot be moved, so only the reason is shown.
-                if ((bool?)g["docked"] != true || (bool?)g["attack"] == true)
-                    row4.Add(Ui.Text(Tr.T("views3d.panel.swap.flyerAway"), "why"));
+                if ((bool?)flyerDock["docked"] != true || (bool?)flyerDock["attack"] == true)
+                    row.Add(Ui.Text(Tr.T("views3d.panel.swap.flyerAway"), "why"));
                 else
                 {
                     var into = docks.Where(n => n != fdock).ToList();
                     if (into.Count > 0)
-                        row4.Add(Ui.Text(Tr.T("views3d.room.ship.swap") + ":", "why"));
+                        row.Add(Ui.Text(Tr.T("views3d.room.ship.swap") + ":", "why"));
                     foreach (int n in into)
-                        row4.Add(Ui.Act(Tr.T("views3d.panel.dock", ("n", Tr.Num(n + 1))),
+                        row.Add(Ui.Act(Tr.T("views3d.panel.dock", ("n", Tr.Num(n + 1))),
                             () => Do("/api/base/dock", new { dock = n, fleetId = "latajacy_statek" })));
                 }
-                body.Add(row4);
+                body.Add(row);
             }
         }
 
         static JObject[] Units(JObject fleet) =>
-            fleet["units"] as JArray is JArray a ? a.OfType<JObject>().ToArray() : new JObject[0];
+            fleet["units"] is JArray a ? a.OfType<JObject>().ToArray() : new JObject[0];
 
         string Name(JObject f)
         {
@@ -324,10 +324,10 @@ namespace KeelToOrbit
         void Tick() { if (body.panel == null || data == null) return; if (Ui.TickEtas(body)) Load(); else if (!freeShown) CheckDone(); }
         void CheckDone()
         {
-            var j = (data["repair"] as JObject)?["inProgress"] as JObject;
+            var busy = (data["repair"] as JObject)?["inProgress"] as JObject;
             // Mirrors the test in Repairs: a repair waiting for its fleet shows no timer, and 300
             // seconds is the free-finish threshold used there.
-            if (j != null && (bool?)data["repair"]?["waitingForFleet"] != true && Ui.Left((long)j["finishAt"]) <= Ui.FreeFinishSeconds) Render();
+            if (busy != null && (bool?)data["repair"]?["waitingForFleet"] != true && Ui.Left((long)busy["finishAt"]) <= Ui.FreeFinishSeconds) Render();
         }
     }
 }
