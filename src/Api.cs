@@ -38,8 +38,8 @@ namespace KeelToOrbit
         static async Task<JObject> Send(string method, string path, object body)
         {
             // Język leci w adresie i w nagłówku X-Lang.
-            var lang = Server + path + (path.Contains("?") ? "&" : "?") + "lang=" + Lang;
-            var req = new UnityWebRequest(lang, method)
+            var url = Server + path + (path.Contains("?") ? "&" : "?") + "lang=" + Lang;
+            var req = new UnityWebRequest(url, method)
             {
                 downloadHandler = new DownloadHandlerBuffer()
             };

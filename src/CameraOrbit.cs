@@ -145,21 +145,20 @@ namespace KeelToOrbit
         {
             if (!PanFirst) return;
 
-            // The local yaw shadows the field. From here on the field is reached through this.yaw.
-            var (walk, yaw) = KeyNav.Read();
-            if (walk != Vector2.zero)
+            var (pan, turn) = KeyNav.Read();
+            if (pan != Vector2.zero)
             {
                 // przesunięcie liczone jak przeciągnięcie od środka ekranu
                 var mid = new Vector2(Screen.width, Screen.height) * .5f;
-                // Moving the point under the centre by walk·600·dt pixels makes the pan speed
+                // Moving the point under the centre by pan·PanSpeed·dt pixels makes the pan speed
                 // depend on the screen scale.
-                Pan(mid, mid - walk * (KeyNav.PanSpeed * dt));
+                Pan(mid, mid - pan * (KeyNav.PanSpeed * dt));
                 lastInput = Time.unscaledTime;
             }
-            if (yaw != Vector2.zero)
+            if (turn != Vector2.zero)
             {
-                this.yaw   += yaw.x * KeyNav.YawSpeed * dt;
-                this.pitch += yaw.y * KeyNav.PitchSpeed * dt;
+                yaw   += turn.x * KeyNav.YawSpeed * dt;
+                pitch += turn.y * KeyNav.PitchSpeed * dt;
                 lastInput = Time.unscaledTime;
             }
         }

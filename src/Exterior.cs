@@ -153,17 +153,17 @@ namespace KeelToOrbit
         void Background(EraLook look)
         {
             // Seed 2100 makes the starfield the same on every run.
-            var R = new Mulberry(2100);
+            var rnd = new Mulberry(2100);
             var verts = new List<Vector3>(); var cols = new List<Color>(); var uvs = new List<Vector3>();
             int stars = 2600;
             for (int i = 0; i < stars; i++)
             {
                 // A uniform z with a uniform angle spreads the stars evenly over the sphere and
                 // avoids clustering at the poles.
-                float z = R.Next() * 2 - 1, a = R.Next() * Mathf.PI * 2, rr = Mathf.Sqrt(1 - z * z);
+                float z = rnd.Next() * 2 - 1, a = rnd.Next() * Mathf.PI * 2, rr = Mathf.Sqrt(1 - z * z);
                 var c = new Vector3(Mathf.Cos(a) * rr, z, Mathf.Sin(a) * rr) * 1350;
-                float size = 0.55f + R.Next() * 0.45f;
-                float t = R.Next();
+                float size = 0.55f + rnd.Next() * 0.45f;
+                float t = rnd.Next();
                 var col = new Color(t < 0.2f ? 1f : 0.85f, 0.9f, t < 0.2f ? 0.75f : 1f);
                 // Smaller stars blink more. Size 0.55 gives about 0.32, and sizes near 1 give 0.
                 float blink = Mathf.Pow(Mathf.Clamp01((0.95f - 0.95f * size) / 0.75f), 2);
@@ -220,10 +220,10 @@ namespace KeelToOrbit
         /// <summary>Jednokanałowy szum przestrzenny dla planety.</summary>
         static Texture3D Noise3D(int size, uint seed)
         {
-            var R = new Mulberry(seed);
+            var rnd = new Mulberry(seed);
             var px = new byte[size * size * size];
             // Next() is below 1, so the value never exceeds 255.
-            for (int i = 0; i < px.Length; i++) px[i] = (byte)Mathf.FloorToInt(R.Next() * 256);
+            for (int i = 0; i < px.Length; i++) px[i] = (byte)Mathf.FloorToInt(rnd.Next() * 256);
             var t = new Texture3D(size, size, size, TextureFormat.R8, false) { wrapMode = TextureWrapMode.Repeat, filterMode = FilterMode.Bilinear, name = "Szum planety" };
             t.SetPixelData(px, 0);
             // Non-readable after upload, so the CPU copy is freed.
@@ -270,12 +270,12 @@ namespace KeelToOrbit
 
             // Zabudowa pierścienia partiami: jedna siatka wszystkich bloków, jedna okien i detali.
             // Bloki omijają wieże.
-            var R = new Mulberry(2100);
+            var rnd = new Mulberry(2100);
             var blocks = new MeshBatch();
             for (int i = 0; i < 22; i++)
             {
-                float a = i / 22f * Mathf.PI * 2 + R.Next() * 0.15f;
-                float r = 16.4f + R.Next() * 4;
+                float a = i / 22f * Mathf.PI * 2 + rnd.Next() * 0.15f;
+                float r = 16.4f + rnd.Next() * 4;
                 foreach (var s in slots.Where(s => s.Kind == "wieza"))
                 {
                     // The signed angular difference wrapped into (-π, π]. A block at 359° and a
@@ -290,15 +290,15 @@ namespace KeelToOrbit
             }
             blocks.Flush(dome, "Bloki", true);
 
-            var wA = new Mulberry(4242);
+            var windowRnd = new Mulberry(4242);
             // Gaps where the dock spokes meet the ring, half-width 0.1 rad. The outer docks are
             // excluded because they have no port on the ring.
-            var wins = new List<(float A, float Hw)>(slots.Where(s => s.Kind == "dok" && !s.Extra).Select(s => (s.Angle, 0.1f))); // szczelina przed łącznikiem doku
-            var dzwigi = new List<(float A, float Hw)>(slots.Where(s => s.Kind == "wieza").Select(s => (s.Angle, 0.3f))); // szczelina przed wieżą
+            var dockGaps = new List<(float A, float Hw)>(slots.Where(s => s.Kind == "dok" && !s.Extra).Select(s => (s.Angle, 0.1f))); // szczelina przed łącznikiem doku
+            var towerGaps = new List<(float A, float Hw)>(slots.Where(s => s.Kind == "wieza").Select(s => (s.Angle, 0.3f))); // szczelina przed wieżą
             var winBatch = new MeshBatch();
-            WindowRow(winBatch, wA, 22, 0.62f, 0.3f, 1.3f, wins);
-            WindowRow(winBatch, wA, 22, -0.62f, 0.3f, 1.3f, wins);
-            Greebles(winBatch, wA, 16.2f, 20.8f, 1.3f, 200, wins.Concat(dzwigi).ToList());
+            WindowRow(winBatch, windowRnd, 22, 0.62f, 0.3f, 1.3f, dockGaps);
+            WindowRow(winBatch, windowRnd, 22, -0.62f, 0.3f, 1.3f, dockGaps);
+            Greebles(winBatch, windowRnd, 16.2f, 20.8f, 1.3f, 200, dockGaps.Concat(towerGaps).ToList());
             winBatch.Flush(dome, "Detale pierścienia", true);
 
             // Porty stacji z zewnątrz.
@@ -344,7 +344,7 @@ namespace KeelToOrbit
         }
 
         /// <summary>Skupiska detali na pierścieniu: walce, prostopadłościany i maszty.</summary>
-        static void Greebles(MeshBatch batch, Mulberry R, float rmin, float rmax, float y, int count, List<(float c, float dev)> avoid, float hmax = 0.45f)
+        static void Greebles(MeshBatch batch, Mulberry rnd, float rmin, float rmax, float y, int count, List<(float c, float dev)> avoid, float hmax = 0.45f)
         {
             var cyl = Shapes.Cylinder(1, 1, 1, 6);
             for (int i = 0; i < count; i++)
@@ -352,25 +352,25 @@ namespace KeelToOrbit
                 // All random values for a greeble are drawn before the Near test. Skipped
                 // positions still consume the same draws, so the sequence stays aligned with
                 // count.
-                float a = R.Next() * Mathf.PI * 2, rad = rmin + R.Next() * (rmax - rmin), kind = R.Next();
+                float a = rnd.Next() * Mathf.PI * 2, rad = rmin + rnd.Next() * (rmax - rmin), kind = rnd.Next();
                 // Next() is below 1, so the index is always 0 to 2.
-                var mat = Mats.Greeble[Mathf.FloorToInt(R.Next() * 3)];
+                var mat = Mats.Greeble[Mathf.FloorToInt(rnd.Next() * 3)];
                 if (Near(a, avoid)) continue;
                 float x = Mathf.Cos(a) * rad, z = Mathf.Sin(a) * rad;
-                float h = 0.1f + R.Next() * (hmax - 0.1f);
+                float h = 0.1f + rnd.Next() * (hmax - 0.1f);
                 if (kind < 0.55f)
                 {
-                    var s = new Vector3(0.3f + R.Next() * 0.9f, h, 0.3f + R.Next() * 0.7f);
-                    batch.Add(Shapes.Cube, new Vector3(x, y + h / 2, z), RotY(-a + R.Next() * 0.3f), s, mat);
+                    var s = new Vector3(0.3f + rnd.Next() * 0.9f, h, 0.3f + rnd.Next() * 0.7f);
+                    batch.Add(Shapes.Cube, new Vector3(x, y + h / 2, z), RotY(-a + rnd.Next() * 0.3f), s, mat);
                 }
                 else if (kind < 0.88f)
                 {
-                    float d = 0.12f + R.Next() * 0.3f;
+                    float d = 0.12f + rnd.Next() * 0.3f;
                     batch.Add(cyl, new Vector3(x, y + h / 2, z), Quaternion.identity, new Vector3(d, h, d), mat);
                 }
                 else
                 {
-                    float hh = 1.5f + R.Next() * 2.5f;
+                    float hh = 1.5f + rnd.Next() * 2.5f;
                     batch.Add(cyl, new Vector3(x, y + hh / 2, z), Quaternion.identity, new Vector3(0.03f, hh, 0.03f), Mats.Greeble[2]);
                     batch.Add(cyl, new Vector3(x, y + 0.1f, z), Quaternion.identity, new Vector3(0.15f, 0.2f, 0.15f), mat);
                 }
@@ -382,10 +382,9 @@ namespace KeelToOrbit
         static void Truss(List<(Vector3, Vector3, float)> output, Vector3 a, Vector3 b, float s, float r = 0.035f)
         {
             var w = (b - a).normalized;
-            var son = w;
             // The reference axis switches to X when the truss is nearly vertical. A cross product
             // with a parallel up vector would be zero.
-            var side = Vector3.Cross(son, Mathf.Abs(son.y) < 0.9f ? Vector3.up : Vector3.right).normalized * (s / 2);
+            var side = Vector3.Cross(w, Mathf.Abs(w.y) < 0.9f ? Vector3.up : Vector3.right).normalized * (s / 2);
             var up = Vector3.Cross(w, side).normalized * (s / 2);
             var c = new[] { side + up, side - up, -side - up, -side + up };
             // Segment count aims for segments about 2.2 × the cross-section long, with at least 2.
@@ -577,14 +576,14 @@ namespace KeelToOrbit
             posts.Add(Shapes.Cylinder(0.03f, 0.03f, 2.4f, 4), new Vector3(0, 1.7f + beamLen - 3.4f + 1.2f, 0), Quaternion.identity, Vector3.one, Mats.Dark);
 
             // Okna i detale platformy, z ziarnem zależnym od numeru doku.
-            var kk = new Mulberry((uint)(4242 + slot.N * 97));
+            var rnd = new Mulberry((uint)(4242 + slot.N * 97));
             // Both gaps use the same angle convention as WindowRow and Greebles, where position is
             // (cos a, sin a) × radius.
-            var iwL = (A: -Mathf.PI / 2, Hw: 0.2f);                  // szczelina przed łącznikiem
+            var spokeGap = (A: -Mathf.PI / 2, Hw: 0.2f);                  // szczelina przed łącznikiem
             // The direction of the crane mast at (11k, -8k). The greebles leave a gap under it.
-            var iwR = (A: Mathf.Atan2(-8 * k, 11 * k), Hw: 0.25f);   // szczelina pod dźwigiem
-            WindowRow(posts, kk, R, 0.36f, 0.2f, 1.1f, new() { iwL });
-            Greebles(posts, kk, R * 0.76f, R * 0.86f, 0.7f, 50, new() { iwL, iwR }, 0.35f);
+            var craneGap = (A: Mathf.Atan2(-8 * k, 11 * k), Hw: 0.25f);   // szczelina pod dźwigiem
+            WindowRow(posts, rnd, R, 0.36f, 0.2f, 1.1f, new() { spokeGap });
+            Greebles(posts, rnd, R * 0.76f, R * 0.86f, 0.7f, 50, new() { spokeGap, craneGap }, 0.35f);
             posts.Flush(g, "Suwnica i detale", true);
 
             // Miejsce zadokowanego okrętu.
@@ -693,11 +692,11 @@ namespace KeelToOrbit
                 int lv = Level(t.Id);
                 t.Group.gameObject.SetActive(lv >= 1);
                 // Znacznik tylko wtedy, gdy poprzednie miejsce tego rodzaju jest już zbudowane.
-                bool mo = t.N == 1 || Level(t.Kind + (t.N - 1)) > 0;
+                bool unlocked = t.N == 1 || Level(t.Kind + (t.N - 1)) > 0;
                 bool hidden = (bool?)bs[t.Id]?["hidden"] == true;
                 // A marker shows only for an unbuilt slot that is unlocked and not flagged hidden.
                 // Built slots never show one.
-                t.Marker.gameObject.SetActive(lv < 1 && mo && !hidden);
+                t.Marker.gameObject.SetActive(lv < 1 && unlocked && !hidden);
                 var can = (bool?)bs[t.Id]?["canUpgrade"]?["ok"];
                 // Green when an upgrade is possible, red when it is refused, and the default cyan
                 // when the field is absent.
@@ -939,7 +938,7 @@ namespace KeelToOrbit
             {
                 // Mulberry32 in unsigned arithmetic. The result is in [0, 1), being a 32-bit value
                 // over 2^32.
-                unchecked { a += 0x6D2B79F5; uint x = a; x = (x ^ (x >> 15)) * (x | 1); x ^= x + (x ^ (x >> 7)) * (x | 61); return ((x ^ (x >> 14)) & 0xFFFFFFFFu) / 4294967296f; }
+                unchecked { a += 0x6D2B79F5; uint x = a; x = (x ^ (x >> 15)) * (x | 1); x ^= x + (x ^ (x >> 7)) * (x | 61); return (x ^ (x >> 14)) / 4294967296f; }
             }
         }
 
@@ -1016,17 +1015,17 @@ namespace KeelToOrbit
             {
                 const int sz = 256;
                 int c = sz / cells;
-                var px = new Color[sz * sz];
+                var pixels = new Color[sz * sz];
                 var baseCol = HexColor(baseHex);
                 var seam = HexColor(seamHex);
 
-                void Rect(float x, float y, float w, float h, Color c2, float alpha = 1)
+                void Rect(float x, float y, float w, float h, Color color, float alpha = 1)
                 {
                     int x0 = Mathf.Max(0, Mathf.RoundToInt(x)), y0 = Mathf.Max(0, Mathf.RoundToInt(y));
                     int x1 = Mathf.Min(sz, Mathf.RoundToInt(x + w)), y1 = Mathf.Min(sz, Mathf.RoundToInt(y + h));
                     for (int py = y0; py < y1; py++)
-                        for (int px2 = x0; px2 < x1; px2++)
-                            px[py * sz + px2] = alpha >= 1 ? c2 : Color.Lerp(px[py * sz + px2], c2, alpha);
+                        for (int px = x0; px < x1; px++)
+                            pixels[py * sz + px] = alpha >= 1 ? color : Color.Lerp(pixels[py * sz + px], color, alpha);
                 }
 
                 Color Shade(float f) => new(
@@ -1035,29 +1034,29 @@ namespace KeelToOrbit
                     Mathf.Clamp01(Mathf.Round(baseCol.b * 255 * f) / 255), 1);
 
                 Rect(0, 0, sz, sz, seam);
-                for (int ry2 = 0; ry2 < cells; ry2++)
-                    for (int rx2 = 0; rx2 < cells; rx2++)
+                for (int row = 0; row < cells; row++)
+                    for (int col = 0; col < cells; col++)
                     {
                         // A two-cell plate draws into the neighbouring cell. That cell's own
                         // plate, drawn later, then covers most of it. Rect clips at the texture
                         // edge.
                         int spanC = rnd.Next() < 0.22f ? 2 : 1; // some plates span two cells
-                        Rect(rx2 * c + 1, ry2 * c + 1, c * spanC - 2, c - 2, Shade(1 - spread * 0.667f + rnd.Next() * spread));
-                        if (rnd.Next() < 0.14f) Rect(rx2 * c + c * 0.25f, ry2 * c + c * 0.42f, c * 0.5f, c * 0.16f, Shade(0.45f));
-                        if (rnd.Next() < 0.07f) Rect(rx2 * c + c * 0.45f, ry2 * c + c * 0.45f, 3, 3, HexColor("c6f6ff"));
+                        Rect(col * c + 1, row * c + 1, c * spanC - 2, c - 2, Shade(1 - spread * 0.667f + rnd.Next() * spread));
+                        if (rnd.Next() < 0.14f) Rect(col * c + c * 0.25f, row * c + c * 0.42f, c * 0.5f, c * 0.16f, Shade(0.45f));
+                        if (rnd.Next() < 0.07f) Rect(col * c + c * 0.45f, row * c + c * 0.45f, 3, 3, HexColor("c6f6ff"));
                     }
 
                 // Rivets along the seams.
                 var rivet = new Mulberry((uint)(Convert.ToInt32(baseHex, 16) ^ Mathf.RoundToInt(rx * 131 + ry * 17)));
-                for (int ry2 = 0; ry2 < cells; ry2++)
-                    for (int rx2 = 0; rx2 < cells; rx2++)
+                for (int row = 0; row < cells; row++)
+                    for (int col = 0; col < cells; col++)
                     {
                         // The half-height seam splits about 30% of cells into two plates.
-                        if (rivet.Next() < 0.3f) Rect(rx2 * c + 1, ry2 * c + c / 2f, c - 2, 1, seam);
+                        if (rivet.Next() < 0.3f) Rect(col * c + 1, row * c + c / 2f, c - 2, 1, seam);
                         for (int cx = 3; cx < c - 2; cx += 5)
                         {
-                            Rect(rx2 * c + cx, ry2 * c + 3, 1, 1, Color.black, 0.35f);
-                            Rect(rx2 * c + cx, ry2 * c + c - 4, 1, 1, Color.black, 0.35f);
+                            Rect(col * c + cx, row * c + 3, 1, 1, Color.black, 0.35f);
+                            Rect(col * c + cx, row * c + c - 4, 1, 1, Color.black, 0.35f);
                         }
                     }
 
@@ -1070,17 +1069,17 @@ namespace KeelToOrbit
                     // The loop covers the pit's bounding square clipped to the texture. Only
                     // texels within radius r are darkened, most at the centre.
                     for (int py = Mathf.Max(0, (int)(y - r)); py < Mathf.Min(sz, (int)(y + r) + 1); py++)
-                        for (int px2 = Mathf.Max(0, (int)(x - r)); px2 < Mathf.Min(sz, (int)(x + r) + 1); px2++)
+                        for (int px = Mathf.Max(0, (int)(x - r)); px < Mathf.Min(sz, (int)(x + r) + 1); px++)
                         {
-                            float d = Mathf.Sqrt((px2 + 0.5f - x) * (px2 + 0.5f - x) + (py + 0.5f - y) * (py + 0.5f - y)) / r;
-                            if (d < 1) px[py * sz + px2] = Color.Lerp(px[py * sz + px2], dark, s * (1 - d));
+                            float d = Mathf.Sqrt((px + 0.5f - x) * (px + 0.5f - x) + (py + 0.5f - y) * (py + 0.5f - y)) / r;
+                            if (d < 1) pixels[py * sz + px] = Color.Lerp(pixels[py * sz + px], dark, s * (1 - d));
                         }
                 }
 
                 var flipped = new Color[sz * sz];
                 // The rows were drawn with y going down. Texture2D row 0 is the bottom, so they
                 // are reversed before upload.
-                for (int y = 0; y < sz; y++) Array.Copy(px, y * sz, flipped, (sz - 1 - y) * sz, sz);
+                for (int y = 0; y < sz; y++) Array.Copy(pixels, y * sz, flipped, (sz - 1 - y) * sz, sz);
                 var tex = new Texture2D(sz, sz, TextureFormat.RGBA32, true) { wrapMode = TextureWrapMode.Repeat, anisoLevel = 4, name = "Poszycie " + baseHex };
                 tex.SetPixels(flipped);
                 tex.Apply(true);

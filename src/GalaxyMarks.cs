@@ -40,9 +40,8 @@ namespace KeelToOrbit
         public async Task Save(string roomId, string note = null)
         {
             // An empty note is sent rather than null when the room has no note yet.
-            var body = await Api.Post("/api/bookmarks", new { roomId,
-                note = note ?? (string)Has(roomId)?["note"] ?? "" });
-            Take(body);
+            Take(await Api.Post("/api/bookmarks", new { roomId,
+                note = note ?? (string)Has(roomId)?["note"] ?? "" }));
         }
 
         /// <summary>Removes the mark of a room.</summary>

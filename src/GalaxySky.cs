@@ -95,14 +95,14 @@ namespace KeelToOrbit
                 mesh.SetUVs(2, map.Select(p => Place(p, ZoneRect)).ToList());
                 mesh.triangles = new[] { 0, 1, 2, 0, 2, 3 };
                 var mat = Material("GalaktykaDysk");
-                var map3 = Resources.Load<Texture2D>(mobile ? "Galaktyka/mapa_m" : "Galaktyka/mapa");
+                var mapTex = Resources.Load<Texture2D>(mobile ? "Galaktyka/mapa_m" : "Galaktyka/mapa");
                 var zone = Resources.Load<Texture2D>(mobile ? "Galaktyka/strefa_m" : "Galaktyka/strefa");
                 mat.SetTexture("_Disk", Resources.Load<Texture2D>(mobile ? "Galaktyka/dysk_m" : "Galaktyka/dysk"));
-                if (map3 != null) mat.SetTexture("_Map", map3);
+                if (mapTex != null) mat.SetTexture("_Map", mapTex);
                 if (zone != null) mat.SetTexture("_Zone", zone);
                 // These flags are set even when a texture failed to load, so the shader can skip
                 // overlays that are absent.
-                mat.SetFloat("_HasMap", map3 != null ? 1f : 0f);
+                mat.SetFloat("_HasMap", mapTex != null ? 1f : 0f);
                 mat.SetFloat("_HasZone", zone != null ? 1f : 0f);
                 Add(root, mesh, mat);
             }
@@ -123,7 +123,7 @@ namespace KeelToOrbit
                 // Each catalogue record is 8 bytes: u16 x, u16 y, band, colour index, magnitude,
                 // and one byte this loop never reads. A trailing partial record is dropped by the
                 // integer division. Mobile keeps at most the first 40000.
-                int n = (int)Math.Min(bytes.Length / 8, mobile ? 40000 : int.MaxValue);
+                int n = Math.Min(bytes.Length / 8, mobile ? 40000 : int.MaxValue);
                 var pal = Enumerable.Range(0, 64).Select(i => Kelvin(TempOf(i / 63f))).ToArray();
                 float x0 = semiA - DiskHalf * half, y0 = semiB - DiskHalf * half;
                 float span = 2 * DiskHalf * half;

@@ -21,7 +21,7 @@ namespace KeelToOrbit
         /// The tab is static, so the last chosen chain is kept when the window is opened again.
         /// </summary>
         private static string tab;
-        private UnityEngine.UIElements.ScrollView body;
+        private ScrollView body;
         private JObject data;
         private string message;
         private string picked, shown;

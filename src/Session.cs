@@ -15,7 +15,7 @@ namespace KeelToOrbit
         public static string Avatar { get; private set; }
         public static int? VipLevel { get; private set; }
 
-        public static event System.Action ProfileChanged;
+        public static event Action ProfileChanged;
 
         /// <summary>
         /// The default server keeps the plain key; other servers get their own key so their tokens
@@ -76,21 +76,19 @@ namespace KeelToOrbit
         /// <summary>Logowanie natywne: serwer sprawdza identyfikator wystawiony przez dostawcę.</summary>
         public static async Task LoginWith(string provider, string credential, string name, string faction)
         {
-            var path = "/api/session";
             // Any provider other than "apple" is sent as a telegram token.
             var body = provider == "apple"
                 ? (object)new { appleToken = credential, name, faction }
                 : new { telegramToken = credential, name, faction };
-            Apply(await Api.Post(path, body));
+            Apply(await Api.Post("/api/session", body));
         }
 
         public static Task LinkWith(string provider, string credential)
         {
-            var path = "/api/session/link";
             var body = provider == "apple"
                 ? (object)new { appleToken = credential }
                 : new { telegramToken = credential };
-            return Api.Post(path, body);
+            return Api.Post("/api/session/link", body);
         }
 
         /// <summary>Gość testowy.</summary>

@@ -21,8 +21,7 @@ namespace KeelToOrbit
 
         public static void Open(string kind)
         {
-            var w = new SpeedupWindow { kind = kind };
-            w.Show();
+            new SpeedupWindow { kind = kind }.Show();
         }
 
         private void Show()
@@ -100,7 +99,7 @@ namespace KeelToOrbit
             {
                 // Слотов может быть несколько — показываем тот, что встанет раньше.
                 var rslots = ((data["research"] as JObject)?["slots"] as JArray)?.OfType<JObject>().ToList()
-                             ?? (((data["research"] as JObject)?["inProgress"] as JObject) is JObject one ? new List<JObject> { one } : new List<JObject>());
+                             ?? ((data["research"] as JObject)?["inProgress"] is JObject one ? new List<JObject> { one } : new List<JObject>());
                 // A missing finishAt sorts as 0, so such a slot is picked first.
                 var job = rslots.OrderBy(s => (long?)s["finishAt"] ?? 0).FirstOrDefault();
                 if (job == null) return null;
@@ -109,15 +108,15 @@ namespace KeelToOrbit
                 return (node != null ? ToLevel((string)node["name"], (int?)node["level"] ?? 0) : (string)job["techId"], (long?)job["finishAt"] ?? 0);
             }
             var queue = (data["upgrades"] as JArray)?.OfType<JObject>().ToList()
-                        ?? ((data["upgrade"] as JObject) is JObject one2 ? new List<JObject> { one2 } : new List<JObject>());
+                        ?? (data["upgrade"] is JObject upgrade ? new List<JObject> { upgrade } : new List<JObject>());
             // The entry that finishes earliest is the one sped up. A missing finishAt comes first.
             var up = queue.OrderBy(x => (long?)x["finishAt"] ?? 0).FirstOrDefault();
             if (up == null) return null;
             var building = (string)up["building"];
             // The JSON indexer needs a non-null key, so the empty string stands in. A missing
             // building then falls back to its raw id.
-            var @new = (data["buildings"]?[building ?? ""]) as JObject;
-            return (ToLevel((string)@new?["name"] ?? building, (int?)@new?["level"] ?? 0), (long?)up["finishAt"] ?? 0);
+            var entry = (data["buildings"]?[building ?? ""]) as JObject;
+            return (ToLevel((string)entry?["name"] ?? building, (int?)entry?["level"] ?? 0), (long?)up["finishAt"] ?? 0);
         }
 
         /// <summary>

@@ -123,14 +123,14 @@ public class TechWindow
 		if (tab != "all" && !order.Contains(tab)) tab = "all";
 
 		var tabs = new[] { "all" }.Concat(order).ToList();
-		var row2 = Ui.Tabs(tabs.Select(id => (id, TabLabel(r, branches, id))),
+		var tabRow = Ui.Tabs(tabs.Select(id => (id, TabLabel(r, branches, id))),
 			tab, id => { tab = id; Render(); });
 
 		// Per-branch hue, base.js RESEARCH_TAB_COLORS, tints each option below tech.css.
 		
-		for (int i = 0; i < row2.childCount && i < tabs.Count; i++)
-			row2[i].AddToClassList("b-" + tabs[i]);
-		body.Add(row2);
+		for (int i = 0; i < tabRow.childCount && i < tabs.Count; i++)
+			tabRow[i].AddToClassList("b-" + tabs[i]);
+		body.Add(tabRow);
 
 		foreach (var id in order.Where(id => tab == "all" || id == tab))
 		{
@@ -253,7 +253,7 @@ public class TechWindow
 		links.AddToClassList("tech-links");
 		graph.Insert(0, links);		// behind its own cards.
 
-		var tier = tree.ToDictionary(n => (string)n["id"], n => (int?)n["level"] ?? 0);
+		var levels = tree.ToDictionary(n => (string)n["id"], n => (int?)n["level"] ?? 0);
 		var labels = new List<(Label, string, string)>();		// needs which id unlocks.
 		foreach (var n in nodes)
 		{
@@ -263,7 +263,7 @@ public class TechWindow
 			if (req == null || !cards.ContainsKey(req)) continue;
 			// A tech missing from the whole tree counts as unmet. The required level defaults to
 			// 0, so a requirement with no level is met once the tech exists.
-			bool met = tier.TryGetValue(req, out var t) && t >= ((int?)(n["requires"] as JObject)?["level"] ?? 0);
+			bool met = levels.TryGetValue(req, out var t) && t >= ((int?)(n["requires"] as JObject)?["level"] ?? 0);
 			var pill = Ui.Text(Tr.T("game.level.short", ("n", (string)(n["requires"] as JObject)?["level"])), met ? "tech-req met" : "tech-req");
 			pill.pickingMode = PickingMode.Ignore;
 			links.Add(pill);
