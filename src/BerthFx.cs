@@ -185,21 +185,21 @@ namespace KeelToOrbit
             // platforma z rurami — dwa pontony po bokach, na każdym cztery rury
             foreach (var side in new[] { -1f, 1f })
             {
-                var dock = new GameObject("Ponton").transform;
-                dock.SetParent(fx.transform, false);
+                var pontoon = new GameObject("Ponton").transform;
+                pontoon.SetParent(fx.transform, false);
                 // Pontoons sit just outside the hull on both sides: half the beam plus 6% of the
                 // length. The same sign puts each one at port or starboard.
-                dock.localPosition = new Vector3(side * (beam * .5f + length * .06f), .02f, 0);
+                pontoon.localPosition = new Vector3(side * (beam * .5f + length * .06f), .02f, 0);
 
-                var barrel = Object(dock, Shapes.Cube, pontoonMat);
+                var box = Object(pontoon, Shapes.Cube, pontoonMat);
                 // The top of the box sits at 0.02·L plus half its 0.012·L height.
-                barrel.localPosition = new Vector3(0, length * .02f + length * .012f * .5f, 0);
-                barrel.localScale = new Vector3(length * .09f, length * .012f, length * .42f);
+                box.localPosition = new Vector3(0, length * .02f + length * .012f * .5f, 0);
+                box.localScale = new Vector3(length * .09f, length * .012f, length * .42f);
 
                 var pipe = Shapes.Cylinder(1, 1, 1, 8, true, false, false);
                 for (var i = 0; i < 4; i++)
                 {
-                    var r = Object(dock, pipe, barrelMat);
+                    var r = Object(pontoon, pipe, barrelMat);
                     // Four pipes at 0.105·L intervals from -0.16·L to +0.155·L, spread along the
                     // pontoon.
                     r.localPosition = new Vector3(0, length * .01f, -length * .16f + i * length * .105f);

@@ -89,9 +89,9 @@ namespace KeelToOrbit
             var hits = rooms.Select(r => (
                     r,
                     name: (string)r.Data["name"] ?? "",
-                    hay: Fold((string)r.Data["name"]).IndexOf(q, System.StringComparison.Ordinal)))
-                .Where(h => h.hay >= 0)
-                .OrderBy(h => h.hay)
+                    at: Fold((string)r.Data["name"]).IndexOf(q, System.StringComparison.Ordinal)))
+                .Where(h => h.at >= 0)
+                .OrderBy(h => h.at)
                 .ThenBy(h => h.name.Length)
                 .ThenBy(h => Regex.Replace(h.name, @"\d+", d => d.Value.PadLeft(8, '0')), System.StringComparer.CurrentCulture)
                 .ToList();

@@ -91,7 +91,7 @@ namespace KeelToOrbit
         /// <summary>
         /// Find results in display order, with the row each one drew; `hit` indexes into this list.
         /// </summary>
-        private readonly List<(GalaxyScene.Room, VisualElement)> hits = new List<(GalaxyScene.Room, VisualElement)>();
+        private readonly List<(GalaxyScene.Room Room, VisualElement Row)> hits = new List<(GalaxyScene.Room Room, VisualElement Row)>();
         private readonly GalaxyMarks marks = new GalaxyMarks();
         private readonly Dictionary<string, JObject> liveRooms = new Dictionary<string, JObject>();
         private readonly Dictionary<string, Label> tags = new Dictionary<string, Label>();
@@ -278,15 +278,15 @@ namespace KeelToOrbit
             catch (ApiException e) { error.text = e.Message; }
         }
 
-        private IEnumerable<JObject> Fleets => baseCard?["fleets"] as JArray
-            is JArray units ? units.OfType<JObject>() : Enumerable.Empty<JObject>();
+        private IEnumerable<JObject> Fleets => baseCard?["fleets"]
+            is JArray fleets ? fleets.OfType<JObject>() : Enumerable.Empty<JObject>();
 
         // A fleet is named by its first hull, looked up in the unit catalogue.
         private static string ShipName(JObject fleet)
         {
             // A fleet with no hulls is named "?". Without the catalogue, the raw def id shows.
             var defId = (string)fleet["units"]?[0]?["defId"] ?? "?";
-            return (string)GalaxyView.units?[defId]?["name"] ?? defId;
+            return (string)units?[defId]?["name"] ?? defId;
         }
 
         private void RenderFleets()
@@ -619,10 +619,10 @@ namespace KeelToOrbit
                 return;
             }
             int tokens = (baseCard["relocate"] as JObject)?["tokens"]?.Value<int>() ?? 0;
-            var asking = new Button(async () => await StartRelocate(id)) { text = Tr.T("views3d.galaxy.relocate.here") };
+            var relocate = new Button(async () => await StartRelocate(id)) { text = Tr.T("views3d.galaxy.relocate.here") };
             // The button needs at least one token and an arrived fleet in the room.
-            asking.SetEnabled(tokens >= 1 && shipHere);
-            card.Add(asking);
+            relocate.SetEnabled(tokens >= 1 && shipHere);
+            card.Add(relocate);
             if (!shipHere) card.Add(Ui.Text(Tr.T("views3d.galaxy.relocate.needShip"), "why"));
             card.Add(Ui.Text(Tr.T("views3d.galaxy.relocate.tokens", ("tokens", Tr.Num(tokens))), "why"));
         }
@@ -683,13 +683,13 @@ namespace KeelToOrbit
                 var p = ctx.painter2D;
                 Vector2 pt(JToken t) => box.position
                     + new Vector2((float?)t["x"] ?? 0, (float?)t["y"] ?? 0) * new Vector2(box.width / cw, box.height / ch);
-                foreach (var node in content["nodes"] as JArray is JArray n ? n.OfType<JObject>() : Enumerable.Empty<JObject>())
+                foreach (var node in content["nodes"] is JArray n ? n.OfType<JObject>() : Enumerable.Empty<JObject>())
                 {
                     p.fillColor = ColorUtility.TryParseHtmlString(
-                        NodeDot.TryGetValue((string)node["kind"] ?? "", out var argb) ? argb : "#4da3ff", out var c) ? c : Color.white;
+                        NodeDot.TryGetValue((string)node["kind"] ?? "", out var hex) ? hex : "#4da3ff", out var c) ? c : Color.white;
                     p.BeginPath(); p.Arc(pt(node), 2.5f, Angle.Degrees(0), Angle.Degrees(360)); p.Fill();
                 }
-                foreach (var boss in content["bosses"] as JArray is JArray b ? b.OfType<JObject>() : Enumerable.Empty<JObject>())
+                foreach (var boss in content["bosses"] is JArray b ? b.OfType<JObject>() : Enumerable.Empty<JObject>())
                 {
                     p.fillColor = new Color(1, 107 / 255f, 94 / 255f, .9f); p.strokeColor = Color.white; p.lineWidth = 1;
                     p.BeginPath(); p.Arc(pt(boss), 5, Angle.Degrees(0), Angle.Degrees(360)); p.Fill(); p.Stroke();
@@ -833,16 +833,16 @@ namespace KeelToOrbit
                 // gives (0 + 4) % 5 = 4.
                 hit = (hit + (key == KeyCode.DownArrow ? 1 : hits.Count - 1)) % hits.Count;
                 Highlight();
-                ((ScrollView)fleetList).ScrollTo(hits[hit].Item2);
+                ((ScrollView)fleetList).ScrollTo(hits[hit].Row);
                 return true;
             }
-            if (key == KeyCode.Return || key == KeyCode.KeypadEnter) { Pick(hits[hit].Item1); return true; }
+            if (key == KeyCode.Return || key == KeyCode.KeypadEnter) { Pick(hits[hit].Room); return true; }
             return false;
         }
 
         private void Highlight()
         {
-            for (int i = 0; i < hits.Count; i++) hits[i].Item2.EnableInClassList("selected", i == hit);
+            for (int i = 0; i < hits.Count; i++) hits[i].Row.EnableInClassList("selected", i == hit);
         }
 
         // Whether the focused element is a mark's note field in this list.
@@ -1013,7 +1013,7 @@ namespace KeelToOrbit
 
         private void FlySkyreach()
         {
-            if (Scene.Skyreach is { } sky) Scene.Map.FlyTo(sky.Item1, sky.Item2);
+            if (Scene.Skyreach is { } sky) Scene.Map.FlyTo(sky.center, sky.distance);
         }
 
         // The flyer's room, once the flyer is unlocked.

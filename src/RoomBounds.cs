@@ -44,24 +44,24 @@ public static class RoomBounds {
 		const float STROKE = 2f;
 		// The longer side gets 1024 pixels and the shorter keeps the aspect, e.g. 4x2 gives
 		// 1024x512.
-		int t = w >= h ? TEX : Mathf.RoundToInt(TEX * w / h);
-		int u = w >= h ? Mathf.RoundToInt(TEX * h / w) : TEX;
-		float sizeMin = Mathf.Min(t, u);
+		int texW = w >= h ? TEX : Mathf.RoundToInt(TEX * w / h);
+		int texH = w >= h ? Mathf.RoundToInt(TEX * h / w) : TEX;
+		float sizeMin = Mathf.Min(texW, texH);
 		float margin = Mathf.Round(sizeMin * 0.06f);
 		float r = sizeMin * 0.09f;
 		float glow = Mathf.Max(STROKE * 4f, sizeMin * 0.055f);
 		float glow2 = Mathf.Max(STROKE * 2f, sizeMin * 0.018f);
 		float line = Mathf.Max(STROKE, sizeMin * 0.005f);
 		float blur = Mathf.Max(BLUR * 3f, sizeMin * 0.02f) / 2f;
-		var c = new Vector2(t / 2f, u / 2f);
-		var corner = new Vector2(t / 2f - margin - r, u / 2f - margin - r);
+		var c = new Vector2(texW / 2f, texH / 2f);
+		var corner = new Vector2(texW / 2f - margin - r, texH / 2f - margin - r);
 		Color32 g1 = new Color32(77, 163, 255, 255);
 		Color32 g2 = new Color32(120, 200, 255, 255);
 		Color32 gB = new Color32(150, 220, 255, 255);
 		Color32 core = new Color32(200, 240, 255, 255);
-		Color32[] pix = new Color32[t * u];
-		for (int y = 0; y < u; y++)
-			for (int x = 0; x < t; x++) {
+		Color32[] pix = new Color32[texW * texH];
+		for (int y = 0; y < texH; y++)
+			for (int x = 0; x < texW; x++) {
 				var p = new Vector2(Mathf.Abs(x + 0.5f - c.x), Mathf.Abs(y + 0.5f - c.y)) - corner;
 				// Signed distance to a rounded rectangle, taken as absolute, so d is the distance
 				// in pixels from the outline curve on either side.
@@ -73,9 +73,9 @@ public static class RoomBounds {
 				Over(ref px, ref ca, gB, 0.9f * Blurred(d, line / 2f, blur));
 				Over(ref px, ref ca, core, Opacity * Stroke(d, line));
 				float a = Mathf.Pow(Mathf.Clamp01(ca * Opacity), AlphaGamma);
-				pix[y * t + x] = new Color(px.r, px.g, px.b, a);
+				pix[y * texW + x] = new Color(px.r, px.g, px.b, a);
 			}
-		var tex = new Texture2D(t, u, TextureFormat.RGBA32, mipChain: true, linear: false) { name = "Granica", wrapMode = TextureWrapMode.Clamp, anisoLevel = 4 };
+		var tex = new Texture2D(texW, texH, TextureFormat.RGBA32, mipChain: true, linear: false) { name = "Granica", wrapMode = TextureWrapMode.Clamp, anisoLevel = 4 };
 		tex.SetPixels32(pix);
 		tex.Apply(true, true);
 		return tex;

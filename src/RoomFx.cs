@@ -126,13 +126,13 @@ namespace KeelToOrbit
             if (shots == null || shots.Count == 0 || state == null) return 0;
 
             var units = new Dictionary<string, (string kind, string id)>();
-            state.fleets.ForEach((id, f) => f.units.ForEach((_, u) => units[(string)u.uid] = ("fleet", id)));
+            state.fleets.ForEach((id, f) => f.units.ForEach((_, u) => units[u.uid] = ("fleet", id)));
             state.hostiles.ForEach((id, _) => units[id] = ("hostile", id));
             state.bosses.ForEach((id, _) => units[id] = ("boss", id));
             var sides = (r["sides"] as JArray)?.OfType<JArray>().ToList() ?? new List<JArray>();
-            bool mine(string who) => sides.Any(s => s.Any(x => (string)x == who));
+            bool Involved(string who) => sides.Any(s => s.Any(x => (string)x == who));
             // A boss battle gets 5 s, any other 3 s.
-            var b = new Battle { T0 = now, End = mine("boss") ? 5f : 3f };
+            var b = new Battle { T0 = now, End = Involved("boss") ? 5f : 3f };
             Member Get(string uid)
             {
                 if (uid == null || !units.TryGetValue(uid, out var u)) return null;
@@ -176,7 +176,7 @@ namespace KeelToOrbit
             battles.Add(b);
             // The board under your own ship is reordered when this bundle lands: lock the clicks until the
             // battle ends so the player aims at the ship they saw rather than the one that replaced it.
-            if (mine(scene.MyPlayerId)) Hold(b.End + 0.3f);
+            if (Involved(scene.MyPlayerId)) Hold(b.End + 0.3f);
             // Past the cap only every stride-th shot is drawn; a killing shot always is.
             int stride = Math.Max(1, (int)Math.Ceiling(all.Count / (float)ShotCap));
             for (int i = 0; i < all.Count; i++)
@@ -661,15 +661,15 @@ namespace KeelToOrbit
 
         private static Texture2D FireTexture()
         {
-            var stops = new[] { (0f, new Color(1, 1, 0.9411765f, 1)), (.2f, new Color(1, 0.8862745f, 0.5882353f, .95f)),
-                                (.5f, new Color(1, 0.5176471f, 0.17254902f, .5f)), (1f, new Color(0.5882353f, 0.11764706f, 0, 0)) };
+            (float at, Color c)[] stops = { (0f, new Color(1, 1, 0.9411765f, 1)), (.2f, new Color(1, 0.8862745f, 0.5882353f, .95f)),
+                                            (.5f, new Color(1, 0.5176471f, 0.17254902f, .5f)), (1f, new Color(0.5882353f, 0.11764706f, 0, 0)) };
             var px = new Color[64 * 64];
             for (int i = 0; i < px.Length; i++)
             {
                 float d = Mathf.Min(1, Vector2.Distance(new Vector2(i % 64 + .5f, i / 64 + .5f), new Vector2(32, 32)) / 32f);
                 int j = 1;
-                while (stops[j].Item1 < d) j++;
-                px[i] = Color.Lerp(stops[j - 1].Item2, stops[j].Item2, (d - stops[j - 1].Item1) / (stops[j].Item1 - stops[j - 1].Item1));
+                while (stops[j].at < d) j++;
+                px[i] = Color.Lerp(stops[j - 1].c, stops[j].c, (d - stops[j - 1].at) / (stops[j].at - stops[j - 1].at));
             }
             return MakeTexture(64, px);
         }
