@@ -75,7 +75,7 @@ namespace KeelToOrbit
         {
             JObject flyer;
             // This load's ship list, taken before the await lets another load replace the data.
-            var ships = A?["ships"] as JArray;
+            var ships = Academy?["ships"] as JArray;
             // A failed flyer request leaves the crew tab with the regular ships only.
             try { flyer = await Api.Get("/api/flyer"); }
             catch (ApiException) { return; }
@@ -115,8 +115,7 @@ namespace KeelToOrbit
             try
             {
                 var packed = await Api.Post("/api/academy/shard-pack", new { });
-                var text = (string)packed["text"];
-                notice = text;
+                notice = (string)packed["text"];
                 error = null;
                 // An empty drop list counts as no drops, so no summary is drawn.
                 packDrops = packed["drops"] is JArray drops && drops.Count > 0 ? drops : null;
@@ -168,14 +167,14 @@ namespace KeelToOrbit
             body.Add(summary);
         }
 
-        JObject A => data?["academy"] as JObject;
+        JObject Academy => data?["academy"] as JObject;
 
-        List<JObject> Officers => (A?["officers"] as JArray)?.OfType<JObject>().ToList() ?? new List<JObject>();
+        List<JObject> Officers => (Academy?["officers"] as JArray)?.OfType<JObject>().ToList() ?? new List<JObject>();
 
         /// <summary>A commander by id.</summary>
         JObject Officer(string id) => string.IsNullOrEmpty(id) ? null : Officers.FirstOrDefault(o => (string)o["id"] == id);
 
-        List<JObject> Ships => (A?["ships"] as JArray)?.OfType<JObject>().ToList() ?? new List<JObject>();
+        List<JObject> Ships => (Academy?["ships"] as JArray)?.OfType<JObject>().ToList() ?? new List<JObject>();
 
         JObject Ship(string id) => Ships.FirstOrDefault(s => (string)s["id"] == id);
 
@@ -209,7 +208,7 @@ namespace KeelToOrbit
             body.Clear();
             if (error != null) body.Add(Ui.Text(error, "error"));
             if (notice != null) body.Add(Ui.Text(notice, "notice"));
-            if (A == null) return;
+            if (Academy == null) return;
             if (crew) RenderCrew();
             else if (Officer(officerId) is { } officer) RenderOfficer(officer);
             else RenderGrid();
@@ -228,7 +227,7 @@ namespace KeelToOrbit
 
         void RenderGrid()
         {
-            var academy = A;
+            var academy = Academy;
             var officers = Officers;
             var gold = data["gold"]?.ToObject<double?>() ?? 0;
             body.Add(Ui.Row("chips",
@@ -270,7 +269,7 @@ namespace KeelToOrbit
             freeShown = false;
             // Reset on every draw, so Tick knows whether the free-finish button is already on
             // screen.
-            if (!(A["job"] is JObject job) || (string)job["kind"] != "train") return;
+            if (!(Academy["job"] is JObject job) || (string)job["kind"] != "train") return;
             var finish = (long)job["finishAt"];
             var bar = Ui.Row("progress", Ui.Text(Tr.T("game.academy.training") + ": "
                 + (Officer((string)job["commanderId"]) is JObject trainee ? Name(trainee) : (string)job["commanderId"]), null), Ui.Eta(finish));
@@ -288,7 +287,7 @@ namespace KeelToOrbit
         VisualElement Tile(JObject c)
         {
             var owned = c["owned"]?.ToObject<bool?>() == true;
-            var tile = new Button(() => Go((string)c["id"], false)) { };
+            var tile = new Button(() => Go((string)c["id"], false));
             tile.AddToClassList("off-tile");
             tile.AddToClassList("r-" + Rarity(c));
             if (!owned) tile.AddToClassList("locked");
@@ -313,7 +312,7 @@ namespace KeelToOrbit
         /// line that names the hull he serves (or says plainly that he is in the reserve).</summary>
         void RenderOfficer(JObject c)
         {
-            var academy = A;
+            var academy = Academy;
             var owned = c["owned"]?.ToObject<bool?>() == true;
             var level = c["level"]?.ToObject<int?>() ?? 0;
             var stars = c["stars"]?.ToObject<int?>() ?? 0;
@@ -376,7 +375,7 @@ namespace KeelToOrbit
                 body.Add(Ui.Act(Tr.T("game.academy.starUp", ("n", Tr.Num(stars + 1))),
                     () => Do("/api/academy/star-up", new { id }), Check(c["canStarUp"]?.ToObject<bool?>() == true, shy), "primary"));
             // While this commander is training, the train button is replaced by a status line.
-            if (A["job"] is JObject job && (string)job["kind"] == "train" && (string)job["commanderId"] == id)
+            if (Academy["job"] is JObject job && (string)job["kind"] == "train" && (string)job["commanderId"] == id)
                 body.Add(Ui.Text(Tr.T("game.academy.training") + "…", "sub"));
             else if (c["train"] is JObject train && train["check"] != null)
             {
@@ -395,18 +394,18 @@ namespace KeelToOrbit
         static JObject Check(bool ok, string reason) => JObject.FromObject(new { ok, reason });
 
         /// <summary>Bridge seats per ship; three when the server leaves the count out.</summary>
-        int Seats => A["crewSlots"]?.ToObject<int?>() ?? 3;
+        int Seats => Academy["crewSlots"]?.ToObject<int?>() ?? 3;
 
-        double BelowShare => A["belowShare"]?.ToObject<double?>() ?? 0.5;
+        double BelowShare => Academy["belowShare"]?.ToObject<double?>() ?? 0.5;
 
         /// <summary>Whether a ship has no warship left — its crew only decorates the wreck.</summary>
         bool Wreck(string id)
         {
-            var battle = (data["fleets"] as JArray)?.OfType<JObject>().FirstOrDefault(x => (string)x["id"] == id);
-            var units = (battle?["units"] as JArray)?.OfType<JObject>().ToList() ?? new List<JObject>();
+            var fleet = (data["fleets"] as JArray)?.OfType<JObject>().FirstOrDefault(x => (string)x["id"] == id);
+            var units = (fleet?["units"] as JArray)?.OfType<JObject>().ToList() ?? new List<JObject>();
             // The server's wreck flag wins when present. Otherwise it is a wreck only if it has
             // units and every one is at 0 hp or below. No units means not a wreck.
-            return battle?["wreck"]?.ToObject<bool?>() ?? (units.Count > 0 && units.All(u => (double)u["hp"] <= 0));
+            return fleet?["wreck"]?.ToObject<bool?>() ?? (units.Count > 0 && units.All(u => (double)u["hp"] <= 0));
         }
 
         /// <summary>The saved bridge and below-deck seats, the bridge padded to full length with blanks.</summary>
@@ -501,7 +500,7 @@ namespace KeelToOrbit
             var opened = ship["belowSlots"]?.ToObject<int?>() ?? 0;
             // The light flyer manages its own compartment, what its hull holds at this tier; real ships
             // work the academy's below-deck ladder.
-            var onShip = IsFlyer(ship) ? opened : (A["belowTotal"]?.ToObject<int?>() ?? 0);
+            var onShip = IsFlyer(ship) ? opened : (Academy["belowTotal"]?.ToObject<int?>() ?? 0);
             if (onShip > 0)
             {
                 body.Add(Ui.Text(Tr.T("game.crew.belowDeck") + " · " + Tr.T("game.crew.belowShare", ("pct", Ui.Percent(BelowShare))), "sub"));
@@ -513,7 +512,7 @@ namespace KeelToOrbit
                     {
                         // Seats past the opened count are shown locked with the level that opens
                         // them, taken by position from belowUnlocks.
-                        var unlock = A["belowUnlocks"]?[i]?.ToObject<int?>() ?? 0;
+                        var unlock = Academy["belowUnlocks"]?[i]?.ToObject<int?>() ?? 0;
                         below.Add(Seat(Tr.T("game.crew.lockedSeat", ("level", Tr.Num(unlock))), false, true, null));
                         continue;
                     }
@@ -588,8 +587,8 @@ namespace KeelToOrbit
                   + " · " + Tr.T("game.level.short", ("n", Tr.Num(s["level"]?.ToObject<double?>() ?? 1)));
             // Counts the server's saved lists, not the drafts, so the tab shows what is really
             // aboard.
-            var crew = ((s["crew"] as JArray)?.Count ?? 0) + ((s["below"] as JArray)?.Count ?? 0);
-            var fit = Tr.T("game.crew.crewCount", ("n", Tr.Num(crew)), ("total", Tr.Num(Seats + (s["belowSlots"]?.ToObject<int?>() ?? 0))));
+            var aboard = ((s["crew"] as JArray)?.Count ?? 0) + ((s["below"] as JArray)?.Count ?? 0);
+            var fit = Tr.T("game.crew.crewCount", ("n", Tr.Num(aboard)), ("total", Tr.Num(Seats + (s["belowSlots"]?.ToObject<int?>() ?? 0))));
             var wreck = Wreck(id);
             // A wreck shows the wreck tag instead of a travel state.
             var state = s["docked"]?.ToObject<bool?>() != true && !wreck
@@ -751,7 +750,7 @@ namespace KeelToOrbit
             // The moment a training stint ends its free-finish button belongs in the panel — redraw once,
             // before the server calls it done and drops the job.
             if (!crew && officerId == null && !freeShown
-                && A?["job"] is JObject job && (string)job["kind"] == "train"
+                && Academy?["job"] is JObject job && (string)job["kind"] == "train"
                 && Ui.Left((long)job["finishAt"]) <= Ui.FreeFinishSeconds)
                 Render();
         }

@@ -136,7 +136,7 @@ namespace KeelToOrbit
                 "<!doctype html><html><head><meta charset=\"utf-8\">" +
                 "<title>Keel to Orbit</title></head><body style=\"background:#0b0f14;color:#dbe5f0;" +
                 "font-family:sans-serif;text-align:center;padding-top:20vh\"><h1>Keel to Orbit</h1>" +
-                "<p>" + System.Net.WebUtility.HtmlEncode(text) + "</p></body></html>");
+                "<p>" + WebUtility.HtmlEncode(text) + "</p></body></html>");
             var head = Encoding.ASCII.GetBytes(
                 $"HTTP/1.1 {status}\r\nContent-Type: text/html; charset=utf-8\r\nContent-Length: {body.Length}\r\nConnection: close\r\n\r\n");
             await stream.WriteAsync(head, 0, head.Length);

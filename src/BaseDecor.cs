@@ -35,8 +35,8 @@ namespace KeelToOrbit
         /// <summary>Przekształć i przywieś dekoracje bazy <paramref name="model"/> pod węzłem <paramref name="holder"/>.</summary>
         public static async Task Attach(Transform holder, string model, int era, int tier)
         {
-            var model_ = await Models.Load(model);
-            var info = model_?.Info;
+            var loaded = await Models.Load(model);
+            var info = loaded?.Info;
             if (holder == null || info == null) return;
 
             var deco = holder.gameObject.AddComponent<BaseDecor>();

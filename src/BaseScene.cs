@@ -214,7 +214,7 @@ namespace KeelToOrbit
         /// Takes an angle in radians and negates it for Unity's yaw. Together with U's mirrored X,
         /// this keeps headings computed in the unmirrored plane correct.
         /// </summary>
-        private static Quaternion Yaw(float threeRad) { return Quaternion.Euler(0, -threeRad * Mathf.Rad2Deg, 0); }
+        private static Quaternion Yaw(float radians) { return Quaternion.Euler(0, -radians * Mathf.Rad2Deg, 0); }
 
         // Everything is derived from plot coordinates — adding a plot here is enough to
         // place it and to bridge it to its neighbours.
@@ -303,7 +303,7 @@ namespace KeelToOrbit
             // A deadline already past counts as no repair, even if the card still lists one.
             if (finish <= Ui.Now) return null;
             var ids = new HashSet<string>(
-                (rep["fleetIds"] as JArray)?.Select(x => (string)x) ?? System.Linq.Enumerable.Empty<string>());
+                (rep["fleetIds"] as JArray)?.Select(x => (string)x) ?? Enumerable.Empty<string>());
             // When neither the fleet nor the card gives a duration, the fallback is one second.
             // Each duration is floored at one second, so a fleet reporting 0 s gets 1000 ms and
             // never causes a divide by zero downstream.
@@ -506,7 +506,7 @@ namespace KeelToOrbit
                 .FirstOrDefault(u => u?["building"] != null);
             // Falls back to the single upgrade a card may carry.
             active ??= card["upgrade"] as JObject;
-            var id = (string?)active?["building"];
+            var id = (string)active?["building"];
             // For an id with no plot, FirstOrDefault yields a default tuple whose null id hides
             // the rig.
             var (pid, pq, pr) = Plots.FirstOrDefault(p => p.id == id);
@@ -516,7 +516,7 @@ namespace KeelToOrbit
                 rigPlot = null;
                 return;
             }
-            rigFinishAt = (long?)active!["finishAt"] ?? 0;
+            rigFinishAt = (long?)active["finishAt"] ?? 0;
             // The total is taken from the building's nextSeconds, with a default of 60 s and a
             // floor of 1 s, and converted to ms to match finishAt.
             rigTotal = Mathf.Max(1f, (float?)card["buildings"]?[id]?["nextSeconds"] ?? 60f) * 1000f;
@@ -662,8 +662,8 @@ namespace KeelToOrbit
         {
             // A global era override wins over the card, and the result is clamped to the two eras
             // that have assets.
-            var card = RoomScene.EraOverride > 0 ? RoomScene.EraOverride : (int?)baseCard["era"]?["current"] ?? 1;
-            var era = Mathf.Clamp(card, 1, 2);
+            var cardEra = RoomScene.EraOverride > 0 ? RoomScene.EraOverride : (int?)baseCard["era"]?["current"] ?? 1;
+            var era = Mathf.Clamp(cardEra, 1, 2);
             if (root == null || era != shownEra)
             {
                 // A change of era rebuilds the whole station, because every model path carries the
@@ -688,14 +688,14 @@ namespace KeelToOrbit
                 if (buildings.ContainsKey(key)) continue;
                 buildings[key] = Place(Building(kind, era), U(x, T, z), Quaternion.identity, key);
             }
-            int tier = (int?)baseCard["buildings"]?["admiralicja"]?["level"] ?? 1;
+            int admiraltyLevel = (int?)baseCard["buildings"]?["admiralicja"]?["level"] ?? 1;
             // The admiralicja level picks the decor tier: levels 1–3 give tier 1, 4–6 tier 2, and
             // 7 and above tier 3.
-            int mil = tier >= 7 ? 3 : tier >= 4 ? 2 : 1;
-            if (mil != detailTier)
+            int tier = admiraltyLevel >= 7 ? 3 : admiraltyLevel >= 4 ? 2 : 1;
+            if (tier != detailTier)
             {
-                detailTier = mil;
-                foreach (var d in root.GetComponentsInChildren<BaseDecor>(true)) d.SetTier(mil);
+                detailTier = tier;
+                foreach (var d in root.GetComponentsInChildren<BaseDecor>(true)) d.SetTier(tier);
             }
             BaseDecor.SetCountry((string)baseCard["country"] ?? SystemCountry());
             ShowFleet(baseCard);
@@ -721,7 +721,7 @@ namespace KeelToOrbit
             }
             catch (System.Exception e)
             {
-                UnityEngine.Debug.LogException(e);
+                Debug.LogException(e);
             }
         }
 
@@ -912,7 +912,7 @@ namespace KeelToOrbit
                 }
             Lamps(era, linked);
 
-            People = People.Build(root, linked.Select(p => (p.kind, p.q, p.r, p.x, p.z, p.radius)), era);
+            People = People.Build(root, linked, era);
         }
     }
 }

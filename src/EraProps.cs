@@ -202,12 +202,12 @@ namespace KeelToOrbit
 
             for (var i = 0; i < N; i++)
             {
-                var q = i * 2;
-                var w = i * 2 + 1;
-                var e = i * 2 + 2;
+                var rim = i * 2;
+                var tip = i * 2 + 1;
+                var nextRim = i * 2 + 2;
                 // Every triangle is added in both windings, so the beam shows from either side
                 // under back-face culling.
-                t.AddRange(new[] { q, e, w, q, w, e });
+                t.AddRange(new[] { rim, nextRim, tip, rim, tip, nextRim });
             }
 
             cone = new Mesh { name = "Snop reflektora" };

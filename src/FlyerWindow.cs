@@ -215,10 +215,10 @@ namespace KeelToOrbit
                 sec.Add(Timer(Tr.T("game.flyer.build.progress"), buildUntil));
             else
                 sec.Add(Ui.Text(Tr.T(ready ? "game.flyer.build.ready" : "game.flyer.build.locked"), ready ? "ok" : "why"));
-            var actsB = Ui.Row("fleet-acts", Ui.Act(Tr.T("game.flyer.build.go"), () => Go(YardWindow.Open), ready ? null : Off()));
+            var buildActs = Ui.Row("fleet-acts", Ui.Act(Tr.T("game.flyer.build.go"), () => Go(YardWindow.Open), ready ? null : Off()));
             if (!ready)
-                actsB.Add(Ui.Act(Tr.T("game.flyer.showZone"), () => Go(() => { GalaxyView.SkyreachAtStart = true; App.I.ShowGalaxy(); })));
-            sec.Add(actsB);
+                buildActs.Add(Ui.Act(Tr.T("game.flyer.showZone"), () => Go(() => { GalaxyView.SkyreachAtStart = true; App.I.ShowGalaxy(); })));
+            sec.Add(buildActs);
         }
 
         void Ship()
@@ -333,15 +333,15 @@ namespace KeelToOrbit
 
         void Refinery()
         {
-            var ref_ = f["refinery"] as JObject ?? new JObject();
+            var refinery = f["refinery"] as JObject ?? new JObject();
             var sec = Section(Tr.T("game.flyer.loot.title"));
             string Loot(JObject p) => Tr.T("game.flyer.loot.item", ("room", RoomName(p["room"])), ("slot", Tr.Num((double?)p["slot"] ?? 0)));
-            if (ref_["lootJob"] is JObject job)
+            if (refinery["lootJob"] is JObject job)
                 sec.Add(Timer(Loot(job), (long?)job["finishAt"] ?? 0));
             else
                 sec.Add(Row(Tr.T("game.flyer.loot.job"), Tr.T("game.flyer.loot.idle")));
             // Only the first six parts are listed; the rest are counted in one line below.
-            var queue = (ref_["queue"] as JArray)?.OfType<JObject>().ToList() ?? new List<JObject>();
+            var queue = (refinery["queue"] as JArray)?.OfType<JObject>().ToList() ?? new List<JObject>();
             sec.Add(Row(Tr.T("game.flyer.loot.queue"), Tr.Num(queue.Count)));
             foreach (var p in queue.Take(6))
                 sec.Add(Ui.Text("• " + Loot(p), "why"));
@@ -349,20 +349,20 @@ namespace KeelToOrbit
             // Time per part, with the cut research has made beside it.
             var lift = (double?)f["research"]?["lootRefine"] ?? 1;
             sec.Add(Row(Tr.T("game.flyer.loot.time"),
-                Tr.T("game.flyer.loot.timeValue", ("time", BaseView.Duration(((double?)ref_["lootMs"] ?? 0) / 1000d))) + Research(lift < 1 ? "−" + Pct(1 - lift) : null)));
-            if (f["loot"] is JObject y)
+                Tr.T("game.flyer.loot.timeValue", ("time", BaseView.Duration(((double?)refinery["lootMs"] ?? 0) / 1000d))) + Research(lift < 1 ? "−" + Pct(1 - lift) : null)));
+            if (f["loot"] is JObject loot)
             {
-                var bonus = (double?)y["shardsBonus"] ?? 0;
-                var mul = (double?)y["resourceMul"] ?? 1;
-                var extra = (double?)y["extraSpeedup"] ?? 0;
-                sec.Add(Row(Tr.T("game.flyer.loot.shards"), Tr.T("game.flyer.loot.shardsValue", ("n", Tr.Num(((double?)y["shardsBase"] ?? 0) + bonus))) + Research(bonus > 0 ? "+" + Tr.Num(bonus) : null)));
+                var bonus = (double?)loot["shardsBonus"] ?? 0;
+                var mul = (double?)loot["resourceMul"] ?? 1;
+                var extra = (double?)loot["extraSpeedup"] ?? 0;
+                sec.Add(Row(Tr.T("game.flyer.loot.shards"), Tr.T("game.flyer.loot.shardsValue", ("n", Tr.Num(((double?)loot["shardsBase"] ?? 0) + bonus))) + Research(bonus > 0 ? "+" + Tr.Num(bonus) : null)));
                 // Resource per room is shown after the multiplier: 100 at 1.25 reads 125, with
                 // +25% beside it.
-                sec.Add(Row(Tr.T("game.flyer.loot.resource"), Tr.T("game.flyer.loot.resourceValue", ("n", Tr.Num(Math.Round(((double?)y["resourcePerRoom"] ?? 0) * mul)))) + Research(mul > 1 ? "+" + Pct(mul - 1) : null)));
+                sec.Add(Row(Tr.T("game.flyer.loot.resource"), Tr.T("game.flyer.loot.resourceValue", ("n", Tr.Num(Math.Round(((double?)loot["resourcePerRoom"] ?? 0) * mul)))) + Research(mul > 1 ? "+" + Pct(mul - 1) : null)));
                 if (extra > 0) sec.Add(Row(Tr.T("game.flyer.loot.extra"), Pct(extra) + Research("+" + Pct(extra))));
             }
             sec.Add(Ui.Text(Tr.T("game.flyer.loot.yields"), "why"));
-            if (((int?)ref_["level"] ?? 0) < 1)
+            if (((int?)refinery["level"] ?? 0) < 1)
                 sec.Add(Ui.Text(Tr.T("game.flyer.loot.noRefinery"), "notice"));
         }
 
@@ -376,8 +376,8 @@ namespace KeelToOrbit
                 ? string.Join(", ", bridge.Select(id => (string)officers.FirstOrDefault(c => (string)c["id"] == (string)id)?["displayName"]
                     ?? (string)officers.FirstOrDefault(c => (string)c["id"] == (string)id)?["name"] ?? (string)id))
                 : Tr.T("game.flyer.crew.empty")));
-            var below2 = (double?)f["research"]?["belowDeck"] ?? 0;
-            sec.Add(Row(Tr.T("game.flyer.crew.below"), Tr.Num(below) + " / " + Tr.Num((double?)f["crew"]?["belowMax"] ?? 7) + Research(below2 > 0 ? "+" + Tr.Num(below2) : null)));
+            var belowResearch = (double?)f["research"]?["belowDeck"] ?? 0;
+            sec.Add(Row(Tr.T("game.flyer.crew.below"), Tr.Num(below) + " / " + Tr.Num((double?)f["crew"]?["belowMax"] ?? 7) + Research(belowResearch > 0 ? "+" + Tr.Num(belowResearch) : null)));
             sec.Add(Row(Tr.T("game.flyer.crew.bonus"), "+" + Pct((double?)f["crew"]?["bonus"] ?? 0)));
             sec.Add(Ui.Act(Tr.T("game.flyer.crew.open"),
                 () => Go(() => AcademyWindow.OpenCrew("latajacy_statek")), (bool?)f["unlocked"] == true ? null : Off()));

@@ -178,12 +178,12 @@ public class RoomTags
             // is kept for reuse.
             if (node.Badge > 0 && Project(cam, panel, top + Vector3.up * node.BadgeY, out var centre))
             {
-                if (!badges.TryGetValue(node.Id, out var letter))
-                    Layer.Add(badges[node.Id] = letter = new Badge());
+                if (!badges.TryGetValue(node.Id, out var badge))
+                    Layer.Add(badges[node.Id] = badge = new Badge());
                 // Size comes from 3D too: one world radius, measured along the
                 // aim plane, so the badge is as big as the room every frame.
                 Project(cam, panel, top + Vector3.up * node.BadgeY + cam.transform.up * node.BadgeSize, out var edge);
-                letter.Show(node.Badge, node.Hex, centre, Mathf.Max(8f, Vector2.Distance(centre, edge)));
+                badge.Show(node.Badge, node.Hex, centre, Mathf.Max(8f, Vector2.Distance(centre, edge)));
             }
             else if (badges.TryGetValue(node.Id, out var hidden)) hidden.style.display = DisplayStyle.None;
 
@@ -218,13 +218,13 @@ public class RoomTags
     // Unity's screen is bottom-left, the panel's is top-left.
     static bool Project(Camera cam, IPanel panel, Vector3 world, out Vector2 at)
     {
-        var hit = cam.WorldToScreenPoint(world);
+        var screen = cam.WorldToScreenPoint(world);
         // The y value is flipped because Unity's screen origin is bottom-left and the panel's is
         // top-left.
-        at = RuntimePanelUtils.ScreenToPanel(panel, new Vector2(hit.x, Screen.height - hit.y));
+        at = RuntimePanelUtils.ScreenToPanel(panel, new Vector2(screen.x, Screen.height - screen.y));
         // A positive z means the point is in front of the camera. Points behind it still project,
         // mirrored, so callers must check the result.
-        return hit.z > 0;
+        return screen.z > 0;
     }
 
     const float BadgeShare = 0.0385f;
@@ -236,7 +236,7 @@ public class RoomTags
         var el = new VisualElement { pickingMode = PickingMode.Ignore };
         el.AddToClassList("node-icon");
         // An unknown resource kind falls back to the "kamien" icon.
-        var glyph = Ui.Icon(ResIcon.TryGetValue(kind, out var card) ? card : "kamien", 16f);
+        var glyph = Ui.Icon(ResIcon.TryGetValue(kind, out var icon) ? icon : "kamien", 16f);
         glyph.style.width = glyph.style.height = new Length(66, LengthUnit.Percent);
         el.Add(glyph);
         return el;

@@ -108,8 +108,8 @@ namespace KeelToOrbit
         // The repair in progress, named after the first ship of its fleet.
         private void Repair()
         {
-            var shipping = card?["repair"] as JObject;
-            var job = shipping?["inProgress"] as JObject;
+            var repairState = card?["repair"] as JObject;
+            var job = repairState?["inProgress"] as JObject;
             if (job == null)
             {
                 repair.Clear();
@@ -132,7 +132,7 @@ namespace KeelToOrbit
             var finish = (long?)job["finishAt"] ?? 0;
             // A repair waiting for its fleet, or already past its finish time, shows the waiting
             // label with no countdown and no speedup.
-            var waiting = (bool?)shipping["waitingForFleet"] == true || finish <= Ui.Now;
+            var waiting = (bool?)repairState["waitingForFleet"] == true || finish <= Ui.Now;
             var print = $"{Api.Lang}|{name}|{finish}|{waiting}";
             repair.style.display = DisplayStyle.Flex;
             // Display is set before this check, so the tile stays visible even when no rebuild is
@@ -279,8 +279,7 @@ namespace KeelToOrbit
                 return tile;
             }
             tile.Add(Ui.Icon(job.Icon, 18));
-            var name = new Label(job.Name) { name = "lane-name" };
-            tile.Add(name);
+            tile.Add(new Label(job.Name) { name = "lane-name" });
             tile.Add(Ui.Eta(job.FinishAt));
             tile.tooltip = job.Name;
             if (!action)
@@ -332,9 +331,8 @@ namespace KeelToOrbit
             try
             {
                 await Api.Post("/api/base/finish-free", new { kind = job.Kind });
-                var fresh = await Api.Get("/api/base");
                 // The bar is refreshed from the server's fresh card before Changed listeners run.
-                Update(fresh);
+                Update(await Api.Get("/api/base"));
                 Changed?.Invoke();
             }
             catch (ApiException e)

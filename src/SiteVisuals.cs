@@ -178,7 +178,7 @@ namespace KeelToOrbit
             if (kind == "boss")
             {
                 if (mounts["radar"] is JArray rpos)
-                    Part(body, $"{model}_radar", At(rpos), t => this.radar = t);
+                    Part(body, $"{model}_radar", At(rpos), t => radar = t);
                 if (mounts["lamp"] is JArray lpos)
                 {
                     // The optional fourth value of the lamp anchor is the rest angle, negated to
@@ -284,7 +284,7 @@ namespace KeelToOrbit
             // Measured with Time.time, as Update checks it, and not with Gfx.Time, which drives
             // the animations.
             flashUntil = Time.time + FlashSeconds;
-            Paint(aura, win ? (Color)WinFlash : RedAura, 1f);
+            Paint(aura, win ? WinFlash : RedAura, 1f);
         }
 
         void PaintAura()
