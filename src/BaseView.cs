@@ -445,8 +445,8 @@ namespace KeelToOrbit
         private VisualElement Stats(string id, int level)
         {
             string Rate(double perSecond) => Tr.T("views3d.panel.rate", ("rate", Fmt(perSecond)));
-            string Mul(double go) => Tr.T("views3d.panel.mul", ("n", go.ToString("0.00", Tr.Culture)));
-            string Damage(double hz) => Tr.Plural(hz, "views3d.panel.damage");
+            string Mul(double mul) => Tr.T("views3d.panel.mul", ("n", mul.ToString("0.00", Tr.Culture)));
+            string Damage(double damage) => Tr.Plural(damage, "views3d.panel.damage");
             var stats = new List<(string, string)>();
             var production = data["production"] as JObject;
             var next = data["productionNext"] as JObject;
@@ -459,9 +459,9 @@ namespace KeelToOrbit
                 case "tartak":
                 case "kamieniolom":
                     var key = id == "tartak" ? "wood" : "stone";
-                    var now = (double?)production?[key] ?? 0;
-                    stats.Add((id == "tartak" ? "views3d.panel.prodWood" : "views3d.panel.prodStone", Rate(now)));
-                    stats.Add(("views3d.panel.nextLevel", Rate((double?)next?[key] ?? (level > 0 ? now * (level + 1) / level : 0))));
+                    var rate = (double?)production?[key] ?? 0;
+                    stats.Add((id == "tartak" ? "views3d.panel.prodWood" : "views3d.panel.prodStone", Rate(rate)));
+                    stats.Add(("views3d.panel.nextLevel", Rate((double?)next?[key] ?? (level > 0 ? rate * (level + 1) / level : 0))));
                     break;
                 case "stocznia":
                     var working = (data["queue"] as JArray)?.OfType<JObject>().FirstOrDefault();
@@ -478,10 +478,10 @@ namespace KeelToOrbit
                     stats.Add(("views3d.panel.research", done.Count > 0 ? string.Join(" · ", done) : Tr.T("views3d.panel.none")));
                     break;
                 case "akademia":
-                    var many = (data["academy"]?["officers"] as JArray)?.OfType<JObject>().ToList()
-                               ?? new List<JObject>();
+                    var officers = (data["academy"]?["officers"] as JArray)?.OfType<JObject>().ToList()
+                                   ?? new List<JObject>();
                     stats.Add(("views3d.panel.commanderMax", Tr.Num((double?)data["academy"]?["commanderCap"] ?? level)));
-                    stats.Add(("views3d.panel.roster", Tr.Num(many.Count(c => (bool?)c["owned"] == true)) + " / " + Tr.Num(many.Count)));
+                    stats.Add(("views3d.panel.roster", Tr.Num(officers.Count(c => (bool?)c["owned"] == true)) + " / " + Tr.Num(officers.Count)));
                     break;
                 case "rafineria":
                     stats.Add(("views3d.panel.refine", Rate((double?)data["refinery"]?["perSecond"] ?? 0)));

@@ -45,17 +45,17 @@ namespace KeelToOrbit
             var flyer = card?["flyerDock"] as JObject;
             // The flyer is offered only when it is docked, not attacking, and at another dock; a
             // missing dock counts as -1, the hangar.
-            JObject here = flyer != null
+            JObject offered = flyer != null
                 && (bool?)flyer["docked"] == true
                 && (bool?)flyer["attack"] != true
                 && ((int?)flyer["dock"] ?? -1) != dock ? flyer : null;
 
             List<Button> options = new();
-            if (here != null)
+            if (offered != null)
             {
                 Button f = new(() => Swap(dock, "latajacy_statek", options, why, reload));
                 f.text = Tr.T("views3d.panel.swap.flyerOption", ("name", Tr.T("game.flyer.title")),
-                    ("n", Tr.Num((double?)here["tier"] ?? 1)), ("where", aff((int?)here["dock"] ?? -1)));
+                    ("n", Tr.Num((double?)offered["tier"] ?? 1)), ("where", Place((int?)offered["dock"] ?? -1)));
                 options.Add(f);
             }
             foreach (JObject u in free)
@@ -65,7 +65,7 @@ namespace KeelToOrbit
                 string id = (string)u["id"];
                 Button o = new(() => Swap(dock, id, options, why, reload));
                 o.text = Tr.T("views3d.panel.swap.option", ("name", name(u)), ("hp", Tr.Num(Math.Round((double?)first["hp"] ?? 0))),
-                    ("max", Tr.Num(Math.Round((double?)first["maxHp"] ?? 0))), ("where", aff((int?)u["dock"] ?? -1)));
+                    ("max", Tr.Num(Math.Round((double?)first["maxHp"] ?? 0))), ("where", Place((int?)u["dock"] ?? -1)));
                 options.Add(o);
             }
             // With nothing to offer, a plain message replaces the list; the empty why label is
@@ -101,6 +101,6 @@ namespace KeelToOrbit
         }
 
         // "berth n" / "the hangar".
-        internal static string aff(int d) => d >= 0 ? Tr.T("views3d.panel.dock", ("n", Tr.Num(d + 1))) : Tr.T("views3d.panel.hangar");
+        internal static string Place(int d) => d >= 0 ? Tr.T("views3d.panel.dock", ("n", Tr.Num(d + 1))) : Tr.T("views3d.panel.hangar");
     }
 }

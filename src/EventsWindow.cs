@@ -108,11 +108,11 @@ namespace KeelToOrbit
         void Render()
         {
             // Zegary tykają co sekundę same; drzewo budujemy od nowa tylko, gdy zmieniły się dane.
-            var key = JsonConvert.SerializeObject(new[]
+            var key = JsonConvert.SerializeObject(new object[]
             {
-                (object)data?["mail"], (object)data?["orders"], (object)data?["nextTheme"],
-                data?["nextSeason"], (object)data?["live"], (object)data?["premiere"],
-                (object)data?["raid"], (object)data?["events"], (object)message, (object)Api.Lang,
+                data?["mail"], data?["orders"], data?["nextTheme"],
+                data?["nextSeason"], data?["live"], data?["premiere"],
+                data?["raid"], data?["events"], message, Api.Lang,
             });
             // The key covers the data sections, the message and the language. If none of them
             // changed, the tree stays as it is and only Tick rewrites the clock texts.
@@ -355,16 +355,16 @@ namespace KeelToOrbit
             // The admin form appears only when the server sends an admin section. The player card
             // above does not depend on it.
             if (l["admin"] is not JObject admin) return;
-            var created = Box("ev-live-admin");
-            created.Add(Ui.Text(Tr.T("game.events.live.adminTitle"), "section"));
-            created.Add(Ui.Text(Tr.T("game.events.live.adminNote"), "desc"));
+            var adminBox = Box("ev-live-admin");
+            adminBox.Add(Ui.Text(Tr.T("game.events.live.adminTitle"), "section"));
+            adminBox.Add(Ui.Text(Tr.T("game.events.live.adminNote"), "desc"));
             if (admin["suggest"] is JObject s)
             {
                 // A server timestamp shown in the player's local time, formatted in the language's
                 // culture.
                 var when = DateTimeOffset.FromUnixTimeMilliseconds(Stamp(s["at"])).ToLocalTime()
                     .ToString("dddd, d MMMM HH:mm", Tr.Culture);
-                created.Add(Ui.Text(Tr.T("game.events.live.suggest", ("when", when),
+                adminBox.Add(Ui.Text(Tr.T("game.events.live.suggest", ("when", when),
                     ("zone", Tr.T("game.events.live.zone." + (string)s["zone"]))), "why"));
             }
             var templates = (admin["templates"] as JArray)?.OfType<JObject>().ToList()
@@ -386,7 +386,7 @@ namespace KeelToOrbit
             note.textEdition.placeholder = Tr.T("game.events.live.noteHint");
             note.RegisterValueChangedCallback(ev => liveNote = ev.newValue);
             foreach (var f in new VisualElement[] { template, room, note })
-            { f.AddToClassList("field"); created.Add(f); }
+            { f.AddToClassList("field"); adminBox.Add(f); }
             var acts = Ui.Row("instant-acts",
                 Ui.Act(Tr.T("game.events.live.start"), () => Post(
                     "/api/events/live/start",
@@ -403,8 +403,8 @@ namespace KeelToOrbit
                 acts.Add(Ui.Act(Tr.T("game.events.live.stop"), () => Post(
                     "/api/events/live/stop", new { },
                     _ => Tr.T("game.events.live.stopped")), cls: "danger"));
-            created.Add(acts);
-            body.Add(created);
+            adminBox.Add(acts);
+            body.Add(adminBox);
         }
 
         VisualElement Raid(JObject r)

@@ -95,7 +95,7 @@ namespace KeelToOrbit
         void OnEnable()
         {
             // Flat white ambient light leaves unlit star colours unchanged.
-            RenderSettings.ambientMode = UnityEngine.Rendering.AmbientMode.Flat;
+            RenderSettings.ambientMode = AmbientMode.Flat;
             RenderSettings.ambientLight = Color.white;
         }
 
@@ -252,15 +252,15 @@ namespace KeelToOrbit
                 int baseIx = sv.Count;
                 foreach (var sp in srcV)
                 {
-                    var dgprd = sp.normalized;
+                    var normal = sp.normalized;
                     // The visibility term starts at 0 here, and ApplyLive fills it in.
                     starPulse[sv.Count] = new Vector2(0, phase);
-                    sv.Add(g.Pos + dgprd * g.Radius);
-                    sn.Add(dgprd);
+                    sv.Add(g.Pos + normal * g.Radius);
+                    sn.Add(normal);
                     sc.Add(col * (dark ? FogStar : 1f));
                     // Offsetting the normal by a scaled position gives each star a different
                     // sample of the shader's pattern.
-                    gUv.Add(dgprd + g.Pos * 0.37f);
+                    gUv.Add(normal + g.Pos * 0.37f);
                     gUv2.Add(lp);
                 }
                 foreach (var t in srcT) tri.Add(baseIx + t);
@@ -323,7 +323,7 @@ namespace KeelToOrbit
         void BuildRegions(List<JObject> rooms, string[] colorKeys)
         {
             Texture2D noise = Resources.Load<Texture2D>("Galaktyka/mgla");
-            Material bloom = Resources.Load<Material>("Materials/GalaktykaMglawica");
+            Material nebula = Resources.Load<Material>("Materials/GalaktykaMglawica");
             int neb = 0;
             foreach (var region in GalaxyRegions.Build(rooms, colorKeys))
             {
@@ -333,7 +333,7 @@ namespace KeelToOrbit
                 if (region.Key == "przestworza") continue;
                 var hull = region.Hull.Select(p => World(p.x, p.y)).Select(p => new Vector2(p.x, p.z)).ToList();
                 neb++;
-                var mat = new Material(bloom);
+                var mat = new Material(nebula);
                 if (noise != null) mat.SetTexture("_Noise", noise);
                 mat.SetVector("_Color", ((Color)region.Rgb).linear);
                 mat.SetFloat("_Alpha", region.Fill * 1.25f);

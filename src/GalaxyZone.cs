@@ -18,7 +18,7 @@ public static class GalaxyZone {
     /// arrays below hold exactly four entries. Phones use only the first three rows.
     /// </summary>
     static readonly
-    (float, float, float, float, float, float, Vector2, float cloth, float orbit, float size, bool rare, int coatCool, int coatWarm, int copper)[]
+    (float, float, float, float, float, float, Vector2, float cloth, float orbit, float size, bool rare, int deep, int mid, int bright)[]
         Layers = {
       (-16f, 1.30f, 0.20f, 0.12f, 0.35f, 0.50f, new Vector2(0.006f, 0.003f), 0.006f, 0.00f, 1.15f, true,  140826,  749125, 5231514),
       ( -8f, 0.95f, 0.22f, 0.25f, 0.50f, 0.70f, new Vector2(-0.008f, 0.005f), -0.009f, 0.30f, 1.08f, false, 273948, 1348698, 8384701),
@@ -61,7 +61,7 @@ public static class GalaxyZone {
             p3[i] = new Vector4(0.173f + i * 0.311f, 0f, 0f, 0f);
             // Colours are converted to linear before upload, so the shader receives them without
             // further sRGB handling.
-            deep[i] = Linear(l.coatCool); mid[i] = Linear(l.coatWarm); bright[i] = Linear(l.copper);
+            deep[i] = Linear(l.deep); mid[i] = Linear(l.mid); bright[i] = Linear(l.bright);
         }
 
         // Works on a copy, so per-zone values never alter the shared material asset.

@@ -1,3 +1,4 @@
+#nullable enable
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -171,7 +172,7 @@ public class GuideCard
     }
 
     /// <summary>Кнопка на текущем шаге, которая сама ведёт к месту, где его выполнить.</summary>
-    private (string label, System.Action run)? Action(string step)
+    private (string label, Action run)? Action(string step)
     {
         switch (step)
         {
@@ -187,7 +188,7 @@ public class GuideCard
         }
     }
 
-    private static Button Button(string key, System.Action run)
+    private static Button Button(string key, Action run)
     {
         var button = new Button(run) { text = Tr.T(key) };
         button.AddToClassList("primary");

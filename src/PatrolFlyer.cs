@@ -100,25 +100,25 @@ namespace KeelToOrbit
             foreach (var l in (info["lights"] as JArray) ?? new JArray())
             {
                 float size = (float?)l["size"] ?? 1.2f;
-                var tex = Glow(glow, (string)l["color"] ?? "#ffffff", size / 10f * scale, At(l["at"]), 0.95f);
-                lights.Add((tex, (float?)l["blink"] ?? 0, (float?)l["phase"] ?? 0, (float?)l["flash"] ?? 0));
+                var dot = Glow(glow, (string)l["color"] ?? "#ffffff", size / 10f * scale, At(l["at"]), 0.95f);
+                lights.Add((dot, (float?)l["blink"] ?? 0, (float?)l["phase"] ?? 0, (float?)l["flash"] ?? 0));
             }
             foreach (var g in (info["glow"] as JArray) ?? new JArray())
                 Glow(glow, (string)g["color"] ?? "#9fd8ff", ((float?)g["size"] ?? 1.5f) / 10f * scale, At(g["at"]), 0.7f);
 
-            var fp = info["flight"] as JObject ?? new JObject();
-            bool cw = (bool?)fp["clockwise"] == true;
+            var flight = info["flight"] as JObject ?? new JObject();
+            bool cw = (bool?)flight["clockwise"] == true;
             // An explicit radius bypasses the clamp. A JSON radius is capped at 140 m first, so
             // 150 m gives 140 / 1.5 ≈ 93.3 units.
-            radius = pathRadius ?? Mathf.Min((float?)fp["radius"] ?? 150, MaxPathM) / MPerUnit;
-            height = pathHeight ?? Mathf.Min((float?)fp["height"] ?? 60, MaxHeightM) / MPerUnit;
+            radius = pathRadius ?? Mathf.Min((float?)flight["radius"] ?? 150, MaxPathM) / MPerUnit;
+            height = pathHeight ?? Mathf.Min((float?)flight["height"] ?? 60, MaxHeightM) / MPerUnit;
             // Angular speed in rad/s uses the unclamped JSON radius. For example, 20 m/s over 150
             // m gives 0.133 rad/s, about 47 s per lap. The sign sets the direction: clockwise is
             // positive.
-            omega = ((float?)fp["speed"] ?? 20) / ((float?)fp["radius"] ?? 150) * (cw ? 1 : -1);
-            bank = ((float?)fp["bank"] ?? 0) * (cw ? 1 : -1);
-            pitch = (float?)fp["pitch"] ?? 0;
-            bob = ((float?)fp["bob"] ?? 0) / MPerUnit;
+            omega = ((float?)flight["speed"] ?? 20) / ((float?)flight["radius"] ?? 150) * (cw ? 1 : -1);
+            bank = ((float?)flight["bank"] ?? 0) * (cw ? 1 : -1);
+            pitch = (float?)flight["pitch"] ?? 0;
+            bob = ((float?)flight["bob"] ?? 0) / MPerUnit;
             angle0 = UnityEngine.Random.value * Mathf.PI * 2;
 
             // This runs after every child exists, so fetched meshes also stop casting shadows.

@@ -287,9 +287,9 @@ namespace KeelToOrbit
             Vector3? Hit(Vector3 origin, Vector3 dir)
             {
                 float best = float.MaxValue;
-                foreach (var (ta, tbv, tc) in tris)
+                foreach (var (ta, tb, tc) in tris)
                 {
-                    var e1 = tbv - ta; var e2 = tc - ta;
+                    var e1 = tb - ta; var e2 = tc - ta;
                     var pvec = Vector3.Cross(dir, e2);
                     float det = Vector3.Dot(e1, pvec);
                     // A determinant near zero means the ray runs parallel to the triangle's plane,

@@ -189,8 +189,7 @@ namespace KeelToOrbit
                 var screenPt = cam.WorldToScreenPoint(pair.point);
                 // A point behind the camera has z <= 0 and would project to a mirrored position.
                 if (screenPt.z <= 0) { t.root.style.display = DisplayStyle.None; continue; }
-                var view = cam.transform.position - pair.point;
-                var dir = view.normalized;
+                var dir = (cam.transform.position - pair.point).normalized;
                 // Camera screen points start at the bottom-left, but the panel expects a top-left
                 // origin, so y is flipped first.
                 var pos = RuntimePanelUtils.ScreenToPanel(panel, new Vector2(screenPt.x, Screen.height - screenPt.y));
@@ -199,8 +198,8 @@ namespace KeelToOrbit
                 if (placed.Count <= n) placed.Add(new Placed());
                 var p = placed[n++];
                 var r = t.root.layout;
-                var cl = t.root.Q(null, "tile")?.layout;
-                var top = cl?.width ?? 56f;
+                var tileLayout = t.root.Q(null, "tile")?.layout;
+                var tileWidth = tileLayout?.width ?? 56f;
                 p.El = t.root;
                 p.X = p.Ax = pos.x;
                 p.Y = p.Ay = pos.y;
@@ -208,7 +207,7 @@ namespace KeelToOrbit
                 // sizes stand in.
                 p.W = r.width > 1f ? r.width : 70f;
                 p.H = r.height > 1f ? r.height : 80f;
-                p.Top = (top > 1f ? top : 56f) / 2f;
+                p.Top = (tileWidth > 1f ? tileWidth : 56f) / 2f;
                 // A tile counts as behind when the anchor's normal faces away from the camera or
                 // is nearly edge-on (dot below 0.12).
                 p.Behind = Vector3.Dot(pair.normal, dir) < 0.12f;
@@ -257,21 +256,21 @@ namespace KeelToOrbit
                         // This is the share of the push that A takes. Two tiles on the same side
                         // of the hull split it evenly. A tile that is behind takes all of it, so
                         // the one in front stays on its anchor.
-                        var edge = A.Behind == B.Behind ? 0.5f : A.Behind ? 1f : 0f;
+                        var shareA = A.Behind == B.Behind ? 0.5f : A.Behind ? 1f : 0f;
                         // Separate along the axis that needs the smaller move, which keeps the
                         // displacement as short as possible.
                         if (ox < oy)
                         {
                             // Push A away from B. When the two are level, A goes left or up.
                             var dir = A.X <= B.X ? -1f : 1f;
-                            A.X += dir * ox * edge;
-                            B.X -= dir * ox * (1f - edge);
+                            A.X += dir * ox * shareA;
+                            B.X -= dir * ox * (1f - shareA);
                         }
                         else
                         {
                             var dir = ay + A.H / 2f <= by + B.H / 2f ? -1f : 1f;
-                            A.Y += dir * oy * edge;
-                            B.Y -= dir * oy * (1f - edge);
+                            A.Y += dir * oy * shareA;
+                            B.Y -= dir * oy * (1f - shareA);
                         }
                         hit = true;
                     }

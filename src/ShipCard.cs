@@ -20,7 +20,7 @@ namespace KeelToOrbit
             ["armored"] = "pancerny", ["miner"] = "gorniczy",
         };
 
-        // The bare numbers - the room reuses them for the spin-out card (GDD §57, Faza B).
+        // The bare numbers - the room reuses them for the spin-out card (GDD §57).
         public static VisualElement Summary(JObject rec)
         {
             var box = new VisualElement();
